@@ -1,5 +1,7 @@
 using WixToolset.Mba.Core;
 
+[assembly: BootstrapperApplicationFactory(typeof(MelnoNia.Bundle.BA.BAFactory))]
+
 namespace MelnoNia.Bundle.BA
 {
     /// <summary>

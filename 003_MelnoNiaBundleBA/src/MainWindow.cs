@@ -244,6 +244,13 @@ namespace MelnoNia.Bundle.BA
             Render();
         }
 
+        /// <summary>Shows the page and plans the action; OnPlanComplete then applies it.</summary>
+        internal void Navigate(Pages.WizardPage page, LaunchAction action)
+        {
+            NavigateTo(page);
+            _ba.Plan(action);
+        }
+
         /// <summary>
         /// Any culture change redraws the chrome and the current page in the new language.
         /// </summary>

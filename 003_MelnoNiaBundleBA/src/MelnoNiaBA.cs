@@ -325,7 +325,7 @@ namespace MelnoNia.Bundle.BA
                     // The 64-bit view is opened explicitly so the values are found regardless of
                     // the process bitness.
                     using var hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    using var k = hklm.OpenSubKey(@"SOFTWARE\QuanenexIT\MelnoNia", true);
+                    using var k = hklm.OpenSubKey(@"SOFTWARE\GarsaRen\MelnoNia", true);
                     // A missing key leaves k null and skips both deletes; each value is deleted
                     // independently so one failure does not keep the other.
                     try { k?.DeleteValue("LicenseData", false); } catch { }
@@ -343,7 +343,7 @@ namespace MelnoNia.Bundle.BA
             try
             {
                 var root = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                var p = Path.Combine(root, "QuanenexIT", "MelnoNia", name);
+                var p = Path.Combine(root, "GarsaRen", "MelnoNia", name);
                 // A missing file or any I/O or permission error is ignored so cleanup never fails
                 // the uninstall.
                 if (File.Exists(p)) File.Delete(p);
