@@ -173,8 +173,8 @@ internal sealed class FeedbackSender : IDisposable
         {
             // Both fields are Base64 UTF-8; a missing field or bad Base64 drops the whole
             // credential.
-            var user = Encoding.UTF8.GetString(Convert.FromBase64String(payload.GetProperty("user").GetString() ?? ""));
-            var pwd  = Encoding.UTF8.GetString(Convert.FromBase64String(payload.GetProperty("pwd").GetString() ?? ""));
+            var user = Encoding.UTF8.GetString(Convert.FromBase64String(payload.GetProperty("userB64").GetString() ?? ""));
+            var pwd  = Encoding.UTF8.GetString(Convert.FromBase64String(payload.GetProperty("pwdB64").GetString() ?? ""));
             _credTcs.TrySetResult((user, pwd));
         }
         catch { }

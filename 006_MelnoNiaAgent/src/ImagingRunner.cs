@@ -57,7 +57,7 @@ public static class ImagingRunner
                     var pct = estimatedMinutes > 0
                         ? Math.Clamp((int)(elapsed / estimatedMinutes * 75) + 20, 20, 95)
                         : 50;
-                    onProgress?.Invoke(pct, $"Imaging laeuft ({usedFormatted})");
+                    onProgress?.Invoke(pct, $"Imaging laeuft {pct}% ({usedFormatted})");
                 }
             }
             catch (OperationCanceledException) { }

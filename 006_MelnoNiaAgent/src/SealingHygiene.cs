@@ -203,3 +203,14 @@ internal sealed class SealingHygieneRunner
         }
     }
 }
+
+/// <summary>
+/// What one hygiene run removed, how many targets were already absent, and what failed.
+/// </summary>
+internal sealed class SealingHygieneResult
+{
+    public System.Collections.Generic.List<string> RemovedKeys { get; } = new();
+    public System.Collections.Generic.List<string> RemovedValues { get; } = new();
+    public int MissingCount { get; set; }
+    public System.Collections.Generic.List<string> Warnings { get; } = new();
+}

@@ -278,7 +278,7 @@ public static class AiReportPdfRenderer
     {
         foreach (var seg in RatingChips.Split(text))
         {
-            if (seg.Kind == RatingChips.Kind.None)
+            if (seg.Kind == RatingChips.ChipKind.None)
             {
                 var s = t.Span(seg.Text);
                 if (bold) s.SemiBold();

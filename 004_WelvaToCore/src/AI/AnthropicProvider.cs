@@ -156,8 +156,8 @@ public class AnthropicProvider : IAIProvider
                 true,
                 textBuilder.ToString().Trim(),
                 TokensUsed: tokens,
-                WebSearches: searchCount,
-                Sources: distinctSources.Count > 0 ? distinctSources : null,
+                WebSearchesUsed: searchCount,
+                Citations: distinctSources.Count > 0 ? distinctSources : null,
                 Truncated: truncated
             );
         }

@@ -26,8 +26,8 @@ public enum AIProviderType
 public record AIResponse(
     bool Success,
     string Content,
-    string ErrorMessage,
-    int TokensUsed,
+    string ErrorMessage = "",
+    int TokensUsed = 0,
     int WebSearchesUsed = 0,
     List<string>? Citations = null,
     bool Truncated = false

@@ -183,7 +183,7 @@ public sealed class SyncLegScheduler
                     break;
                 }
                 if ((routePolls++ % 4) == 0)
-                    heartbeat?.Invoke(imagingBlocks ? SyncWait.ImagingBlocks : SyncWait.VolumeLimit);
+                    heartbeat?.Invoke(imagingBlocks ? SyncWait.ImagingWrite : SyncWait.VolumeBusy);
                 await Task.Delay(PollInterval, ct);
             }
         }

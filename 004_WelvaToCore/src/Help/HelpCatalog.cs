@@ -218,9 +218,6 @@ public static class HelpCatalog
         => $"{topic}|";
 }
 
-/// <summary>UI-free public types that compile for both net8.0 and net8.0-windows.</summary>
-public enum HelpActionKind { CopyCommand, Navigate, Apply }
-
 /// <summary>
 /// One explicit user-initiated action a help entry vends; the UI host translates
 /// <see cref="Kind"/> into the appropriate clipboard write, apply action

@@ -21,5 +21,5 @@ public enum SecureBootCertVerdict
     Ok,
     DbMissing,
     KekMissing,
-    KekMissingHypervisorBlocked
+    KekUpdateBlocked
 }

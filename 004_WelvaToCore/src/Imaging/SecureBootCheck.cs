@@ -96,7 +96,7 @@ public static class SecureBootCheck
         else if (on != "1" || db.Length == 0) verdict = SecureBootCertVerdict.Unknown;
         else if (db == "0") verdict = SecureBootCertVerdict.DbMissing;
         else if (db == "ERR") verdict = SecureBootCertVerdict.Unknown;
-        else if (kek == "0") verdict = tpm == "1" ? SecureBootCertVerdict.KekMissing_DellBug : SecureBootCertVerdict.KekMissing_Ok;
+        else if (kek == "0") verdict = tpm == "1" ? SecureBootCertVerdict.KekUpdateBlocked : SecureBootCertVerdict.KekMissing;
         else if (kek == "1") verdict = SecureBootCertVerdict.Ok;
         else verdict = SecureBootCertVerdict.Unknown;
 

@@ -55,9 +55,9 @@ public sealed class VolumeBatchBudget
     /// Vorabzug des geschaetzten VHDX-Platzes. neededBytes ist bereits die
     /// EstimateVhdxSize-Naeherung.
     /// Poisoned oder zu wenig Rest → Budget wird Poisoned, ConsumeResult(
-    /// Success=false, Consumed=0, Needed=neededBytes, BudgetErrorBytes=bisher
-    /// verbrauchtes Budget, RemainingBefore=Rest) — kein Teilabzug.
-    /// Erfolg → Consumed traegt den verbleibenden Rest nach dem Abzug.
+    /// Success=false, RemainingBudget=0, NeededBytes=neededBytes, ConsumedBytes=bisher
+    /// verbrauchtes Budget, FreeBudget=Rest) — kein Teilabzug.
+    /// Erfolg → RemainingBudget traegt den verbleibenden Rest nach dem Abzug.
     /// Ohne Budget fuer den Key → NoTracking.
     /// </summary>
     public ConsumeResult TryConsume(string volumeKey, long neededBytes)
@@ -75,15 +75,15 @@ public sealed class VolumeBatchBudget
                 var errOverrun = (current.StartBudget - current.Remaining);
                 return new ConsumeResult(
                     Success: false,
-                    Consumed: 0,
-                    Needed: neededBytes,
-                    BudgetErrorBytes: errOverrun,
-                    RemainingBefore: current.Remaining);
+                    RemainingBudget: 0,
+                    NeededBytes: neededBytes,
+                    ConsumedBytes: errOverrun,
+                    FreeBudget: current.Remaining);
             }
             var next = current with { Remaining = current.Remaining - neededBytes };
             _budgets[volumeKey] = next;
-            // On success Consumed holds the remaining budget, not the amount taken.
-            return new ConsumeResult(Success: true, Consumed: next.Remaining, Needed: 0, BudgetErrorBytes: 0, RemainingBefore: 0);
+            // On success RemainingBudget holds the remaining budget, not the amount taken.
+            return new ConsumeResult(Success: true, RemainingBudget: next.Remaining, NeededBytes: 0, ConsumedBytes: 0, FreeBudget: 0);
         }
     }
 

@@ -16,6 +16,6 @@ public readonly record struct CredentialCheckResult(
     int Win32Error)
 {
     /// <summary>true wenn die Zugangsdaten abgelehnt wurden.</summary>
-    public bool IsRejected => Status >= CredentialCheckStatus.RejectedInvalidCredentials
-        && Status <= CredentialCheckStatus.RejectedInsufficientAccessRights;
+    public bool IsRejected => Status >= CredentialCheckStatus.WrongUserOrPassword
+        && Status <= CredentialCheckStatus.LogonRestricted;
 }

@@ -20,6 +20,10 @@ public static class CredentialProtector
     {
         if (string.IsNullOrEmpty(plaintext))
             return "";
+        // DPAPI exists on Windows only; elsewhere the value is stored in the legacy form that
+        // Unprotect reads back (Base64 of the UTF-8 text).
+        if (!OperatingSystem.IsWindows())
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(plaintext));
 
         // With CurrentUser scope only the same user on the same machine can decrypt; the same
         // Entropy bytes must be passed to Unprotect.

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Management;
 using Serilog;
-using WelvaTo.Core.Models;
 
 namespace WelvaTo.Core.Snapshot;
 

@@ -1,6 +1,5 @@
 using Serilog;
 using Newtonsoft.Json;
-using WelvaTo.Core.Models;
 
 namespace WelvaTo.Core.Snapshot;
 

@@ -35,7 +35,7 @@ public static class EvbenorServerReachabilityChecker
         }
     }
 
-    private static async Task<bool> TryPortAsync(string fqdn, int port, CancellationToken ct)
+    internal static async Task<bool> TryPortAsync(string fqdn, int port, CancellationToken ct)
     {
         try
         {

@@ -35,10 +35,10 @@ public static class StorageServerStatusLogic
                 return new EvbenorServerUiState(
                     Fqdn: f,
                     ShortName: ShortName(f),
-                    ButtonLabel: "EVBENOR" + (i + 1),
-                    IsReachable: reachability.TryGetValue(f, out var ok) && ok,
-                    StorageAlert: storageAlert,
-                    IsStorageWorstCase: isWorstCase);
+                    Role: "EVBENOR" + (i + 1),
+                    IsOnline: reachability.TryGetValue(f, out var ok) && ok,
+                    IsCritical: storageAlert,
+                    IsWorstCase: isWorstCase);
             })
             .ToList();
     }
