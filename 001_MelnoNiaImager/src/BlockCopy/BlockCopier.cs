@@ -89,7 +89,9 @@ public sealed class BlockCopier
 
                 // Integer division; a short read that is not whole clusters drops the partial
                 // cluster from the progress, so the next read starts from the last whole cluster.
-                long clustersActuallyRead = actuallyRead / clusterSize;
+                // A read shorter than one cluster (the device ends inside it) still counts that
+                // cluster, so the loop moves on instead of reading the same spot forever.
+                long clustersActuallyRead = Math.Max(1, actuallyRead / clusterSize);
                 lcn += clustersActuallyRead;
                 remaining -= clustersActuallyRead;
                 totalCopied += actuallyRead;

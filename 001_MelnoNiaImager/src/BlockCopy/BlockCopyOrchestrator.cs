@@ -169,8 +169,8 @@ public sealed class BlockCopyOrchestrator
         var rawResult = _copier.CopyRaw(
             physHandle, vhdxContent,
             srcOffset: partition.StartingOffset,
-            dstOffset: partition.StartingOffset,
-            length: partition.Length,
+            destOffset: partition.StartingOffset,
+            lengthBytes: partition.Length,
             ct: ct,
             onBytes: onBytes);
 
@@ -215,10 +215,10 @@ public sealed class BlockCopyOrchestrator
                 $"Shadow {shadowDevice} konnte nicht geoeffnet werden (Win32 Error {error})");
         }
 
-        // partitionStart shifts the volume-relative cluster offsets to disk offsets in the VHDX.
+        // destBaseOffset shifts the volume-relative cluster offsets to disk offsets in the VHDX.
         var copyResult = _copier.CopyBitmapGuided(
             shadowHandle, vhdxContent,
-            partitionStart: partition.StartingOffset,
+            destBaseOffset: partition.StartingOffset,
             bitmap: bitmap,
             ct: ct,
             onBytes: onBytes);

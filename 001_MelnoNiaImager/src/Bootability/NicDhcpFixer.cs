@@ -51,7 +51,7 @@ internal sealed class NicDhcpFixer
         {
             // Windows-Partition im VHDX finden
             PartitionLayoutReader.PartitionEntry? winPart =
-                sourceLayout.Style == PartitionStyle.Mbr
+                sourceLayout.Style == PartitionLayoutReader.PartitionStyle.Mbr
                     ? sourceLayout.Partitions.Where(p => p.MbrType == 0x07).OrderByDescending(p => p.Length).FirstOrDefault()
                     : sourceLayout.Partitions
                         .Where(p => p.GptType == BasicDataGuid && (p.GptAttributes.GetValueOrDefault() & 0x1) == 0)
@@ -59,7 +59,7 @@ internal sealed class NicDhcpFixer
 
             // On MBR disks only type 0x07 counts; when several match, the largest is taken as the
             // Windows volume.
-            if (winPart == null) return Fail(sourceLayout.Style == PartitionStyle.Mbr
+            if (winPart == null) return Fail(sourceLayout.Style == PartitionLayoutReader.PartitionStyle.Mbr
                 ? "Windows-Partition (MbrType 0x07/NTFS) nicht gefunden"
                 : "Windows-Partition (BasicData, Required=0) nicht gefunden");
 
@@ -70,7 +70,7 @@ internal sealed class NicDhcpFixer
                 // FileShare.None keeps anything else from changing the image while the hive is
                 // taken out and written back.
                 using var fs = new FileStream(vhdxPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-                using var dd = new Disk(fs, Ownership.None);
+                using var dd = new DiscUtils.Vhdx.Disk(fs, Ownership.None);
                 using var ss = new SubStream(dd.Content, winPart.StartingOffset, winPart.Length);
                 using var fse = new NtfsFileSystem(ss);
 

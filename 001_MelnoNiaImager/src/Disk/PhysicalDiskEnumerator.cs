@@ -198,7 +198,7 @@ public sealed class PhysicalDiskEnumerator
                 PartitionStyle:        partStyle,
                 PartitionCount:        partCount,
                 Volumes:               volumes,
-                IsCurrentlyBootDisk:   diskIndex == bootDiskNumber);
+                IsBootDisk:            diskIndex == bootDiskNumber);
         }
         catch (Exception ex)
         {

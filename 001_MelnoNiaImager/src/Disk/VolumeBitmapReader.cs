@@ -28,14 +28,6 @@ public sealed class VolumeBitmapReader
         long UsedBytes,
         byte[] Bitmap);
 
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool GetDiskFreeSpace(
-        string lpRootPathName,
-        out uint lpSectorsPerCluster,
-        out uint lpBytesPerSector,
-        out uint lpNumberOfFreeClusters,
-        out uint lpTotalNumberOfClusters);
-
     private readonly ILogger _log = Log.ForContext<VolumeBitmapReader>();
 
     /// <summary>
@@ -55,7 +47,7 @@ public sealed class VolumeBitmapReader
 
         _log.Debug("Oeffne Volume {Path} fuer Bitmap-Read", devicePath);
 
-        if (!GetDiskFreeSpace(rootPathForQuery,
+        if (!NativeMethods.GetDiskFreeSpace(rootPathForQuery,
             out var sectorsPerCluster,
             out var bytesPerSector,
             out var freeClusters,
