@@ -19,3 +19,12 @@ public enum SyncFileSet
     Vhdx,
     Pvp,
 }
+
+/// <summary>Fortschritt eines Sync-Legs: Prozent der Daten oder, mit <see cref="Wait"/> ungleich None, der Wartegrund.</summary>
+public sealed class SyncCopyProgress
+{
+    public SyncWait Wait { get; init; } = SyncWait.None;
+    public string Source { get; init; } = "";
+    public string Target { get; init; } = "";
+    public int Percent { get; init; }
+}
