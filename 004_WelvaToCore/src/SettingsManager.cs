@@ -17,7 +17,7 @@ public static class SettingsManager
     /// <summary>The file the settings are read from and written to (the uninstaller removes the same file).</summary>
     public static string ActiveConfigPath { get; set; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-        "QuanenexIT", "MelnoNia", "config.json");
+        "GarsaRen", "MelnoNia", "config.json");
 
     /// <summary>Reads the settings; a missing or unreadable file gives the defaults.</summary>
     public static AppSettings Load()

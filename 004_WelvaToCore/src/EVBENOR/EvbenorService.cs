@@ -233,7 +233,7 @@ public partial class EvbenorService
     /// <summary>Laufende EVBENOR- und eigene Prozesse auf diesem Host.</summary>
     public Task<List<EvbenorProcessInfo>> GetEvbenorProcessesAsync() => Task.Run(() =>
     {
-        var own = Process.GetCurrentProcess();
+        using var own = Process.GetCurrentProcess();
         var list = new List<EvbenorProcessInfo>();
         foreach (var p in Process.GetProcesses())
         {
@@ -352,7 +352,8 @@ public partial class EvbenorService
             using var p = Process.Start(psi)!;
             var outTask = p.StandardOutput.ReadToEndAsync(ct);
             var errTask = p.StandardError.ReadToEndAsync(ct);
-            await p.WaitForExitAsync(ct);
+            try { await p.WaitForExitAsync(ct); }
+            catch (OperationCanceledException) { try { p.Kill(true); } catch { } throw; }
             return (p.ExitCode == 0, await outTask, await errTask);
         }
         catch (OperationCanceledException) { throw; }
