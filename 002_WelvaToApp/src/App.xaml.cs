@@ -126,7 +126,7 @@ public partial class App : System.Windows.Application
         // ── Single-Instance-Check ────────────────────────────────────────
         _singleInstanceGuard = new Core.SingleInstance.SingleInstanceGuard();
         var acquire = _singleInstanceGuard.TryAcquire();
-        if (acquire == Core.SingleInstance.AcquireResult.MutexAlreadyHeld)
+        if (acquire == Core.SingleInstance.AcquireResult.AlreadyRunning)
         {
             // Holder info is read before Dispose because the guard is released afterwards.
             var holder  = _singleInstanceGuard.ReadHolderInfo();
@@ -203,7 +203,7 @@ public partial class App : System.Windows.Application
                     // so the value is visible by the time the Connection phase result is shown.
                     evbenorUnavailable = true;
                     // Zentrale Notification in der Glocke.
-                    NotificationCenter.Add(HelpTopic.EvbenorNotInstalled,
+                    NotificationCenter.Add(HelpTopic.EvbenorUnavailable,
                         NotificationSeverity.Error, "");
                 }
             }

@@ -94,15 +94,15 @@ namespace WelvaTo.App.Services
                     var trendSvc = new CommunityTrendService(settings, settings.Language,
                         CommunityTrendService.CreateSymptomProvider(settings), null);
                     var trend = await trendSvc.GetTrendAsync(inv, ct);
-                    // Unavailable still appends its markdown; only NoEvidence appends nothing.
-                    if (trend.Status != CommunityTrendStatus.NoEvidence)
+                    // Unavailable still appends its markdown; only NoHits appends nothing.
+                    if (trend.Status != CommunityTrendStatus.NoHits)
                     {
                         sb.AppendLine();
                         sb.AppendLine(trend.Markdown);
                     }
                     // An outage is not "no evidence": the unusable state is user-visible.
                     if (trend.Status == CommunityTrendStatus.Unavailable)
-                        NotificationCenter.Add(HelpTopic.CommunityTrend, NotificationSeverity.Action, "community.citrix.com");
+                        NotificationCenter.Add(HelpTopic.CommunityFeedUnreachable, NotificationSeverity.Action, "community.citrix.com");
                 }
                 catch (Exception ex)
                 {

@@ -111,6 +111,17 @@ namespace WelvaTo.App.Services
             }
         }
 
+        /// <summary>
+        /// True when a machine is already bound to <paramref name="server"/> or to
+        /// <paramref name="host"/>: another job for <paramref name="storeName"/> placed there would be
+        /// a second in-flight image written into the store from the same server. The tracker keeps
+        /// loads per server only, so every bound machine counts. Thread-safe.
+        /// </summary>
+        public bool WouldCreateDuplicateStore(string storeName, string server, string host)
+        {
+            lock (_lock) return GetLoad(server) > 0 || GetLoad(host) > 0;
+        }
+
         private int GetLoad(string s) => _load.TryGetValue(s, out var n) ? n : 0;
 
         // Hands out the next slot for a server: 0, 1, 2... The counter resets when the server's

@@ -1,6 +1,5 @@
 using WelvaTo.Core;
 using WelvaTo.Core.Help;
-using WelvaTo.Core.Version;
 
 namespace WelvaTo.App.Services
 {
@@ -80,7 +79,7 @@ namespace WelvaTo.App.Services
                 if (dedupe)
                 {
                     var existing = _items.FirstOrDefault(i =>
-                        i.Kind == NotificationKind.Help && i.Topic == topic && i.Context == context);
+                        i.Kind == NotificationKind.HelpEvent && i.Topic == topic && i.Context == context);
                     // Still pending (unread) - keep it, don't stack. Once read, the SAME alert
                     // re-entering the center resurfaces as a fresh unread item.
                     if (existing is { Read: false })

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using WelvaTo.App;
-using WelvaTo.App.Converters;
 
 namespace WelvaTo.App.Views;
 

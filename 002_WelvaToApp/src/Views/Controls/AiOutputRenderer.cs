@@ -390,7 +390,7 @@ public static class AiOutputRenderer
 
         foreach (var seg in segments)
         {
-            if (seg.Kind == WelvaTo.Core.AI.RatingChips.ChipKind.Plain)
+            if (seg.Kind == WelvaTo.Core.AI.RatingChips.ChipKind.None)
             {
                 tb.Inlines.Add(new Run(seg.Text) { FontWeight = weight, FontStyle = style });
                 continue;

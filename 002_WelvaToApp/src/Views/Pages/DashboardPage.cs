@@ -436,7 +436,7 @@ public class DashboardPage : Page
         ampelColor = ampel switch
         {
             AmpelStatus.Red => Color.FromRgb(0xEF, 0x44, 0x44),
-            AmpelStatus.Orange => Color.FromRgb(0xF5, 0xA6, 0x23),
+            AmpelStatus.Yellow => Color.FromRgb(0xF5, 0xA6, 0x23),
             _ => Color.FromRgb(0x22, 0xC5, 0x5E)
         };
 

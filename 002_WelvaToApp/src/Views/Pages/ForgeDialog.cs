@@ -497,7 +497,7 @@ public sealed class ForgeDialog : Window
         // Each command is resolved through L.Get, just as the clipboard copy is, so the
         // highlighted text is exactly the text a button copies.
         foreach (var a in actions)
-            if (a.Kind == WelvaTo.Core.Help.HelpActionKind.ShowCommand && !string.IsNullOrEmpty(a.CommandKey))
+            if (a.Kind == WelvaTo.Core.Help.HelpActionKind.CopyCommand && !string.IsNullOrEmpty(a.CommandKey))
                 commandStrings.Add(L.Get(a.CommandKey));
         FillHighlightedBody(bodyText, body, commandStrings);
         Grid.SetRow(bodyText, 1);
@@ -540,9 +540,9 @@ public sealed class ForgeDialog : Window
         bool first = true;
         foreach (var action in actions)
         {
-            // Close-kind actions are skipped because the built-in Close button already covers
-            // them. They also do not take the promoted slot.
-            if (action.Kind == WelvaTo.Core.Help.HelpActionKind.Close) continue;
+            // Info-kind actions carry no UI action, so they get no button. They also do not take
+            // the promoted slot.
+            if (action.Kind == WelvaTo.Core.Help.HelpActionKind.Info) continue;
             var captured = action;
             // Only the first non-Close action is promoted. For example, actions [Close,
             // ShowCommand, OpenLink] promote ShowCommand, and OpenLink gets secondary styling.
@@ -553,7 +553,7 @@ public sealed class ForgeDialog : Window
                 // ShowCommand copies the command and keeps the dialog open, so the user can go on
                 // reading. Every other kind hands the action to onAction and then closes the
                 // dialog.
-                if (captured.Kind == WelvaTo.Core.Help.HelpActionKind.ShowCommand)
+                if (captured.Kind == WelvaTo.Core.Help.HelpActionKind.CopyCommand)
                 {
                     try
                     {

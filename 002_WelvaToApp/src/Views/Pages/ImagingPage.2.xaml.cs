@@ -19,6 +19,7 @@ using WelvaTo.Core.Imaging;
 using WelvaTo.Core.Logging;
 using WelvaTo.Core.Notifications;
 using WelvaTo.Core.EVBENOR;
+using WelvaTo.Core.Help;
 using Serilog;
 
 namespace WelvaTo.App.Views.Pages;
@@ -100,7 +101,7 @@ public sealed partial class ImagingPage : Page
             string timestamp = DateTime.Now.ToString(
                 EmailRenderer.TimestampFormat(_settings.Language), CultureInfo.InvariantCulture);
             var message = new NotificationMessage(
-                NotificationEvent.ImagingFailed,
+                NotificationEvent.ImagingFailure,
                 string.Format(L.Get("Mail_Subject_Failed"), diskName),
                 string.Format(L.Get("Mail_Body_FailedDetails"), diskName, target, elapsedMinutes.ToString("F0"), timestamp),
                 _settings.Language,
@@ -189,6 +190,57 @@ public sealed partial class ImagingPage : Page
         }
     }
 
+    /// <summary>
+    /// Feedback handler registered per job with the listener. The inventory and storage payloads
+    /// are written beside the image, in the store path of the job's row.
+    /// </summary>
+    private void OnAgentFeedback(string target, string resolvedTarget, string storeName, string imagingEvbenor,
+        string diskName, string verifiedBootTime, ImagingJobRow job, TaskCompletionSource connectedTcs,
+        TaskCompletionSource<(bool Success, string Message)> tcpTcs, FeedbackMessage m)
+    {
+        HandleFeedbackMessage(m, job, tcpTcs, connectedTcs, job.Store?.EffectivePath ?? "", diskName);
+    }
+
+    /// <summary>
+    /// Waits for the agent's result (done, error or cancelled) for at most
+    /// <see cref="ComputeDoneTimeoutMinutes"/>. Once a minute the scheduled task's state is read, so
+    /// an agent that ended without a result fails the job at once. A cancel returns "cancelled".
+    /// </summary>
+    private async Task<(bool Success, string Message)> WaitForDoneAsync(ImagingJobRow job, Guid jobId,
+        long estimatedUsedBytes, CancellationToken ct, TaskCompletionSource<(bool Success, string Message)> tcpTcs)
+    {
+        string target = job.TargetFqdn;
+        string resolvedTarget = HostnameResolver.ResolveBestName(target);
+        int timeoutMinutes = ComputeDoneTimeoutMinutes(estimatedUsedBytes);
+        var deadline = DateTime.UtcNow.AddMinutes(timeoutMinutes);
+        Serilog.Log.Debug("[{Target}] Waiting for agent result of job {JobId} (max {Minutes} min)", target, jobId, timeoutMinutes);
+
+        while (DateTime.UtcNow < deadline)
+        {
+            await Task.WhenAny(tcpTcs.Task, Task.Delay(TimeSpan.FromMinutes(1), ct));
+            if (tcpTcs.Task.IsCompleted) return tcpTcs.Task.Result;
+            if (ct.IsCancellationRequested) return (false, "cancelled");
+
+            // The task name is unique per run and older tasks are removed at the end of their run,
+            // so the prefix finds this run's task. A failed query keeps waiting.
+            string state = await QueryScheduledTaskStateAsync(resolvedTarget, "MelnoNiaImaging_*", ct);
+            if (state == "UNREACHABLE" || state.Contains("Running") || state.Contains("Queued")) continue;
+
+            // The task has ended; a result sent right before the agent exited may still be on its way.
+            await Task.WhenAny(tcpTcs.Task, Task.Delay(TimeSpan.FromSeconds(15), ct));
+            if (tcpTcs.Task.IsCompleted) return tcpTcs.Task.Result;
+            if (ct.IsCancellationRequested) return (false, "cancelled");
+            Log("[" + target + "] Agent task ended without a result (state " + state + ")");
+            return (false, L.Get("Imaging_Status_TaskFailed"));
+        }
+
+        // Given up: the agent is told to stop, so it does not go on writing into the store.
+        _feedbackListener?.SendCancel(jobId);
+        Log("[" + target + "] No agent result within " + timeoutMinutes + " min - reporting as failure");
+        NotificationCenter.Add(HelpTopic.ImagingTimeout, NotificationSeverity.Error, target);
+        return (false, L.Get("Imaging_Status_Error"));
+    }
+
     private void HandleFeedbackMessage(
         FeedbackMessage msg,
         ImagingJobRow job,
@@ -233,19 +285,19 @@ public sealed partial class ImagingPage : Page
                     if (!string.IsNullOrEmpty(runMsg) && runMsg.StartsWith("Disk: "))
                     {
                         job.TcpDiskInfo = runMsg;
-                        job.SetStatus(runMsg, StatusTone.Primary);
+                        job.SetStatus(runMsg, PageStyles.Primary);
                         return;
                     }
 
                     if (runMsg == "Imaging initialization ...")
                     {
                         Log("[" + job.TargetFqdn + "] " + runMsg);
-                        job.SetStatus(runMsg, StatusTone.Primary);
+                        job.SetStatus(runMsg, PageStyles.Primary);
                         return;
                     }
 
                     string status = !string.IsNullOrEmpty(runMsg) ? runMsg : "Imaging " + runPct + "%";
-                    job.SetStatus(status, StatusTone.Primary);
+                    job.SetStatus(status, PageStyles.Primary);
 
                     // The first message that contains "% (" marks the real start of imaging. The
                     // flag makes the start lines and the saved disk info get logged only once per
@@ -305,7 +357,7 @@ public sealed partial class ImagingPage : Page
                 tcpTcs.TrySetResult((false, "cancelled"));
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    job.SetStatus(L.Get("Imaging_Status_Cancelled"), StatusTone.Muted);
+                    job.SetStatus(L.Get("Imaging_Status_Cancelled"), PageStyles.Muted);
                 }));
                 return;
 

@@ -15,7 +15,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using WelvaTo.App.Services;
-using WelvaTo.App.ViewModels;
 using WelvaTo.Core;
 using WelvaTo.Core.Help;
 using WelvaTo.Core.Imaging;
@@ -286,7 +285,7 @@ public sealed partial class ImagingPage : Page
     // --- MT boot-source pre-check: currently streaming? -> abort ---
     async Task<string?> CheckMtBootSourceAsync(string target, ImagingJobRow job, CancellationToken ct)
     {
-        job.SetStatus(L.Get("Imaging_Status_CheckSessions"), Muted);
+        job.SetStatus(L.Get("Imaging_Status_CheckSessions"), PageStyles.Muted);
         string shortName = ShortHostname(target);
         // The device name is passed through EscapePs because it is spliced into a single-quoted
         // PowerShell string.
@@ -316,7 +315,7 @@ public sealed partial class ImagingPage : Page
     async Task<string?> CheckAndHandleSessionsAsync(string target, string resolvedTarget, ImagingJobRow job, CancellationToken ct)
     {
         Log($"[{target}] {L.Get("Log_CheckingSessions")}");
-        job.SetStatus(L.Get("Imaging_Status_CheckSessions"), Muted);
+        job.SetStatus(L.Get("Imaging_Status_CheckSessions"), PageStyles.Muted);
 
         string allSessions = await RunPowerShellAndGetOutputAsync(BuildRemoteScript(resolvedTarget,
             "Add-Type -TypeDefinition 'using System; using System.Runtime.InteropServices; using System.Text; " +
@@ -374,7 +373,7 @@ public sealed partial class ImagingPage : Page
                     // abort. Sessions already logged off earlier in this loop are not restored.
                     if (!forceLogoff)
                     {
-                        NotificationCenter.Add(HelpTopic.AbortConsoleSession, NotificationSeverity.Action, target);
+                        NotificationCenter.Add(HelpTopic.ActiveSessionConsole, NotificationSeverity.Action, target);
                         return string.Format(L.Get("Log_AbortConsoleSession"), user);
                     }
                     Log($"[{target}] {string.Format(L.Get("Log_LogoffConsole"), user)}");
@@ -383,7 +382,7 @@ public sealed partial class ImagingPage : Page
                 {
                     if (!forceLogoff)
                     {
-                        NotificationCenter.Add(HelpTopic.AbortRdpActive, NotificationSeverity.Action, target);
+                        NotificationCenter.Add(HelpTopic.ActiveSessionRdp, NotificationSeverity.Action, target);
                         return string.Format(L.Get("Log_AbortRdpActive"), wsName, user);
                     }
                     Log($"[{target}] {string.Format(L.Get("Log_LogoffRdpActive"), wsName, user)}");
@@ -478,7 +477,7 @@ public sealed partial class ImagingPage : Page
 
             if (lines.Count > 0)
             {
-                NotificationCenter.Add(HelpTopic.StaticIpWarning, NotificationSeverity.Action,
+                NotificationCenter.Add(HelpTopic.MasterTargetStaticIp, NotificationSeverity.Action,
                     $"{target} ({string.Join("; ", lines)})");
             }
         }

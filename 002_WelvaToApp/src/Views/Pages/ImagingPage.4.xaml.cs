@@ -20,7 +20,6 @@ using WelvaTo.Core.Imaging;
 using WelvaTo.Core.Security;
 using WelvaTo.Core.Help;
 using WelvaTo.App.Services;
-using WelvaTo.App.Views.Dialogs;
 using Serilog;
 
 namespace WelvaTo.App.Views.Pages;
@@ -34,7 +33,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
     /// listener registration, certificate, SMB connections, scheduled tasks and any firewall rule
     /// opened here are always released.
     /// </summary>
-    private async Task RunImagingOneAsync(ImagingJob job, CancellationToken ct)
+    private async Task RunImagingJobAsync(ImagingJobRow job, CancellationToken ct)
     {
         // Start time of the whole job. It feeds the mail duration, the history entry and the
         // failure mail, so it is taken before any check can return.
@@ -50,7 +49,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
         if (string.IsNullOrWhiteSpace(_settings.ImagingUser) || string.IsNullOrEmpty(_settings.ImagingPassword))
         {
             Log($"[{target}] " + L.Get("Log_ImagingPasswordMissing"));
-            job.SetStatus(L.Get("Imaging_Status_CredMissing"), StatusKind.Error);
+            job.SetStatus(L.Get("Imaging_Status_CredMissing"), PageStyles.Error);
             return;
         }
 
@@ -114,7 +113,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
         {
             try
             {
-                job.SetStatus(L.Get("Imaging_Status_PreFlight"), StatusKind.Muted);
+                job.SetStatus(L.Get("Imaging_Status_PreFlight"), PageStyles.Muted);
                 Log($"[{target}] " + L.Get("Log_ReadinessCheck"));
                 Log($"[{target}] " + string.Format(L.Get("Log_UsingHostname"), resolvedTarget));
 
@@ -122,8 +121,8 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (!string.IsNullOrEmpty(storeName) && await _evbenor.HostProvidesStoreAsync(storeName) == false)
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_StoreNotProvidedByHost"), storeName));
-                    NotificationCenter.Add(HelpTopic.StoreNotProvided, NotificationSeverity.Error, storeName);
-                    job.SetStatus(L.Get("Imaging_Status_StoreNotProvided"), StatusKind.Error);
+                    NotificationCenter.Add(HelpTopic.StoreNotProvidedByHost, NotificationSeverity.Error, storeName);
+                    job.SetStatus(L.Get("Imaging_Status_StoreNotProvided"), PageStyles.Error);
                     return;
                 }
 
@@ -131,8 +130,8 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (ip == null)
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_NoIPv4Resolvable"), resolvedTarget));
-                    NotificationCenter.Add(HelpTopic.DnsNoIPv4, NotificationSeverity.Error, resolvedTarget);
-                    job.SetStatus(L.Get("Imaging_Status_DnsNoIPv4"), StatusKind.Error);
+                    NotificationCenter.Add(HelpTopic.DnsUnresolved, NotificationSeverity.Error, resolvedTarget);
+                    job.SetStatus(L.Get("Imaging_Status_DnsNoIPv4"), PageStyles.Error);
                     return;
                 }
                 // From here on, serverIp is the IPv4 address used for the port checks, the C$ UNC
@@ -146,7 +145,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (!reach.IsReachable)
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_NotReachable"), reach.Detail));
-                    job.SetStatus(L.Get("Imaging_Status_Unreachable"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_Unreachable"), PageStyles.Error);
                     return;
                 }
                 Log($"[{target}] " + string.Format(L.Get("Log_NetworkReachable"), ShortHostname(resolvedTarget)));
@@ -161,12 +160,12 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (_settings.SmbFirewallRule == SmbFirewallRuleMode.Disabled)
                     {
                         Log($"[{target}] " + L.Get("Log_Smb445Blocked"));
-                        NotificationCenter.Add(HelpTopic.Port445Blocked, NotificationSeverity.Error, target);
-                        job.SetStatus(L.Get("Imaging_Status_Port445Blocked"), StatusKind.Error);
+                        NotificationCenter.Add(HelpTopic.SmbBlocked, NotificationSeverity.Error, target);
+                        job.SetStatus(L.Get("Imaging_Status_Port445Blocked"), PageStyles.Error);
                         return;
                     }
                     Log($"[{target}] " + L.Get("Log_FwCreating"));
-                    job.SetStatus(L.Get("Imaging_Status_Firewall"), StatusKind.Primary);
+                    job.SetStatus(L.Get("Imaging_Status_Firewall"), PageStyles.Primary);
                     try
                     {
                         var (remoteIps, remoteSessions) = await CollectSmbRemoteIpsAsync();
@@ -175,7 +174,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         if (remoteIps.Count == 0)
                         {
                             Log($"[{target}] " + L.Get("Log_FwNoServerIp"));
-                            job.SetStatus(L.Get("Imaging_Status_FirewallError"), StatusKind.Error);
+                            job.SetStatus(L.Get("Imaging_Status_FirewallError"), PageStyles.Error);
                             return;
                         }
                         // Addresses exist but none are usable sessions (the log reports them as
@@ -184,7 +183,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         {
                             Log($"[{target}] " + string.Format(L.Get("Log_FwAllIPv6"),
                                 remoteIps.Count, string.Join(", ", remoteIps.Take(8))));
-                            job.SetStatus(L.Get("Imaging_Status_FirewallError"), StatusKind.Error);
+                            job.SetStatus(L.Get("Imaging_Status_FirewallError"), PageStyles.Error);
                             return;
                         }
 
@@ -194,7 +193,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         if (!created)
                         {
                             Log($"[{target}] " + string.Format(L.Get("Log_FwCreateFailed"), fwDetail));
-                            job.SetStatus(L.Get("Imaging_Status_FirewallError"), StatusKind.Error);
+                            job.SetStatus(L.Get("Imaging_Status_FirewallError"), PageStyles.Error);
                             return;
                         }
                         // Set only after the rule was confirmed created, so finally never tries to
@@ -210,7 +209,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     catch (Exception fwEx)
                     {
                         Log($"[{target}] " + string.Format(L.Get("Log_FwError"), fwEx.Message));
-                        job.SetStatus(L.Get("Imaging_Status_FirewallError"), StatusKind.Error);
+                        job.SetStatus(L.Get("Imaging_Status_FirewallError"), PageStyles.Error);
                         return;
                     }
                 }
@@ -236,7 +235,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (_settings.SmbFirewallRule == SmbFirewallRuleMode.Disabled)
                     {
                         Log($"[{target}] " + L.Get("Log_EvbenorFwBlocked"));
-                        job.SetStatus(L.Get("Imaging_Status_EvbenorFwBlocked"), StatusKind.Error);
+                        job.SetStatus(L.Get("Imaging_Status_EvbenorFwBlocked"), PageStyles.Error);
                         return;
                     }
 
@@ -244,7 +243,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (string.IsNullOrEmpty(serverIpArray))
                     {
                         Log($"[{target}] " + L.Get("Log_EvbenorFwNoMtIp"));
-                        job.SetStatus(L.Get("Imaging_Status_EvbenorFwError"), StatusKind.Error);
+                        job.SetStatus(L.Get("Imaging_Status_EvbenorFwError"), PageStyles.Error);
                         return;
                     }
                     Log($"[{target}] " + string.Format(L.Get("Log_EvbenorFwCreating"), _settings.SmbFirewallRule, serverIpArray));
@@ -255,7 +254,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (!evbenorCreated)
                     {
                         Log($"[{target}] " + string.Format(L.Get("Log_EvbenorFwCreateFailed"), evbenorDetail));
-                        job.SetStatus(L.Get("Imaging_Status_EvbenorFwError"), StatusKind.Error);
+                        job.SetStatus(L.Get("Imaging_Status_EvbenorFwError"), PageStyles.Error);
                         return;
                     }
                     // Removal in finally is scheduled only when no own rule existed before this
@@ -279,9 +278,9 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (storeConnection is null && !string.IsNullOrEmpty(sErr))
                     {
                         Log($"[{target}] " + L.Get("Log_StoreConnFailed"));
-                        NotificationCenter.Add(HelpTopic.StoreSmbError, NotificationSeverity.Error, target);
+                        NotificationCenter.Add(HelpTopic.StoreConnectionFailed, NotificationSeverity.Error, target);
                         Serilog.Log.Debug("[{Target}] Store SMB error: {Error}", target, sErr);
-                        job.SetStatus(L.Get("Imaging_Status_SmbError"), StatusKind.Error);
+                        job.SetStatus(L.Get("Imaging_Status_SmbError"), PageStyles.Error);
                         return;
                     }
                     if (storeConnection != null)
@@ -317,7 +316,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     // Store-Pfad nicht erreichbar oder nicht beschreibbar (Freigabe, Rechte, voll).
                     Log($"[{target}] " + string.Format(L.Get("Log_StoreNotWritable"), storeEx.Message));
                     NotificationCenter.Add(HelpTopic.StoreNotWritable, NotificationSeverity.Error, target);
-                    job.SetStatus(L.Get("Imaging_Status_StoreError"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_StoreError"), PageStyles.Error);
                     try { if (File.Exists(testFile)) File.Delete(testFile); }
                     catch { /* Bereinigung ist Best-Effort */ }
                     return;
@@ -331,8 +330,8 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     // On failure, the state of port 5985 picks the help topic: port open points to
                     // credentials, port closed points to WinRM being blocked.
                     var port5985Open = await reachChecker.CheckPortAsync(serverIp, 5985, ct);
-                    NotificationCenter.Add(port5985Open ? HelpTopic.ConnectionCredentials : HelpTopic.WinRmBlocked, NotificationSeverity.Error, target);
-                    job.SetStatus(L.Get("Imaging_Status_ConnError"), StatusKind.Error);
+                    NotificationCenter.Add(port5985Open ? HelpTopic.WinRmAccessDenied : HelpTopic.WinRmPortClosed, NotificationSeverity.Error, target);
+                    job.SetStatus(L.Get("Imaging_Status_ConnError"), PageStyles.Error);
                     return;
                 }
 
@@ -343,7 +342,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 {
                     Log($"[{target}] " + L.Get("Log_ComponentNotFound"));
                     Serilog.Log.Debug("[{Target}] ImagingWizard not found: {Path}", target, _settings.ImagingToolPath);
-                    job.SetStatus(L.Get("Imaging_Status_WizardMissing"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_WizardMissing"), PageStyles.Error);
                     return;
                 }
 
@@ -369,7 +368,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 }
                 if (!hooksOk)
                 {
-                    job.SetStatus(L.Get("Imaging_Status_ScriptCheckFailed"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_ScriptCheckFailed"), PageStyles.Error);
                     return;
                 }
 
@@ -424,8 +423,8 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             if (!capacityOk)
                             {
                                 Log($"[{target}] " + string.Format(L.Get("Log_CapacityInsufficient"), usedGb, availGb, neededGb));
-                                NotificationCenter.Add(HelpTopic.Evbenor_NoDiskSpace, NotificationSeverity.Error, target);
-                                job.SetStatus(L.Get("Imaging_Status_NoDiskSpace"), StatusKind.Error);
+                                NotificationCenter.Add(HelpTopic.StoreLowSpace, NotificationSeverity.Error, target);
+                                job.SetStatus(L.Get("Imaging_Status_NoDiskSpace"), PageStyles.Error);
                                 return;
                             }
                             else
@@ -466,15 +465,15 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             if (!t.WinRmReachable)
                             {
                                 Log($"[{target}] " + string.Format(L.Get("Log_SyncTargetWinRm"), t.Target, t.Detail));
-                                NotificationCenter.Add(HelpTopic.Connection, NotificationSeverity.Error, t.Target);
-                                job.SetStatus(L.Get("Imaging_Status_SyncUnreachable"), StatusKind.Error);
+                                NotificationCenter.Add(HelpTopic.SyncTargetWinRm, NotificationSeverity.Error, t.Target);
+                                job.SetStatus(L.Get("Imaging_Status_SyncUnreachable"), PageStyles.Error);
                                 allOk = false;
                             }
                             else if (!t.SmbOpen && _settings.SmbFirewallRule == SmbFirewallRuleMode.Disabled)
                             {
                                 Log($"[{target}] " + string.Format(L.Get("Log_SyncTargetSmbBlocked"), t.Target));
-                                NotificationCenter.Add(HelpTopic.SyncTargetPort445Blocked, NotificationSeverity.Error, t.Target);
-                                job.SetStatus(L.Get("Imaging_Status_SyncSmbBlocked"), StatusKind.Error);
+                                NotificationCenter.Add(HelpTopic.SyncTargetSmbBlocked, NotificationSeverity.Error, t.Target);
+                                job.SetStatus(L.Get("Imaging_Status_SyncSmbBlocked"), PageStyles.Error);
                                 allOk = false;
                             }
                             else if (estimatedUsedBytes > 0 && t.FreeBytes >= 0)
@@ -485,7 +484,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                                     var tAvailGb = tAvail.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                                     var tNeededGb = tNeeded.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                                     Log($"[{target}] " + string.Format(L.Get("Log_SyncTargetNoSpace"), t.Target, tNeededGb, tAvailGb));
-                                    job.SetStatus(L.Get("Imaging_Status_SyncNoDiskSpace"), StatusKind.Error);
+                                    job.SetStatus(L.Get("Imaging_Status_SyncNoDiskSpace"), PageStyles.Error);
                                     allOk = false;
                                 }
                                 else
@@ -519,7 +518,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_VDiskExists"), diskName));
                     Log($"[{target}] " + L.Get("Log_VDiskExistsHint"));
-                    job.SetStatus(L.Get("Imaging_Status_NameTaken"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_NameTaken"), PageStyles.Error);
                     return;
                 }
 
@@ -527,7 +526,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (streamingBlocked != null)
                 {
                     Log($"[{target}] " + streamingBlocked);
-                    job.SetStatus(L.Get("Imaging_Status_StreamingBlocked"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_StreamingBlocked"), PageStyles.Error);
                     return;
                 }
 
@@ -535,7 +534,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (sessionBlocked != null)
                 {
                     Log($"[{target}] " + sessionBlocked);
-                    job.SetStatus(L.Get("Imaging_Status_SessionBlocked"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_SessionBlocked"), PageStyles.Error);
                     return;
                 }
 
@@ -543,7 +542,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 await CheckMtStaticIpAsync(target, resolvedTarget, ct);
 
                 Log($"[{target}] " + L.Get("Log_ReadinessCheckOk"));
-                job.SetStatus(L.Get("Imaging_Status_PreFlightOk"), StatusKind.Ok);
+                job.SetStatus(L.Get("Imaging_Status_PreFlightOk"), PageStyles.Ok);
 
                 // Batch budget: reserve pessimistically BEFORE the reboot.
                 if (estimatedUsedBytes > 0)
@@ -557,7 +556,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         var usedGb = (budgetResult.ConsumedBytes / 1073741824.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                         var freeGb = (budgetResult.FreeBudget / 1073741824.0).ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                         Log($"[{target}] " + string.Format(L.Get("Log_StoreReservationFailed"), neededGb, usedGb, freeGb));
-                        job.SetStatus(L.Get("Imaging_Status_StoreReserved"), StatusKind.Error);
+                        job.SetStatus(L.Get("Imaging_Status_StoreReserved"), PageStyles.Error);
                         return;
                     }
                     Serilog.Log.Debug("[{Target}] Batch budget: {EstGb:F1} GB consumed, remaining {Rem:F1} GB",
@@ -570,7 +569,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 var verifiedBootTime = "";
                 if (_settings.DoReboot)
                 {
-                    job.SetStatus(L.Get("Imaging_Status_Rebooting"), StatusKind.Primary);
+                    job.SetStatus(L.Get("Imaging_Status_Rebooting"), PageStyles.Primary);
                     Log($"[{target}] " + L.Get("Log_StartingReboot"));
                     AppendStoreLog(storePath, diskName, "Reboot before imaging is being performed ...");
 
@@ -606,7 +605,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         target, reasonText.Length > 0 ? reasonText : "unknown");
                     AppendStoreLog(storePath, diskName, $"Reboot mandatory (pending reboot detected{(reasonText.Length > 0 ? ": " + reasonText : "")}) ...");
 
-                    if (!await ExecuteRebootAsync(target, resolvedTarget, storePath, diskName, job, ct))
+                    if (!await ExecuteRebootAsync(target, resolvedTarget, storePath, diskName, job, ct, forced: true))
                         return;
                 }
 
@@ -674,7 +673,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (ct.IsCancellationRequested) return;
                     Log($"[{target}] " + string.Format(L.Get("Log_ConnectionFailed"), resolvedName));
                     Serilog.Log.Warning("[{Target}] MT SMB error after {N} attempt(s): {Error}", target, connectAttempt, winRmError);
-                    job.SetStatus(L.Get("Imaging_Status_MtConnError"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_MtConnError"), PageStyles.Error);
                     return;
                 }
                 if (mtConnection != null)
@@ -694,7 +693,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 }
                 catch { }
 
-                job.SetStatus(L.Get("Imaging_Status_Preparing"), StatusKind.Muted);
+                job.SetStatus(L.Get("Imaging_Status_Preparing"), PageStyles.Muted);
 
                 var agentLocalZip  = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Agent.zip");
                 var agentLocalExe  = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Agent", "MelnoNia.Agent.exe");
@@ -705,7 +704,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 {
                     Log($"[{target}] " + L.Get("Log_ComponentNotFound"));
                     Serilog.Log.Debug("[{Target}] Agent.zip or Agent\\MelnoNia.Agent.exe not found", target);
-                    job.SetStatus(L.Get("Imaging_Status_AgentMissing"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_AgentMissing"), PageStyles.Error);
                     return;
                 }
 
@@ -765,7 +764,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 Serilog.Log.Debug("[{Target}] Credential via TLS channel ({Kind})", target,
                     writeEvbenorAcc ? "T1-EvbenorStoreUser" : "T2-ImagingUser");
 
-                job.SetStatus(L.Get("Imaging_Status_Starting"), StatusKind.Primary);
+                job.SetStatus(L.Get("Imaging_Status_Starting"), PageStyles.Primary);
 
                 Serilog.Log.Debug("[{Target}] Preparing imaging job ...", target);
 
@@ -811,7 +810,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     listener.RegisterJob(jobId,
                         m => OnAgentFeedback(target, resolvedTarget, storeName, imagingEvbenor, diskName,
                                               verifiedBootTime, job, connectedTcs, tcpTcs, m),
-                        cert, evbenorUserB64: userB64, evbenorPassB64: passB64, authSecret: secureAuth);
+                        cert, credUserB64: userB64, credPwdB64: passB64, authSecret: secureAuth);
                 }
 
                 // Without an active listener or a feedback route the job fails. Plain feedback is
@@ -819,14 +818,14 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (listener == null || !listener.IsListening)
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_TcpListenerNotActive"), feedbackPort));
-                    NotificationCenter.Add(HelpTopic.FeedbackPortClosed, NotificationSeverity.Error, $"Port {feedbackPort}");
-                    job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), StatusKind.Error); return;
+                    NotificationCenter.Add(HelpTopic.FeedbackListenerFailed, NotificationSeverity.Error, $"Port {feedbackPort}");
+                    job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), PageStyles.Error); return;
                 }
 
                 if (string.IsNullOrEmpty(feedbackIp) || string.IsNullOrEmpty(secureCertPem) || string.IsNullOrEmpty(secureAuth))
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_SecureChannelUnavailable"), feedbackPort));
-                    job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), PageStyles.Error);
                     return;
                 }
 
@@ -930,9 +929,9 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 if (registerError != null)
                 {
                     Log($"[{target}] " + string.Format(L.Get("Log_TaskCreateFailed"), registerError));
-                    NotificationCenter.Add(HelpTopic.TaskCreationFailed, NotificationSeverity.Error, target);
+                    NotificationCenter.Add(HelpTopic.ScheduledTaskFailed, NotificationSeverity.Error, target);
                     Serilog.Log.Error("[{Target}] Register-ScheduledTask error: {Err}", target, registerError);
-                    job.SetStatus(L.Get("Imaging_Status_TaskFailed"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_TaskFailed"), PageStyles.Error);
                     return;
                 }
                 if (!taskResetOk)
@@ -943,7 +942,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (info.Length > 200) info = info[..200];
                     Log($"[{target}] " + string.Format(L.Get("Log_TaskCreateFailed"), info));
                     Serilog.Log.Error("[{Target}] Create-task call failed (WinRM/transport): {Err}", target, info);
-                    job.SetStatus(L.Get("Imaging_Status_TaskFailed"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_TaskFailed"), PageStyles.Error);
                     return;
                 }
 
@@ -954,9 +953,9 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (!string.IsNullOrEmpty(startErrLine))
                         resultInfo += " / " + startErrLine;
                     Log($"[{target}] " + string.Format(L.Get("Log_TaskNotRunning"), string.IsNullOrEmpty(stateLine) ? "?" : stateLine, resultInfo));
-                    NotificationCenter.Add(HelpTopic.TaskCreationFailed, NotificationSeverity.Error, target);
+                    NotificationCenter.Add(HelpTopic.ScheduledTaskFailed, NotificationSeverity.Error, target);
                     Serilog.Log.Warning("[{Target}] Scheduled task not running after retries: state={State} lastResult={LastResult} startErr={StartErr}", target, stateLine, lastResult, startErrLine);
-                    job.SetStatus(L.Get("Imaging_Status_TaskFailed"), StatusKind.Error);
+                    job.SetStatus(L.Get("Imaging_Status_TaskFailed"), PageStyles.Error);
                     return;
                 }
 
@@ -1010,30 +1009,30 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         if (!listener.IsListening)
                         {
                             Log($"[{target}] " + string.Format(L.Get("Log_TcpListenerNotActive"), feedbackPort));
-                            NotificationCenter.Add(HelpTopic.FeedbackPortClosed, NotificationSeverity.Error, $"Port {feedbackPort}");
-                            job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), StatusKind.Error);
+                            NotificationCenter.Add(HelpTopic.FeedbackListenerFailed, NotificationSeverity.Error, $"Port {feedbackPort}");
+                            job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), PageStyles.Error);
                         }
                         else if (taskGone)
                         {
                             Log($"[{target}] " + L.Get("Log_AgentTaskNoContact"));
-                            job.SetStatus(L.Get("Imaging_Status_TaskFailed"), StatusKind.Error);
+                            job.SetStatus(L.Get("Imaging_Status_TaskFailed"), PageStyles.Error);
                         }
                         else
                         {
                             Log($"[{target}] " + string.Format(L.Get("Log_SecureChannelUnavailable"), feedbackPort));
-                            NotificationCenter.Add(HelpTopic.Mtls_PskMismatch, NotificationSeverity.Error, target);
-                            job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), StatusKind.Error);
+                            NotificationCenter.Add(HelpTopic.Port8745NoComm, NotificationSeverity.Error, target);
+                            job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), PageStyles.Error);
                         }
                     }
                     return;
                 }
 
-                job.SetStatus(L.Get("Imaging_Status_InProgress"), StatusKind.Primary);
+                job.SetStatus(L.Get("Imaging_Status_InProgress"), PageStyles.Primary);
 
                 Serilog.Log.Debug("[{Target}] Secure channel up - waiting for agent result over TLS", target);
 
                 _progressBoard.StartImaging(job.JobId, imagingEvbenor,
-                    storeName, localCopy: !job.StoreIsSharedUnc);
+                    storeName, writesToTargetVolume: !job.StoreIsSharedUnc);
 
                 // A "cancelled" message from this wait is mapped to a neutral cancel status below,
                 // not to an error.
@@ -1095,7 +1094,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
 
                     if (job.SyncToAllServers && !job.StoreIsSharedUnc)
                     {
-                        job.SetStatus(L.Get("Imaging_Status_Syncing"), StatusKind.Primary);
+                        job.SetStatus(L.Get("Imaging_Status_Syncing"), PageStyles.Primary);
                         Log($"[{target}] " + L.Get("Log_SyncAccount"));
                         var (syncUser, syncPin) = _settings.GetStoreCredentials();
 
@@ -1111,7 +1110,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         if (remoteImagingEvbenor)
                         {
                             var pullRes = await _evbenor.PullVDiskToHostAsync(diskName, storeName, imagingEvbenor, srcDir,
-                                nodeEstimateSeconds, MakeSyncProgress(job, target), SyncFileSet.Pre,
+                                nodeEstimateSeconds, MakeSyncProgress(job, target), SyncFileSet.Vhdx,
                                 syncUser, syncPin, _settings.ReplicaVerify,
                                 msg => job.SetStatus($"[{target}] {msg}"),
                                 () => job.RecordProgress(),
@@ -1119,7 +1118,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             if (!pullRes.Success)
                             {
                                 Log($"[{target}] Pull failed: {pullRes.ErrorMessage}");
-                                job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), StatusKind.Warning);
+                                job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), PageStyles.Warning);
                                 return;
                             }
                             Log($"[{target}] " + string.Format(L.Get("Log_PullComplete"), Environment.MachineName));
@@ -1130,7 +1129,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         var syncRes = await _evbenor.SyncDiskToAllServersAsync(
                             diskName, storeName, siteName, Environment.MachineName,
                             syncUser, syncPin, _settings.SmbFirewallRule,
-                            MakeSyncProgress(job, target), _settings.NetworkSpeedGbps, SyncFileSet.Pre,
+                            MakeSyncProgress(job, target), _settings.NetworkSpeedGbps, SyncFileSet.Vhdx,
                             excludeServers: remoteImagingEvbenor ? new[] { imagingEvbenor } : null, farmCache, ct: ct);
                         syncReport = syncRes.Value;
                         // Drops the sync credential references right after the call.
@@ -1167,7 +1166,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     await gate.WaitAsync(ct);
                     try
                     {
-                        job.SetStatus(L.Get("Imaging_Status_Importing"), StatusKind.Primary);
+                        job.SetStatus(L.Get("Imaging_Status_Importing"), PageStyles.Primary);
                         Log($"[{target}] " + string.Format(L.Get("Log_ImportingIntoStore"), diskName, storeName));
                         var importSettings = SettingsManager.Load();
                         result = await _evbenor.ImportDiskAsync(localImportPath, storeName, siteName,
@@ -1192,7 +1191,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             var reSyncRes = await _evbenor.SyncDiskToAllServersAsync(
                                 diskName, storeName, siteName, Environment.MachineName,
                                 reSyncUser, reSyncPin, _settings.SmbFirewallRule,
-                                MakeSyncProgress(job, target), _settings.NetworkSpeedGbps, SyncFileSet.Post,
+                                MakeSyncProgress(job, target), _settings.NetworkSpeedGbps, SyncFileSet.Pvp,
                                 excludeServers: null, farmCache, ct: ct);
                             var mergedReport = MergeSyncReports(syncReport, reSyncRes.Value);
 
@@ -1204,7 +1203,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                                 if (mergedReport.HasFailures)
                                 {
                                     Log($"[{target}] " + string.Format(L.Get("Log_SyncReport"), FormatSyncReport(mergedReport)));
-                                    job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), StatusKind.Warning);
+                                    job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), PageStyles.Warning);
                                     mailSyncFailed = true;
                                     mailSyncInfo   = mergedReport.Summary;
                                 }
@@ -1218,7 +1217,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             else
                             {
                                 Log($"[{target}] " + string.Format(L.Get("Log_SyncError"), reSyncRes.ErrorMessage));
-                                job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), StatusKind.Warning);
+                                job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), PageStyles.Warning);
                                 mailSyncFailed = true;
                                 mailSyncInfo   = string.Format(L.Get("Mail_Sync_Failed"), reSyncRes.ErrorMessage);
                             }
@@ -1250,7 +1249,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             var gateOk = await WaitForReplicationGreenAsync(job, target, diskName, storeName, siteName, ct);
                             if (!gateOk && !ct.IsCancellationRequested)
                             {
-                                job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), StatusKind.Warning);
+                                job.SetStatus(L.Get("Imaging_Status_PartialSuccess"), PageStyles.Warning);
                                 mailSyncFailed = true;
                                 mailSyncInfo = string.IsNullOrEmpty(mailSyncInfo)
                                     ? L.Get("Mail_RepGate_Timeout")
@@ -1258,7 +1257,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             }
                             if (gateOk && _settings.ReplicaVerify && !ct.IsCancellationRequested)
                             {
-                                job.SetStatus(L.Get("Imaging_Status_VerifyingReplicas"), StatusKind.Primary);
+                                job.SetStatus(L.Get("Imaging_Status_VerifyingReplicas"), PageStyles.Primary);
                                 var (verifyUser, verifyPin) = _settings.GetStoreCredentials();
                                 var verifyReport = await _evbenor.VerifyReplicasAsync(
                                     diskName, storeName, verifyUser, verifyPin, job.ImagingTargetEvbenor,
@@ -1311,7 +1310,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         if (!_emailHintNotified)
                         {
                             _emailHintNotified = true;
-                            NotificationCenter.Add(HelpTopic.EmailDisabled, NotificationSeverity.Info, "");
+                            NotificationCenter.Add(HelpTopic.EmailNotConfigured, NotificationSeverity.Info, "");
                         }
                     }
                     else
@@ -1330,7 +1329,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             try
                             {
                                 using var mailSvc = new NotificationService(settings.Notifications, settings.Proxy);
-                                var mailEvent = mailSyncFailed ? NotificationEvent.Error : NotificationEvent.Success;
+                                var mailEvent = mailSyncFailed ? NotificationEvent.SyncFailure : NotificationEvent.ImagingSuccess;
                                 var mailSubject = mailSyncFailed
                                     ? string.Format(L.Get("Mail_Subject_SyncFailed"), diskName)
                                     : string.Format(L.Get("Mail_Subject_Success"), diskName);
@@ -1359,14 +1358,14 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         // A sync that was not confirmed sets an error status even though imaging
                         // succeeded, and the disk is queued in SyncPendingStore for a later
                         // redistribution.
-                        job.SetStatus(ct.IsCancellationRequested ? L.Get("Imaging_Status_CancelledNotDistributed") : L.Get("Imaging_Status_RepFailed"), StatusKind.Error);
+                        job.SetStatus(ct.IsCancellationRequested ? L.Get("Imaging_Status_CancelledNotDistributed") : L.Get("Imaging_Status_RepFailed"), PageStyles.Error);
                         Log($"[{target}] Imaging done but replication NOT confirmed - vDisk is NOT ready");
 
                         SyncPendingStore.Add(diskName, storeName, string.IsNullOrEmpty(mailSyncInfo) ? "Sync-Fehler" : mailSyncInfo);
                     }
                     else
                     {
-                        job.SetStatus(scriptWarned ? L.Get("Imaging_Status_DoneScriptWarning") : L.Get("Imaging_Status_Done"), scriptWarned ? StatusKind.Warning : StatusKind.Ok);
+                        job.SetStatus(scriptWarned ? L.Get("Imaging_Status_DoneScriptWarning") : L.Get("Imaging_Status_Done"), scriptWarned ? PageStyles.Warning : PageStyles.Ok);
                         Log($"[{target}] " + L.Get("Log_ImagingSuccess"));
                     }
                 }
@@ -1377,12 +1376,12 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (failStatusText == "cancelled")
                     {
                         imagingOk = true;
-                        job.SetStatus(L.Get("Imaging_Status_Cancelled"), StatusKind.Muted);
+                        job.SetStatus(L.Get("Imaging_Status_Cancelled"), PageStyles.Muted);
                     }
                     else
                     {
                         imagingOk = true;
-                        job.SetStatus(failStatusText ?? L.Get("Imaging_Status_Error"), StatusKind.Error);
+                        job.SetStatus(failStatusText ?? L.Get("Imaging_Status_Error"), PageStyles.Error);
                         Log($"[{target}] " + L.Get("Log_ImagingFailed"));
                         await SendImagingFailureMailAsync(target, diskName, mailStart);
                     }
@@ -1391,14 +1390,14 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
             catch (OperationCanceledException)
             {
                 imagingOk = true;
-                job.SetStatus(L.Get("Imaging_Status_Cancelled"), StatusKind.Muted);
+                job.SetStatus(L.Get("Imaging_Status_Cancelled"), PageStyles.Muted);
                 if (!job.IsAborting)
                     Log($"[{target}] " + L.Get("Log_Cancelled"));
             }
             catch (Exception ex)
             {
                 imagingOk = true;
-                job.SetStatus(L.Get("Imaging_Status_Error"), StatusKind.Error);
+                job.SetStatus(L.Get("Imaging_Status_Error"), PageStyles.Error);
                 Log($"[{target}] " + string.Format(L.Get("Log_UnhandledError"), ex.Message));
                 await SendImagingFailureMailAsync(target, diskName, mailStart);
             }
@@ -1449,9 +1448,9 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
             catch { }
             Log($"[{target}] " + L.Get("Log_CleanupComplete"));
 
-            // Rules are removed only in the create-for-delete mode, and only rules this run
+            // Rules are removed only in the Temporary mode, and only rules this run
             // created.
-            if (firewallCreated && _settings.SmbFirewallRule == SmbFirewallRuleMode.FirewallRuleCreateForDelete)
+            if (firewallCreated && _settings.SmbFirewallRule == SmbFirewallRuleMode.Temporary)
             {
                 try
                 {
@@ -1463,7 +1462,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 catch { }
             }
 
-            if (ownFwRuleSet && _settings.SmbFirewallRule == SmbFirewallRuleMode.FirewallRuleCreateForDelete)
+            if (ownFwRuleSet && _settings.SmbFirewallRule == SmbFirewallRuleMode.Temporary)
             {
                 try
                 {

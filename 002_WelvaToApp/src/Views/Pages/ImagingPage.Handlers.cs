@@ -63,7 +63,7 @@ namespace WelvaTo.App.Views.Pages
             var row = FindRowByFqdn(ac.Fqdn);
             if (row != null)
             {
-                row.SetStatus(L.Get("Imaging_Status_Checking"), Fg.Muted);
+                row.SetStatus(L.Get("Imaging_Status_Checking"), PageStyles.Muted);
             }
 
             // Fire-and-forget, so the readiness check never blocks the UI; if resolution fails the
@@ -286,7 +286,7 @@ namespace WelvaTo.App.Views.Pages
             if (error != null)
             {
                 Log(string.Format(L.Get("Imaging_Log_GenericError"), error));
-                job.SetStatus(L.Get("Imaging_Status_Error"), Fg.Error);
+                job.SetStatus(L.Get("Imaging_Status_Error"), PageStyles.Error);
                 return;
             }
 
@@ -298,7 +298,7 @@ namespace WelvaTo.App.Views.Pages
             {
                 Log(L.Get("Log_ImagingUserMissing"));
                 NotificationCenter.Add(
-                    WelvaTo.Core.Help.HelpTopic.ImageImageAccountInfoMissingPreventsImageCreation,
+                    WelvaTo.Core.Help.HelpTopic.CredentialsMissing,
                     NotificationSeverity.Error,
                     "");
                 return;
@@ -342,7 +342,7 @@ namespace WelvaTo.App.Views.Pages
 
             try
             {
-                job.SetStatus(L.Get("Imaging_Status_PreFlight"), Fg.Primary);
+                job.SetStatus(L.Get("Imaging_Status_PreFlight"), PageStyles.Primary);
                 Log($"[{job.TargetFqdn}] {L.Get("Log_SinglePlayPreparing")}");
 
                 await Task.Run(async () =>
@@ -376,7 +376,7 @@ namespace WelvaTo.App.Views.Pages
                 // here; the finally block still undoes the placement, progress entry and budget.
                 if (!listenerOk)
                 {
-                    job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), Fg.Error);
+                    job.SetStatus(L.Get("Imaging_Status_SecureChannelFailed"), PageStyles.Error);
                     return;
                 }
 
@@ -432,7 +432,7 @@ namespace WelvaTo.App.Views.Pages
                     var error = job.Validate();
                     if (error != null)
                     {
-                        job.SetStatus(L.Get("Imaging_Status_Error") + ": " + error, Fg.Error);
+                        job.SetStatus(L.Get("Imaging_Status_Error") + ": " + error, PageStyles.Error);
                     }
                     else
                     {
@@ -499,7 +499,7 @@ namespace WelvaTo.App.Views.Pages
 
                 foreach (var job in validJobs)
                 {
-                    job.SetStatus(L.Get("Imaging_Status_Routing"), Fg.Primary);
+                    job.SetStatus(L.Get("Imaging_Status_Routing"), PageStyles.Primary);
                 }
 
                 var prepSw = System.Diagnostics.Stopwatch.StartNew();
@@ -635,7 +635,7 @@ namespace WelvaTo.App.Views.Pages
             Log(L.Get("Log_BatchAbortedBeforeStart"));
             foreach (var job in validJobs)
             {
-                job.SetStatus(L.Get("Imaging_Status_Ready"), Fg.Ok);
+                job.SetStatus(L.Get("Imaging_Status_Ready"), PageStyles.Ok);
             }
             return true;
         }

@@ -6,12 +6,11 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using WelvaTo.App.Tray;
+using WelvaTo.Core;
 using WelvaTo.Core.Imaging;
 using WelvaTo.Core.Logging;
 using WelvaTo.Core.EVBENOR;
-using WelvaTo.Core.Time;
-using WelvaTo.Core.Validation;
+using WelvaTo.Core.IO;
 using WelvaTo.App.Services;
 using WelvaTo.Core.Help;
 using WelvaTo.Core.Notifications;
@@ -45,7 +44,7 @@ namespace WelvaTo.App.Views.Pages
                 // port can be opened later.
                 var writable = targets
                     .Where(st => st.WinRmReachable && st.FreeBytes >= 0
-                                 && (st.SmbOpen || _settings.SmbFirewallRule != SmbFirewallRuleMode.None))
+                                 && (st.SmbOpen || _settings.SmbFirewallRule != SmbFirewallRuleMode.Disabled))
                     .Select(st => st.Target.Split('.')[0]) // normalise FQDN/short -> short name
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
                 // A single remote that cannot be written in any store turns off distribution for
@@ -88,11 +87,11 @@ namespace WelvaTo.App.Views.Pages
                     // it repeats the value from before the wait, e.g. 0% again for the next
                     // target.
                     last = -1; // reset ramp detection for the next data-moving target
-                    job.SetStatus(L.Get("Imaging_Status_SyncQueued"), StatusBrushes.Primary);
+                    job.SetStatus(L.Get("Imaging_Status_SyncQueued"), PageStyles.Primary);
                     string key = p.Wait switch
                     {
-                        SyncWait.Image       => "Log_SyncQueueImaging",
-                        SyncWait.VolumeShare => "Log_SyncQueueVolume",
+                        SyncWait.ImagingWrite => "Log_SyncQueueImaging",
+                        SyncWait.VolumeBusy   => "Log_SyncQueueVolume",
                         _                    => "Log_SyncQueueRoute"
                     };
                     // At most one line per wait type per 5 min
@@ -111,7 +110,7 @@ namespace WelvaTo.App.Views.Pages
                 }
 
                 last = p.Percent;
-                job.SetStatus($"Sync {p.Percent}%", StatusBrushes.Primary);
+                job.SetStatus($"Sync {p.Percent}%", PageStyles.Primary);
                 // A percentage is logged only after it rises 10 points past the last logged one,
                 // e.g. 0, 10, 20. The first value at or above 99 is always logged, so the final
                 // step shows even when it comes inside a 10-point gap.
@@ -138,7 +137,7 @@ namespace WelvaTo.App.Views.Pages
                 return;
             }
             Log($"[{target}] {string.Format(L.Get("Log_StaggerWaiting"), imagingEvbenor, StaggerLeadMinutes)}");
-            job.SetStatus(L.Get("Imaging_Status_ParallelQueued"), StatusBrushes.Primary);
+            job.SetStatus(L.Get("Imaging_Status_ParallelQueued"), PageStyles.Primary);
             var deadline = DateTime.UtcNow.AddMinutes(45);
             int tick = 0;
             while (!_progressBoard.CanStartImagingByEta(job.JobId, StaggerLeadMinutes))
@@ -196,7 +195,7 @@ namespace WelvaTo.App.Views.Pages
             // setting cannot cause a busy loop or an instant failure.
             int pollSec = Math.Max(5, _settings.RepStatusPollIntervalSeconds);
             int timeoutMin = Math.Max(1, _settings.RepStatusTimeoutMinutes);
-            job.SetStatus(L.Get("Imaging_Status_CheckingReplication"), StatusBrushes.Primary);
+            job.SetStatus(L.Get("Imaging_Status_CheckingReplication"), PageStyles.Primary);
             Log($"[{target}] {L.Get("Log_CheckingReplication")}");
             var deadline = DateTime.UtcNow.AddMinutes(timeoutMin);
             int tick = 0;
@@ -332,15 +331,15 @@ namespace WelvaTo.App.Views.Pages
                 {
                     case SecureBootCertVerdict.DbMissing:
                         Log($"[{t}] {L.Get("Log_SecureBootDbMissing")}");
-                        NotificationCenter.Add(HelpTopic.SecureBootCertificates, NotificationSeverity.Action, t);
+                        NotificationCenter.Add(HelpTopic.SecureBootCertsMissing, NotificationSeverity.Action, t);
                         break;
                     case SecureBootCertVerdict.KekUpdateBlocked:
                         Log($"[{t}] {L.Get("Log_SecureBootKekBlocked")}");
-                        NotificationCenter.Add(HelpTopic.SecureBootKekExpired, NotificationSeverity.Action, $"{t} {L.Get("Help_SecureBootKek_ContextHint")}");
+                        NotificationCenter.Add(HelpTopic.SecureBootKekMissing, NotificationSeverity.Action, $"{t} {L.Get("Help_SecureBootKek_ContextHint")}");
                         break;
                     case SecureBootCertVerdict.KekMissing:
                         Log($"[{t}] {L.Get("Log_SecureBootKekMissing")}");
-                        NotificationCenter.Add(HelpTopic.SecureBootKekExpired, NotificationSeverity.Action, t);
+                        NotificationCenter.Add(HelpTopic.SecureBootKekMissing, NotificationSeverity.Action, t);
                         break;
                 }
                 // The payload note is only logged with a certificate finding; on a good verdict,
@@ -755,15 +754,15 @@ namespace WelvaTo.App.Views.Pages
                 NotificationCenter.Add(HelpTopic.RebootNotPerformed, NotificationSeverity.Error, target);
                 Log($"[{target}] {string.Format(L.Get("Log_RebootTimeoutDetail"), elapsedSec, pollNr, lastWinrmErr)}");
                 Serilog.Log.Information("[{Target}] Reboot NOT performed (boot time unchanged): {Elapsed}s / {Polls} attempts, shutdownRc={Rc}", target, elapsedSec, pollNr, shutdownRc);
-                job.SetStatus(L.Get("Imaging_Status_RebootFailed"), StatusBrushes.Error);
+                job.SetStatus(L.Get("Imaging_Status_RebootFailed"), PageStyles.Error);
             }
             else
             {
                 Log($"[{target}] {L.Get(forced ? "Log_ForcedRebootUnreachable" : "Log_RebootUnreachable")}");
-                NotificationCenter.Add(HelpTopic.RebootUnreachable, NotificationSeverity.Error, target);
+                NotificationCenter.Add(HelpTopic.TargetUnreachableAfterReboot, NotificationSeverity.Error, target);
                 Log($"[{target}] {string.Format(L.Get("Log_RebootTimeoutDetail"), elapsedSec, pollNr, lastWinrmErr)}");
                 Serilog.Log.Information("[{Target}] Reboot timeout: {Elapsed}s / {Polls} attempts, winrmErr={Err}", target, elapsedSec, pollNr, lastWinrmErr);
-                job.SetStatus(L.Get("Imaging_Status_ConnError"), StatusBrushes.Error);
+                job.SetStatus(L.Get("Imaging_Status_ConnError"), PageStyles.Error);
             }
             return (false, deadline, "");
         }
@@ -786,7 +785,7 @@ namespace WelvaTo.App.Views.Pages
                 using var notifier = new NotificationService(config, settings.Proxy);
                 var message = new NotificationMessage(
                     Event: evt, Subject: subject, Body: body,
-                    LocaleCode: "en", DiskName: diskName, Fqdn: fqdn,
+                    Language: "en", VDiskName: diskName, Target: fqdn,
                     ErrorDetail: errorDetail);
                 await notifier.SendAsync(message);
                 Log($"[{fqdn}] {L.Get("Log_EmailSent")}");
@@ -796,6 +795,51 @@ namespace WelvaTo.App.Views.Pages
                 // Mail errors are caught and logged only, so a failed notification never changes
                 // the job result.
                 Log($"[{fqdn}] {string.Format(L.Get("Log_EmailErrorNonCritical"), ex.Message)}");
+            }
+        }
+
+        /// <summary>
+        /// Checks that a hook script the agent will run exists and is a .ps1 or .cmd file. A UNC
+        /// script is checked from here with the store account, which the agent also reads it with;
+        /// any other path is local to the target and is checked there over WinRM.
+        /// </summary>
+        private async Task<(bool HasFiles, string Error)> ValidateHookScriptAsync(string roleLabel, string path,
+            string resolvedTarget, string storeUser, string storePwd, string smbDomain, CancellationToken ct)
+        {
+            string script = (path ?? "").Trim();
+            string ext = Path.GetExtension(script).ToLowerInvariant();
+            if (ext != ".ps1" && ext != ".cmd")
+            {
+                return (false, $"{roleLabel}: '{script}' is not a .ps1 or .cmd script");
+            }
+            try
+            {
+                if (script.StartsWith(@"\\"))
+                {
+                    if (File.Exists(script))
+                    {
+                        return (true, "");
+                    }
+                    using var share = SmbConnection.TryConnect(script, storeUser, storePwd, out string smbError, smbDomain);
+                    if (share is null && !string.IsNullOrEmpty(smbError))
+                    {
+                        return (false, $"{roleLabel}: '{script}' - {smbError}");
+                    }
+                    return File.Exists(script) ? (true, "") : (false, $"{roleLabel}: '{script}' not found");
+                }
+                string output = await RunPowerShellAndGetOutputAsync(
+                    BuildRemoteScript(resolvedTarget, $"Test-Path -LiteralPath '{EscapePs(script)}' -PathType Leaf"), ct);
+                return output.Trim().Equals("True", StringComparison.OrdinalIgnoreCase)
+                    ? (true, "")
+                    : (false, $"{roleLabel}: '{script}' not found on {ShortHostname(resolvedTarget)}");
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                return (false, $"{roleLabel}: '{script}' - {ex.Message}");
             }
         }
 
@@ -825,7 +869,7 @@ namespace WelvaTo.App.Views.Pages
                 Log($"[{target}] {error}");
                 // The help topic depends on whether a token was used, since a missing file after
                 // substitution points to the name mapping rather than to the configured path.
-                NotificationCenter.Add(hasToken ? HelpTopic.ImagingHookMtTokenFailed : HelpTopic.ImagingHookScriptNotFound, NotificationSeverity.Error, target);
+                NotificationCenter.Add(hasToken ? HelpTopic.CustomScriptMtFailed : HelpTopic.CustomScriptFailed, NotificationSeverity.Error, target);
                 return ("fail", "");
             }
             return ("use", effective);

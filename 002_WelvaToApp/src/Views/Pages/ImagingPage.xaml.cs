@@ -204,7 +204,7 @@ public sealed partial class ImagingPage : Page
                     return true;
                 }
                 Serilog.Log.Error("Configured feedback port {Port} is reserved ({Reason}) - refusing to bind", fbPort, reserved);
-                NotificationCenter.Add(HelpTopic.FeedbackPort, NotificationSeverity.Error, $"Port {fbPort} ({reserved})");
+                NotificationCenter.Add(HelpTopic.FeedbackListenerFailed, NotificationSeverity.Error, $"Port {fbPort} ({reserved})");
                 return false;
             }
 
@@ -233,7 +233,7 @@ public sealed partial class ImagingPage : Page
                     Serilog.Log.Error(fbEx, "Feedback port adoption to {Port} failed - keeping old port {Old}",
                         fbPort, _feedbackListener.Port);
                     Log(string.Format(L.Get("Log_TcpListenerFailed"), fbPort, fbEx.Message));
-                    NotificationCenter.Add(HelpTopic.FeedbackPort, NotificationSeverity.Error, $"Port {fbPort}");
+                    NotificationCenter.Add(HelpTopic.FeedbackListenerFailed, NotificationSeverity.Error, $"Port {fbPort}");
                 }
                 return true;
             }
@@ -275,7 +275,7 @@ public sealed partial class ImagingPage : Page
         {
             Serilog.Log.Error(ex, "Feedback listener bind failed on port {Port}", fbPort);
             Log(string.Format(L.Get("Log_TcpListenerFailed"), fbPort, ex.Message));
-            NotificationCenter.Add(HelpTopic.FeedbackPort, NotificationSeverity.Error, $"Port {fbPort}");
+            NotificationCenter.Add(HelpTopic.FeedbackListenerFailed, NotificationSeverity.Error, $"Port {fbPort}");
             return false;
         }
         finally
@@ -462,8 +462,8 @@ public sealed partial class ImagingPage : Page
             }
 
             fqdns.Add(row.TargetFqdn);
-            row.SetStatus(L.Get("Imaging_Status_Checking"), StatusBrushes.Muted);
-            row.SetSubStatus(null, StatusBrushes.Muted); // so an old sub status doesn't linger on the refreshed MT
+            row.SetStatus(L.Get("Imaging_Status_Checking"), PageStyles.Muted);
+            row.SetSubStatus(null, PageStyles.Muted); // so an old sub status doesn't linger on the refreshed MT
         }
 
         if (fqdns.Count == 0)
@@ -513,7 +513,7 @@ public sealed partial class ImagingPage : Page
                 catch (Exception ex)
                 {
                     Serilog.Log.Warning(ex, "MT refresh failed for {Fqdn}", fqdn);
-                    Dispatcher.Invoke(() => ApplyReadinessToRow(fqdn, false, false, null, HelpTopic.TFtpService));
+                    Dispatcher.Invoke(() => ApplyReadinessToRow(fqdn, false, false, null, HelpTopic.WinRmNotConfigured));
                 }
             }
         });
@@ -529,8 +529,8 @@ public sealed partial class ImagingPage : Page
 
         if (ready)
         {
-            row.SetStatus(L.Get("Imaging_Status_Ready"), StatusBrushes.Ok);
-            row.SetSubStatus(note, StatusBrushes.Muted);
+            row.SetStatus(L.Get("Imaging_Status_Ready"), PageStyles.Ok);
+            row.SetSubStatus(note, PageStyles.Muted);
             // Unreachable notifications fire once per FQDN until the target is seen ready again.
             _notifiedUnreachable.Remove(fqdn); // reachable again - allow a future re-notification
             return;
@@ -538,8 +538,8 @@ public sealed partial class ImagingPage : Page
 
         if (onlineSmbClosed)
         {
-            row.SetStatus(L.Get("Imaging_Status_OnlineSmbClosed"), StatusBrushes.Warning);
-            row.SetSubStatus(null, StatusBrushes.Muted);
+            row.SetStatus(L.Get("Imaging_Status_OnlineSmbClosed"), PageStyles.Warning);
+            row.SetSubStatus(null, PageStyles.Muted);
             if (topic != HelpTopic.None && _notifiedUnreachable.Add(fqdn))
             {
                 NotificationCenter.Add(topic, NotificationSeverity.Action, fqdn);
@@ -547,8 +547,8 @@ public sealed partial class ImagingPage : Page
         }
         else
         {
-            row.SetStatus(L.Get("Imaging_Status_Waiting"), StatusBrushes.Warning);
-            row.SetSubStatus(null, StatusBrushes.Muted);
+            row.SetStatus(L.Get("Imaging_Status_Waiting"), PageStyles.Warning);
+            row.SetSubStatus(null, PageStyles.Muted);
             if (topic != HelpTopic.None && _notifiedUnreachable.Add(fqdn))
             {
                 NotificationCenter.Add(topic, NotificationSeverity.Action, fqdn);
@@ -638,16 +638,16 @@ public sealed partial class ImagingPage : Page
 
         if (!creds.Smb445)
         {
-            return (false, false, null, HelpTopic.TFtpService); // offline / join missing
+            return (false, false, null, HelpTopic.WinRmNotConfigured); // offline / join missing
         }
 
         // Port 445 is closed - rule-mode handling
         SmbFirewallRuleMode mode = _settings.SmbFirewallRule;
         switch (mode)
         {
-            case SmbFirewallRuleMode.Off:
+            case SmbFirewallRuleMode.Disabled:
                 return (false, true, L.Get("Imaging_Sub_SmbDisabled"),
-                    HelpTopic.SmbNotAvailable);
+                    HelpTopic.SmbBlocked);
             // In Temporary mode the target is reported ready at once, and the sub status notes the
             // temporary opening.
             case SmbFirewallRuleMode.Temporary:
@@ -664,16 +664,16 @@ public sealed partial class ImagingPage : Page
                 if (!createOk)
                 {
                     return (false, true, string.Format(L.Get("Imaging_Sub_SmbRuleFailed"), createDetail),
-                        HelpTopic.SmbNotAvailable);
+                        HelpTopic.SmbBlocked);
                 }
                 // Rule in place - recheck the port.
                 bool afterRule = await r.CheckPortAsync(ipv4, 445, ct);
                 Serilog.Log.Debug("[{Fqdn}] SMB after rule creation: {Ok}", fqdn, afterRule);
                 return afterRule
                     ? (true, false, null, HelpTopic.None)
-                    : (false, true, L.Get("Imaging_Sub_SmbStillClosed"), HelpTopic.SmbNotAvailable);
+                    : (false, true, L.Get("Imaging_Sub_SmbStillClosed"), HelpTopic.SmbBlocked);
             default:
-                return (false, true, null, HelpTopic.SmbNotAvailable);
+                return (false, true, null, HelpTopic.SmbBlocked);
         }
     }
 

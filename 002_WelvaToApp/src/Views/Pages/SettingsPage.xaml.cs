@@ -333,12 +333,11 @@ public class SettingsPage : Page
     {
         int idx = tab switch
         {
-            WelvaTo.Core.Help.SettingsTab.Imaging       => 1,
+            WelvaTo.Core.Help.SettingsTab.VDiskImaging  => 1,
             WelvaTo.Core.Help.SettingsTab.AI            => 2,
             WelvaTo.Core.Help.SettingsTab.Notifications => 3,
             WelvaTo.Core.Help.SettingsTab.Proxy         => 4,
-            // CloudDomainControl lives in the Security tab.
-            WelvaTo.Core.Help.SettingsTab.CloudDomainControl => 5,
+            WelvaTo.Core.Help.SettingsTab.Security      => 5,
             _ /* General */ => 0,
         };
         SwitchTab(idx);
@@ -1065,7 +1064,7 @@ public class SettingsPage : Page
             if (deferred)
             {
                 // Surface the deferred-port notice in the notification center.
-                NotificationCenter.Add(HelpTopic.OpsFeedbackPortNote, NotificationSeverity.Info, "");
+                NotificationCenter.Add(HelpTopic.FeedbackPortDeferred, NotificationSeverity.Info, "");
             }
             await Dispatcher.InvokeAsync(() =>
             {
@@ -1156,7 +1155,7 @@ public class SettingsPage : Page
             // Port not set (empty) or negative/out of range (1-65535) — rejected
             // at the source: notification + status, fall back to the
             // current value.
-            NotificationCenter.Add(HelpTopic.OpsFeedbackPortInvalid, NotificationSeverity.Error, "'" + _txtFeedbackPort.Text.Trim() + "'");
+            NotificationCenter.Add(HelpTopic.FeedbackPortRejected, NotificationSeverity.Error, "'" + _txtFeedbackPort.Text.Trim() + "'");
             feedbackRejected = true;
             fp = _settings.FeedbackListenerPort;
             _txtFeedbackPort.Text = fp.ToString();  // show the actual (unchanged) port
@@ -1164,7 +1163,7 @@ public class SettingsPage : Page
         else if (PortGuard.ReservedReason(fp) is { } reserved)
         {
             // Well-known service port — reject + fall back.
-            NotificationCenter.Add(HelpTopic.OpsFeedbackPortInvalid, NotificationSeverity.Error, "Port " + fp + " (" + reserved + ")");
+            NotificationCenter.Add(HelpTopic.FeedbackPortRejected, NotificationSeverity.Error, "Port " + fp + " (" + reserved + ")");
             feedbackRejected = true;
             fp = _settings.FeedbackListenerPort;
             _txtFeedbackPort.Text = fp.ToString();
@@ -1309,7 +1308,7 @@ public class SettingsPage : Page
             var proxy = SettingsManager.Load().Proxy;
             var svc = new NotificationService(testCfg, proxy);
             var msg = new NotificationMessage(
-                NotificationEvent.ImagingDone,
+                NotificationEvent.ImagingSuccess,
                 L.Get("Settings_Notify_SmtpTestSubject"),
                 L.Get("Settings_Notify_SmtpTestBody"),
                 _settings.Language,

@@ -227,9 +227,9 @@ namespace WelvaTo.App.Views.Pages
                 // on the first of a month the cutoff lands on the same day one month earlier or a
                 // day before, depending on month length.
                 var days = (_cmbRange.SelectedItem as ComboBoxItem)?.Tag is int d ? d : 7;
-                // The cutoff uses local time and the current time of day, so "week" means the last
-                // 7 times 24 hours, not seven calendar days.
-                var cutoff = DateTime.Now.AddDays(-days);
+                // The cutoff uses the current time of day, so "week" means the last 7 times 24
+                // hours, not seven calendar days. History stores UTC start times.
+                var cutoff = DateTime.UtcNow.AddDays(-days);
                 filtered = _all.Where(e => e.StartedAt >= cutoff);
             }
 
@@ -274,7 +274,7 @@ namespace WelvaTo.App.Views.Pages
             });
             sp.Children.Add(new TextBlock
             {
-                Text = e.StartedAt.ToString("yyyy-MM-dd HH:mm"),
+                Text = e.StartedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm"),
                 FontSize = 12,
                 Foreground = (Brush)Application.Current.Resources["MutedBrush"],
                 MinWidth = 130,
@@ -327,9 +327,9 @@ namespace WelvaTo.App.Views.Pages
                 return;
 
             var settings = SettingsManager.Load();
-            // Ollama is the one provider allowed to run without an API key; every other provider
+            // The custom (local) endpoint is the one provider allowed to run without an API key; every other provider
             // with a blank key stops here before any network call.
-            if (settings.AI.ProviderType != AIProviderType.Ollama
+            if (settings.AI.ProviderType != AIProviderType.Custom
                 && string.IsNullOrWhiteSpace(settings.AI.ApiKey))
             {
                 _aiPanel.Children.Clear();
