@@ -573,8 +573,10 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     Log($"[{target}] " + L.Get("Log_StartingReboot"));
                     AppendStoreLog(storePath, diskName, "Reboot before imaging is being performed ...");
 
-                    if (!await ExecuteRebootAsync(target, resolvedTarget, storePath, diskName, job, ct))
+                    var reboot = await ExecuteRebootAsync(target, resolvedTarget, storePath, diskName, job, ct);
+                    if (!reboot.Ok)
                         return;
+                    (rebootDeadline, verifiedBootTime) = (reboot.RebootDeadline, reboot.VerifiedBootTime);
 
                     // The requested reboot also applies the pending Secure Boot fix, so no second
                     // forced reboot is done for that reason.
@@ -605,8 +607,10 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         target, reasonText.Length > 0 ? reasonText : "unknown");
                     AppendStoreLog(storePath, diskName, $"Reboot mandatory (pending reboot detected{(reasonText.Length > 0 ? ": " + reasonText : "")}) ...");
 
-                    if (!await ExecuteRebootAsync(target, resolvedTarget, storePath, diskName, job, ct, forced: true))
+                    var reboot = await ExecuteRebootAsync(target, resolvedTarget, storePath, diskName, job, ct, forced: true);
+                    if (!reboot.Ok)
                         return;
+                    (rebootDeadline, verifiedBootTime) = (reboot.RebootDeadline, reboot.VerifiedBootTime);
                 }
 
                 var uncRoot  = $@"\\{serverIp}\C$";
@@ -621,9 +625,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 while (true)
                 {
                     connectAttempt++;
-                    // rebootDeadline is never assigned in this method and stays null, so the
-                    // condition below breaks after the first failed attempt and the retry loop
-                    // does not run.
+                    // Without a reboot there is no deadline, and the first failed attempt ends the loop.
                     mtConnection = SmbConnection.TryConnect(uncRoot, _settings.ImagingUser, _settings.ImagingPassword, out winRmError, localDomain);
                     // Success, or a null connection without an error, ends the loop. Only a
                     // transient error with time left in the window is retried.

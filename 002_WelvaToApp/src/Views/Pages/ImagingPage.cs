@@ -349,13 +349,13 @@ public sealed partial class ImagingPage : Page
     }
 
     // Reboot step of the imaging job. A cancel during the reboot ends the job as cancelled.
-    private async Task<bool> ExecuteRebootAsync(string target, string resolvedTarget, string storePath, string diskName,
-        ImagingJobRow job, CancellationToken ct, bool forced = false)
+    private async Task<(bool Ok, DateTime RebootDeadline, string VerifiedBootTime)> ExecuteRebootAsync(string target,
+        string resolvedTarget, string storePath, string diskName, ImagingJobRow job, CancellationToken ct, bool forced = false)
     {
-        var (ok, _, _) = await RebootAndConfirmAsync(job, target, resolvedTarget, storePath, diskName,
+        var result = await RebootAndConfirmAsync(job, target, resolvedTarget, storePath, diskName,
             new ReachabilityChecker(), forced, ct);
-        if (!ok) ct.ThrowIfCancellationRequested();
-        return ok;
+        if (!result.Ok) ct.ThrowIfCancellationRequested();
+        return result;
     }
 
     // A store on a share that every EVBENOR reads (not a local volume of one server).
