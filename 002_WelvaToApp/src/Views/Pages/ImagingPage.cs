@@ -96,6 +96,8 @@ public sealed partial class ImagingPage : Page
         UpdateFilterDropdown();
         UpdateListState();
         Current = this;
+        // Running imaging writes count like sync streams in the sync's volume gate.
+        SyncLegScheduler.Instance.ImagingWriterCount = CountWritersOn;
         // The EVBENOR calls may block, so the load runs on the thread pool; it hands its UI work to
         // the dispatcher and logs its own errors.
         _ = Task.Run(LoadEvbenorDataAsync);
