@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net;
-using System.Security.Cryptography;
 using Serilog;
 using WelvaTo.Core.IO;
 
@@ -33,10 +32,7 @@ public partial class EvbenorService
     }
 
     /// <summary>WinRM, SMB 445 und freier Platz des Stores auf einem Ziel.</summary>
-    public async Task<SyncTargetStatus> CheckSingleSyncTargetAsync(string store, string remote, string user, string pwd, EvbenorFarmCache farmCache)
-        => await CheckTargetAsync(store, remote, user, pwd, farmCache, CancellationToken.None);
-
-    private async Task<SyncTargetStatus> CheckTargetAsync(string store, string remote, string user, string pwd, EvbenorFarmCache farmCache, CancellationToken ct)
+    public async Task<SyncTargetStatus> CheckSingleSyncTargetAsync(string store, string remote, string user, string pwd, EvbenorFarmCache farmCache, CancellationToken ct = default)
     {
         var storePath = await farmCache.GetStorePathAsync(store);
         var smbTask = new ReachabilityChecker().CheckPortAsync(remote, 445, ct);
@@ -55,7 +51,7 @@ public partial class EvbenorService
     /// <summary>Ist der Server bereit, ein Image für den Store aufzunehmen (WinRM, SMB, freier Platz bekannt)?</summary>
     public async Task<(bool Ready, string Detail)> CheckRemoteEvbenorReadyAsync(string server, string user, string pwd, string store, CancellationToken ct, EvbenorFarmCache farmCache)
     {
-        var s = await CheckTargetAsync(store, server, user, pwd, farmCache, ct);
+        var s = await CheckSingleSyncTargetAsync(store, server, user, pwd, farmCache, ct);
         if (!s.WinRmReachable) return (false, s.Detail);
         if (!s.SmbOpen) return (false, "SMB (445) geschlossen");
         if (s.FreeBytes < 0) return (false, "freier Platz unbekannt");
@@ -204,8 +200,8 @@ public partial class EvbenorService
     {
         var leg = await SyncLegScheduler.Instance.AcquireHeavyLegAsync(source, target,
             w => progress?.Report(new SyncCopyProgress { Wait = w, Source = source, Target = target }), ct);
-        _activeJobs[ShortUpper(target)] = DateTime.UtcNow;
-        return new LegHandle(leg, ShortUpper(target));
+        _activeJobs[SyncLegScheduler.ShortName(target)] = DateTime.UtcNow;
+        return new LegHandle(leg, SyncLegScheduler.ShortName(target));
     }
 
     private sealed class LegHandle(IDisposable leg, string target) : IDisposable
@@ -290,6 +286,7 @@ public partial class EvbenorService
             diskName, fileSet, sourceServer, targets.Count, networkSpeedGbps, siteName);
 
         var sourceIps = RemoteAddressFilter.Filter(SourceAddresses(sourceServer));
+        var dnsSuffix = GetLocalDnsSuffix();
         var gate = new object();
         await Task.WhenAll(targets.Select(async target =>
         {
@@ -297,7 +294,9 @@ public partial class EvbenorService
             bool ruleSet = false;
             try
             {
-                if (!await new ReachabilityChecker().CheckPortAsync(target, 445, ct))
+                bool smbOpen = await new ReachabilityChecker().CheckPortAsync(target, 445, ct);
+                ct.ThrowIfCancellationRequested();   // the probe reports a cancel as a closed port
+                if (!smbOpen)
                 {
                     if (fwMode == SmbFirewallRuleMode.Disabled) { error = "SMB (445) blockiert"; return; }
                     var (ok, detail) = await ApplyPermanentSmbRuleAsync(target, user, pwd, sourceIps);
@@ -306,7 +305,7 @@ public partial class EvbenorService
                     lock (gate) report.FwRulesApplied.Add(target);
                 }
                 string dstDir = AdminSharePath(target, storePath);
-                using var conn = SmbConnection.TryConnect(dstDir, user, pwd, out var err, GetLocalDnsSuffix());
+                using var conn = SmbConnection.TryConnect(dstDir, user, pwd, out var err, dnsSuffix);
                 if (conn == null && err.Length > 0) { error = err; return; }
                 using (await AcquireLegAsync(sourceServer, target, progress, ct))
                     await CopyFilesAsync(files, dstDir,

@@ -208,14 +208,14 @@ public partial class EvbenorService
         var result = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var (_, stdout, _) = await RunPowerShellAsync(SnapinLoad + "\n" + ActiveDevicesScript);
         var devices = ParseActiveDevices(stdout);
-        _activeDevices = devices.Select(d => ShortUpper(d.Device)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        _activeDevices = devices.Select(d => SyncLegScheduler.ShortName(d.Device)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var (_, server) in devices.Where(d => d.Server.Length > 0))
-            result[ShortUpper(server)] = result.GetValueOrDefault(ShortUpper(server)) + 1;
+            result[SyncLegScheduler.ShortName(server)] = result.GetValueOrDefault(SyncLegScheduler.ShortName(server)) + 1;
         return result;
     }
 
     /// <summary>Ist das Target laut letzter Abfrage ein aktives EVBENOR-Device?</summary>
-    public bool IsConnected(string fqdn) => _activeDevices.Contains(ShortUpper(fqdn));
+    public bool IsConnected(string fqdn) => _activeDevices.Contains(SyncLegScheduler.ShortName(fqdn));
 
     /// <summary>Hilfethema, wenn die Ursache bei der Farm liegt; sonst null.</summary>
     public HelpTopic? GetTroubleshootingTopic(string fqdn)
@@ -311,9 +311,7 @@ public partial class EvbenorService
 
     internal static string Q(string? s) => (s ?? "").Replace("'", "''");
 
-    internal static string ShortUpper(string host) => (host ?? "").Split('.')[0].ToUpperInvariant();
-
-    internal static bool SameHost(string a, string b) => string.Equals(ShortUpper(a), ShortUpper(b), StringComparison.Ordinal);
+    internal static bool SameHost(string a, string b) => string.Equals(SyncLegScheduler.ShortName(a), SyncLegScheduler.ShortName(b), StringComparison.Ordinal);
 
     internal static bool IsLocalHost(string host)
         => SameHost(host, Environment.MachineName) || host.Equals("localhost", StringComparison.OrdinalIgnoreCase);

@@ -17,12 +17,12 @@ public class ReachabilityChecker
     private const int SmbPort = 445;
     private const int WinRmPort = 5985;
 
-    private readonly bool _useIcmp = SettingsManager.Load().UseIcmp;
+    private readonly Lazy<bool> _useIcmp = new(() => SettingsManager.Load().UseIcmp);
 
     /// <summary>Ping when UseIcmp is set, otherwise the TCP probe of the server reachability check.</summary>
     public async Task<ReachabilityResult> CheckAsync(string host, CancellationToken ct)
     {
-        if (!_useIcmp)
+        if (!_useIcmp.Value)
         {
             var ok = await EvbenorServerReachabilityChecker.IsReachableAsync(host, ct);
             return new ReachabilityResult(ok, "TCP", ok ? "" : $"{host}: keine Antwort per TCP");
