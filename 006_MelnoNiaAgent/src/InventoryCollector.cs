@@ -919,7 +919,7 @@ public class InventoryCollector
         return result;
     }
 
-    private static string RunPowerShell(string script)
+    internal static string RunPowerShell(string script)
     {
         try
         {

@@ -12,7 +12,7 @@ internal static class Program
     /// <summary>The imaging wizard's log, read from the wizard's folder after it exits.</summary>
     internal const string WizardLogName = "ImagingWizard.log";
 
-    private static readonly List<string> _shares = new();
+    private static readonly HashSet<string> _shares = new(StringComparer.OrdinalIgnoreCase);
 
     private static async Task<int> Main(string[] args)
     {
@@ -174,6 +174,7 @@ internal static class Program
     private static void ConnectShare(string path, (string User, string Pwd)? cred)
     {
         var root = AgentSmb.ExtractUncRoot(path);
+        if (_shares.Contains(root)) return;
         try
         {
             int err = AgentSmb.Connect(root, cred?.Pwd!, cred?.User!);

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace MelnoNia.Agent;
 
 /// <summary>
@@ -88,7 +86,7 @@ internal sealed class SealingSteps
             catch (Exception ex) { _log($"Seal: Dienst {svc}: {ex.Message}"); }
         }
 
-        var task = RunPowerShell(
+        var task = InventoryCollector.RunPowerShell(
             $"$t = Get-ScheduledTask -TaskName '{AdobeSealing.UpdateTask}' -ErrorAction SilentlyContinue; " +
             "if ($t -and $t.State -ne 'Disabled') { $t | Disable-ScheduledTask | Out-Null; 'DISABLED' }");
         if (task == "DISABLED")
@@ -110,7 +108,7 @@ internal sealed class SealingSteps
         {
             if (item == "task")
             {
-                RunPowerShell($"Enable-ScheduledTask -TaskName '{AdobeSealing.UpdateTask}' -ErrorAction SilentlyContinue | Out-Null");
+                InventoryCollector.RunPowerShell($"Enable-ScheduledTask -TaskName '{AdobeSealing.UpdateTask}' -ErrorAction SilentlyContinue | Out-Null");
                 _log($"Unseal: Aufgabe '{AdobeSealing.UpdateTask}' aktiviert");
                 continue;
             }
@@ -176,23 +174,5 @@ internal sealed class SealingSteps
                 : "Kein Neustart ausstehend");
         }
         catch (Exception ex) { _log("Neustart-Pruefung fehlgeschlagen: " + ex.Message); }
-    }
-
-    private static string RunPowerShell(string command)
-    {
-        try
-        {
-            var psi = new ProcessStartInfo
-            {
-                FileName = "powershell.exe",
-                Arguments = $"-NoProfile -NonInteractive -Command \"{command}\"",
-                RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true
-            };
-            using var proc = Process.Start(psi)!;
-            var output = proc.StandardOutput.ReadToEnd().Trim();
-            proc.WaitForExit(30_000);
-            return output;
-        }
-        catch { return ""; }
     }
 }

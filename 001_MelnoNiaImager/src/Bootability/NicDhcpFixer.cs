@@ -40,6 +40,15 @@ internal sealed class NicDhcpFixer
 
     private readonly ILogger _log = Log.ForContext<NicDhcpFixer>();
 
+    /// <summary>The Windows volume: the largest NTFS (0x07) partition on MBR, the largest Basic Data
+    /// partition without the platform-required bit on GPT. The boot fix assigns its letter to the same one.</summary>
+    internal static PartitionLayoutReader.PartitionEntry? FindWindowsPartition(PartitionLayoutReader.DiskLayout sourceLayout) =>
+        sourceLayout.Style == PartitionLayoutReader.PartitionStyle.Mbr
+            ? sourceLayout.Partitions.Where(p => p.MbrType == 0x07).OrderByDescending(p => p.Length).FirstOrDefault()
+            : sourceLayout.Partitions
+                .Where(p => p.GptType == BasicDataGuid && (p.GptAttributes.GetValueOrDefault() & 0x1) == 0)
+                .OrderByDescending(p => p.Length).FirstOrDefault();
+
     /// <summary>
     /// Opens the VHDX exclusively and read-write, so the caller must have closed every other handle
     /// on the file first.
@@ -50,12 +59,7 @@ internal sealed class NicDhcpFixer
         try
         {
             // Windows-Partition im VHDX finden
-            PartitionLayoutReader.PartitionEntry? winPart =
-                sourceLayout.Style == PartitionLayoutReader.PartitionStyle.Mbr
-                    ? sourceLayout.Partitions.Where(p => p.MbrType == 0x07).OrderByDescending(p => p.Length).FirstOrDefault()
-                    : sourceLayout.Partitions
-                        .Where(p => p.GptType == BasicDataGuid && (p.GptAttributes.GetValueOrDefault() & 0x1) == 0)
-                        .OrderByDescending(p => p.Length).FirstOrDefault();
+            PartitionLayoutReader.PartitionEntry? winPart = FindWindowsPartition(sourceLayout);
 
             // On MBR disks only type 0x07 counts; when several match, the largest is taken as the
             // Windows volume.

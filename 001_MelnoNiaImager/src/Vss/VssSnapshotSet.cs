@@ -34,15 +34,20 @@ public sealed class VssSnapshotSet : IDisposable
                 ImagerErrorCodes.VssInitFailed, $"VSS/WMI nicht verfuegbar: {ex.Message}");
         }
 
+        // Schlaegt ein Volume fehl, werden die schon angelegten Shadows sofort wieder geloescht.
+        ImagerResult<IReadOnlyList<ShadowVolume>> Fail(string code, string message)
+        {
+            DeleteAll();
+            return ImagerResult<IReadOnlyList<ShadowVolume>>.Failure(code, message);
+        }
+
         using (shadowClass)
         {
             foreach (var volume in volumes)
             {
                 if (string.IsNullOrWhiteSpace(volume))
                 {
-                    DeleteAll();
-                    return ImagerResult<IReadOnlyList<ShadowVolume>>.Failure(
-                        ImagerErrorCodes.VssAddVolumeFailed, "Leerer Volume-Pfad");
+                    return Fail(ImagerErrorCodes.VssAddVolumeFailed, "Leerer Volume-Pfad");
                 }
 
                 // Win32_ShadowCopy.Create erwartet einen Pfad mit abschliessendem Backslash.
@@ -56,9 +61,7 @@ public sealed class VssSnapshotSet : IDisposable
                     uint rc = Convert.ToUInt32(outParams["ReturnValue"]);
                     if (rc != 0)
                     {
-                        DeleteAll();
-                        return ImagerResult<IReadOnlyList<ShadowVolume>>.Failure(
-                            ImagerErrorCodes.VssAddVolumeFailed,
+                        return Fail(ImagerErrorCodes.VssAddVolumeFailed,
                             $"Win32_ShadowCopy.Create fuer {root} fehlgeschlagen (ReturnValue {rc})");
                     }
 
@@ -70,9 +73,7 @@ public sealed class VssSnapshotSet : IDisposable
                     var shadow = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
                     if (shadow is null)
                     {
-                        DeleteAll();
-                        return ImagerResult<IReadOnlyList<ShadowVolume>>.Failure(
-                            ImagerErrorCodes.VssSnapshotFailed, $"Shadow {shadowId} nicht gefunden");
+                        return Fail(ImagerErrorCodes.VssSnapshotFailed, $"Shadow {shadowId} nicht gefunden");
                     }
 
                     var sv = new ShadowVolume(
@@ -87,9 +88,7 @@ public sealed class VssSnapshotSet : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    DeleteAll();
-                    return ImagerResult<IReadOnlyList<ShadowVolume>>.Failure(
-                        ImagerErrorCodes.VssSnapshotFailed, $"Shadow fuer {root} fehlgeschlagen: {ex.Message}");
+                    return Fail(ImagerErrorCodes.VssSnapshotFailed, $"Shadow fuer {root} fehlgeschlagen: {ex.Message}");
                 }
             }
         }
