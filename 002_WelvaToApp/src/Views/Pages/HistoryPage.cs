@@ -23,7 +23,6 @@ public class HistoryPage : Page
     {
         Background = Res("BackgroundBrush");
         Content = BuildUI();
-        Reload();
         // The Imaging page writes new runs; the list is re-read whenever the page is shown.
         IsVisibleChanged += (_, e) => { if (e.NewValue is true) Reload(); };
     }

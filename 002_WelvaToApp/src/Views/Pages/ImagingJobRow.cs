@@ -91,10 +91,7 @@ public sealed class ImagingJobRow
         _lblDisk.Foreground = Res("OnSurfaceBrush");
         _lblStatus.Foreground = Res("MutedBrush");
         _lblSubStatus.Foreground = Res("MutedBrush");
-        _cmbStore.Background = Res("SurfaceVariantBrush");
-        _cmbStore.Foreground = Res("OnSurfaceBrush");
-        _cmbStore.BorderBrush = Res("BorderBrush");
-        if (Application.Current.TryFindResource(typeof(ComboBoxItem)) is Style itemStyle) _cmbStore.ItemContainerStyle = itemStyle;
+        ImagingPage.ApplyComboStyle(_cmbStore);
 
         RefreshStores(store);
         UpdateControls();
@@ -172,15 +169,7 @@ public sealed class ImagingJobRow
     {
         // Same columns as the page's header row, so every cell sits under its heading.
         var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(56) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.5, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(60) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });
+        ImagingPage.AddJobColumns(grid);
 
         var posPanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
         posPanel.Children.Add(SelectBox);

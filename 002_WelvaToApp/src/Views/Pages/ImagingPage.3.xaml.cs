@@ -501,7 +501,7 @@ public sealed partial class ImagingPage : Page
         tb.FontSize = 13;
     }
 
-    static void ApplyComboStyle(ComboBox cb)
+    internal static void ApplyComboStyle(ComboBox cb)
     {
         cb.Background = (Brush)Application.Current.Resources["SurfaceVariantBrush"];
         cb.Foreground = (Brush)Application.Current.Resources["OnSurfaceBrush"];

@@ -14,6 +14,20 @@ namespace WelvaTo.App.Views.Pages;
 
 public sealed partial class ImagingPage : Page
 {
+    /// <summary>The job table's columns, shared by the header row and every job row so each cell sits under its heading.</summary>
+    internal static void AddJobColumns(Grid grid)
+    {
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(56) }); // Pos.
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) }); // FQDN
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) }); // Store
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.5, GridUnitType.Star) }); // vDisk-Name
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) }); // Status
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(60) });  // Sync
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });  // Logs
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });  // Delete
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });  // Reset
+    }
+
     private UIElement BuildColumnHeaders()
     {
         var border = new Border
@@ -25,15 +39,7 @@ public sealed partial class ImagingPage : Page
         };
 
         var grid = new Grid();
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(56) }); // Pos.
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) }); // FQDN
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) }); // Store
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.5, GridUnitType.Star) }); // vDisk-Name
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.5, GridUnitType.Star) }); // Status
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(60) });  // Sync
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });  // Logs
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });  // Delete
-        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(40) });  // Reset
+        AddJobColumns(grid);
 
         string[] labels = ["Pos.", "FQDN", "Store", "vDisk-Name", "Status", L.Get("Imaging_Col_Sync"), "", "", ""];
         for (int i = 0; i < labels.Length; i++)

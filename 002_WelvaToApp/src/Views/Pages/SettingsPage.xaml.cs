@@ -1049,8 +1049,11 @@ public class SettingsPage : Page
     public void RefreshFeedbackPortFromSettings()
     {
         // Reads the port from disk rather than from _settings, so a port the imaging page saved
-        // shows up here.
-        _txtFeedbackPort.Text = SettingsManager.Load().FeedbackListenerPort.ToString();
+        // shows up here. The force-logoff switch a help action sets is read along, so the page's
+        // next save does not undo it.
+        var s = SettingsManager.Load();
+        _txtFeedbackPort.Text = s.FeedbackListenerPort.ToString();
+        _chkForceLogoff.IsChecked = s.ForceLogoffSessions;
     }
 
     /// <summary>Rebind listener on the imaging page; shows inline status on success/failure.</summary>

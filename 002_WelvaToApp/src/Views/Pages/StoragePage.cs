@@ -26,7 +26,11 @@ public class StoragePage : Page
     {
         Background = Res("BackgroundBrush");
         Content = BuildUI();
-        _ = LoadAsync(false);
+        // Loaded when first shown: by then the Dashboard's start-up collection has usually filled
+        // the storage cache, so the servers are not queried twice.
+        RoutedEventHandler? firstLoad = null;
+        firstLoad = (_, _) => { Loaded -= firstLoad; _ = LoadAsync(false); };
+        Loaded += firstLoad;
     }
 
     private UIElement BuildUI()
@@ -143,7 +147,9 @@ public class StoragePage : Page
     /// their vDisk. Deleting needs a confirmation; only a successful scan is handed to the cleaner.</summary>
     private async Task ShowOrphansAsync(IReadOnlyList<EvbenorStore> stores)
     {
-        _orphans.Children.Clear();
+        // The cards replace the list only when every store is scanned, so a rescan that starts
+        // while another runs does not list a store twice.
+        var cards = new List<UIElement>();
         foreach (var store in stores)
         {
             var path = store.EffectivePath;
@@ -189,8 +195,10 @@ public class StoragePage : Page
                 };
                 row.Children.Add(btn);
             }
-            _orphans.Children.Add(Card(row, Res("BorderBrush")));
+            cards.Add(Card(row, Res("BorderBrush")));
         }
+        _orphans.Children.Clear();
+        foreach (var card in cards) _orphans.Children.Add(card);
     }
 
     private static Border Card(UIElement child, Brush border) => new()
