@@ -5,6 +5,7 @@ using System.Windows.Media;
 using Serilog;
 using WelvaTo.Core.Compare;
 using WelvaTo.Core.EVBENOR;
+using WelvaTo.Core.Imaging;
 
 namespace WelvaTo.App.Views.Pages;
 
@@ -27,6 +28,12 @@ public class ComparePage : Page
         Background = Res("BackgroundBrush");
         Content = BuildUI();
         _ = LoadStoresAsync();
+        IsVisibleChanged += (_, e) =>
+        {
+            if (e.NewValue is not true) return;
+            if (_cmbStore.Items.Count == 0) _ = LoadStoresAsync();
+            else LoadInventories();
+        };
     }
 
     private UIElement BuildUI()
@@ -87,10 +94,10 @@ public class ComparePage : Page
         var path = SelectedStorePath;
         if (path is null) return;
         List<string> names;
-        try { names = _repo.FindInventories(path); }
+        try { names = _repo.FindInventories(path).OrderByDescending(n => VDiskNameBuilder.TryParseVDiskDate(n, out var d) ? d : DateTime.MinValue).ToList(); }
         catch (Exception ex) { Log.Warning(ex, "Compare: listing inventories in {Path} failed", path); names = new(); }
         foreach (var n in names) { _cmbA.Items.Add(n); _cmbB.Items.Add(n); }
-        // Newest first: B is the newer run, A the one before it.
+        // Newest run by the name's date first: B is the newer run, A the one before it.
         if (names.Count > 1) { _cmbA.SelectedIndex = 1; _cmbB.SelectedIndex = 0; }
         Show(names.Count < 2 ? L.Get("Compare_NeedTwo") : "");
     }

@@ -227,8 +227,9 @@ namespace WelvaTo.App.Views.Pages
         // detected EVBENOR farm. Without a valid license the trial page is offered.
         private async System.Threading.Tasks.Task<bool> LicenseAllowsImagingAsync()
         {
-            var info = new LicenseManager().GetCurrentLicense();
-            if (!info.IsValid)
+            var licenses = new LicenseManager();
+            var info = licenses.GetCurrentLicense();
+            if (!info.IsValid || licenses.CheckStartup() != ActivationError.None)
             {
                 Log(L.Get("Log_LicenseRequired"));
                 if (ForgeDialog.Show(
