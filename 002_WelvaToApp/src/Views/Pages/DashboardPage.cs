@@ -350,6 +350,18 @@ public class DashboardPage : Page
         return border;
     }
 
+    internal static List<string> ServerFqdns(EvbenorConnectionInfo info)
+    {
+        var localSuffix = EvbenorService.GetLocalDnsSuffix();
+        // Servers without a resolvable FQDN are dropped, and names differing only in case
+        // count once, so each host is checked and collected a single time.
+        return info.Servers
+            .Select(s => s.Fqdn(localSuffix))
+            .Where(f => !string.IsNullOrEmpty(f))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+    }
+
     private async Task LoadStorageKachelAsync(EvbenorConnectionInfo info)
     {
         try
@@ -363,14 +375,7 @@ public class DashboardPage : Page
                 return;
             }
 
-            var localSuffix = EvbenorService.GetLocalDnsSuffix();
-            // Servers without a resolvable FQDN are dropped, and names differing only in case
-            // count once, so each host is checked and collected a single time.
-            var fqdns = info.Servers
-                .Select(s => s.Fqdn(localSuffix))
-                .Where(f => !string.IsNullOrEmpty(f))
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
+            var fqdns = ServerFqdns(info);
 
             var reach = await EvbenorServerReachabilityChecker.CheckAllAsync(fqdns);
             var capacity = await StorageVolumeCollector.CollectAllAsync(fqdns, reach, info.Stores);

@@ -67,12 +67,7 @@ public class StoragePage : Page
                 StorageDataCache.Invalidate();
             }
             var info = await Task.Run(() => EvbenorDataCache.Get(false));
-            var localSuffix = EvbenorService.GetLocalDnsSuffix();
-            var fqdns = info.Servers
-                .Select(s => s.Fqdn(localSuffix))
-                .Where(f => !string.IsNullOrEmpty(f))
-                .Distinct(StringComparer.OrdinalIgnoreCase)
-                .ToList();
+            var fqdns = DashboardPage.ServerFqdns(info);
             var reach = await EvbenorServerReachabilityChecker.CheckAllAsync(fqdns);
             var (capacity, worst, _) = StorageDataCache.Get();
             if (capacity is null)
