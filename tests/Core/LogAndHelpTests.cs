@@ -1,3 +1,4 @@
+using WelvaTo.Core.Diagnostics;
 using WelvaTo.Core.Help;
 using WelvaTo.Core.Logging;
 using Xunit;
@@ -72,5 +73,26 @@ public class LogAndHelpTests
         Assert.Null(HelpCatalog.Get(HelpTopic.None));
         Assert.Equal("SmbBlocked|mt1", HelpCatalog.DismissKey(HelpTopic.SmbBlocked, "mt1"));
         Assert.StartsWith(HelpCatalog.DismissKeyPrefix(HelpTopic.SmbBlocked), HelpCatalog.DismissKey(HelpTopic.SmbBlocked, "x"));
+    }
+
+    [Fact]
+    public void RdpSessionLimitResolvesPolicyOverListenerAndEnforcedIdleOnly()
+    {
+        // A policy value wins over the listener, even one the listener would pass on.
+        Assert.False(RdpSessionLimitCheck.Evaluate(0, null, null, 600000, null, null, 0, null, null).LimitActive);
+
+        // A listener value counts only when its inherit flag is 0 (a missing flag counts as 1).
+        Assert.Equal(10, RdpSessionLimitCheck.Evaluate(null, null, null, 600000, null, null, 0, null, null).DisconnectLimitMin);
+        Assert.False(RdpSessionLimitCheck.Evaluate(null, null, null, 600000, null, null, null, null, null).LimitActive);
+
+        // An idle limit without fResetBroken is not active.
+        var idle = RdpSessionLimitCheck.Evaluate(null, 900000, null, null, null, null, null, null, null);
+        Assert.Equal((false, 0, false), (idle.LimitActive, idle.IdleLimitMin, idle.IdleEndsSession));
+        var enforced = RdpSessionLimitCheck.Evaluate(null, 900000, 1, null, null, null, null, null, null);
+        Assert.Equal((true, 15, true, true), (enforced.LimitActive, enforced.IdleLimitMin, enforced.IdleEndsSession, enforced.IdleFromPolicy));
+
+        // Minutes round down but never go below 1.
+        Assert.Equal(1, RdpSessionLimitCheck.Evaluate(30000, null, null, null, null, null, null, null, null).DisconnectLimitMin);
+        Assert.Equal(2, RdpSessionLimitCheck.Evaluate(150000, null, null, null, null, null, null, null, null).DisconnectLimitMin);
     }
 }
