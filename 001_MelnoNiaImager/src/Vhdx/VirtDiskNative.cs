@@ -11,7 +11,7 @@ internal static class VirtDiskNative
     public static readonly Guid VIRTUAL_STORAGE_TYPE_VENDOR_MICROSOFT
         = new("ec984aec-a0f9-47e9-901f-71415a66345b");
 
-    public const uint VIRTUAL_STORAGE_TYPE_DEVICE_VHDX = 2;
+    public const uint VIRTUAL_STORAGE_TYPE_DEVICE_VHDX = 3;
     /// <summary>
     /// Combined access mask covering all virtual disk rights, including the attach right defined
     /// below.
