@@ -45,5 +45,9 @@ public class AiReportPdfRendererTests
         Assert.DoesNotContain("Inhalt", pages[0]);
         Assert.Contains("Nothing found.", pages[0]);
         Assert.Contains("Erstellt mit EVBENOR Forge", pages[0]);
+
+        // Without a contents page the notes stay in the body.
+        var notes = PdfText.Pages(AiReportPdfRenderer.Render("# Summary\nAll fine.\n\n## Hinweise\nNur eine Momentaufnahme.", "Disk Report", "", "", "de"));
+        Assert.Contains("Nur eine Momentaufnahme.", Assert.Single(notes));
     }
 }

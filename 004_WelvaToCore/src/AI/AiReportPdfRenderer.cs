@@ -120,7 +120,7 @@ public static class AiReportPdfRenderer
         // ignores case, so "Notes" also counts.
         var notesIndex = blocks.FindIndex(b => b.Kind == BlockKind.Heading
             && b.Text.Equals(notesHeading, StringComparison.OrdinalIgnoreCase));
-        if (notesIndex >= 0)
+        if (notesIndex >= 0 && blocks.Count(b => b.Kind == BlockKind.Heading) > 3)
         {
             // The notes run up to the next heading of any level, or to the end. Only the heading
             // and its body are removed, so later sections keep their order.
