@@ -26,10 +26,10 @@ public class AnthropicProvider : IAIProvider
 
     public async Task<AIResponse> CompleteAsync(string prompt, CancellationToken ct = default)
     {
-        // The null check runs first, so ApiKey.Length in the message is only read when the key is
-        // non-empty but shorter than 20 characters.
+        // The message is also built when the key is missing, so its length is read null-safely
+        // and shown as 0 in that case.
         if (string.IsNullOrEmpty(_cfg.ApiKey) || _cfg.ApiKey.Length < 20)
-            return new AIResponse(false, "", $"API-Key nicht konfiguriert oder zu kurz ({_cfg.ApiKey.Length} Zeichen). Bitte vollstaendigen Key in Einstellungen eintragen.");
+            return new AIResponse(false, "", $"API-Key nicht konfiguriert oder zu kurz ({_cfg.ApiKey?.Length ?? 0} Zeichen). Bitte vollstaendigen Key in Einstellungen eintragen.");
 
         try
         {
