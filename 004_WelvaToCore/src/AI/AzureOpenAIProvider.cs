@@ -26,7 +26,7 @@ public class AzureOpenAIProvider : IAIProvider
     public async Task<AIResponse> CompleteAsync(string prompt, CancellationToken ct = default)
     {
         if (string.IsNullOrEmpty(_cfg.ApiKey) || _cfg.ApiKey.Length < 20)
-            return new AIResponse(false, "", $"API-Key nicht konfiguriert oder zu kurz ({_cfg.ApiKey.Length} Zeichen). Bitte vollstaendigen Key in Einstellungen eintragen.");
+            return new AIResponse(false, "", $"API-Key nicht konfiguriert oder zu kurz ({_cfg.ApiKey?.Length ?? 0} Zeichen). Bitte vollstaendigen Key in Einstellungen eintragen.");
 
         if (string.IsNullOrEmpty(_cfg.BaseUrl))
             return new AIResponse(false, "", "Azure-Endpunkt-URL nicht konfiguriert.");
