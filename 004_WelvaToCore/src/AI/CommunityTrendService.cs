@@ -97,9 +97,9 @@ public sealed class CommunityTrendService
             var pmKws = new List<string>();
             if (pmParts.Length >= 2 && int.TryParse(pmParts[0], out var maj) && int.TryParse(pmParts[1], out var min))
             {
-                // Zero-padded major and minor joined, e.g. 26 and 3 -> "2603"; a version such as
-                // 2603.4 gives "260304", so the dotted form below is also searched.
-                pmKws.Add(maj.ToString("00") + min.ToString("00"));   // UPM 2603.4.9 -> "2603"
+                // A year-based major (2000 or more) is the release line itself; a short major and
+                // minor are zero-padded and joined, e.g. 26 and 3 -> "2603". The dotted form below is also searched.
+                pmKws.Add(maj >= 2000 ? pmParts[0] : maj.ToString("00") + min.ToString("00"));   // UPM 2603.4.9 -> "2603"
                 pmKws.Add(pmParts[0] + "." + pmParts[1]);             // "2603.4"
             }
             else pmKws.Add(ReleaseLine(pm.Version!));
@@ -124,7 +124,7 @@ public sealed class CommunityTrendService
         // smaller ones go through the product-name mapping.
         if (int.TryParse(first, out var major) && major >= 2000) return first;   // EVBENOR 2603 -> "2603"
         var mapped = EvbenorVersionHelper.MapToProductName(version);
-        return mapped?.Split(' ')[0] ?? "";                                      // "EVBENOR 7.22" -> "7.22"
+        return mapped?.Split(' ')[^1] ?? "";                                     // "EVBENOR 7.22" -> "7.22"
     }
 
     public static string? OsKeyword(string caption)
