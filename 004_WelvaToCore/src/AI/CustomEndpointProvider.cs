@@ -51,10 +51,11 @@ namespace WelvaTo.Core.AI
                 req.Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json");
 
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                // Only this token enforces the timeout; the client keeps the timeout set by
-                // HttpClientFactory, so that timeout can end the request first.
+                // Only this token enforces the timeout; the client's own timeout is disabled so
+                // the configured timeout applies.
                 cts.CancelAfter(TimeSpan.FromSeconds(_cfg.TimeoutSec));
                 using var http = HttpClientFactory.CreateForAI(_settings);
+                http.Timeout = Timeout.InfiniteTimeSpan;
                 var resp = await http.SendAsync(req, cts.Token);
                 // The body is read with the caller's token only, so the timeout does not apply
                 // while reading.
