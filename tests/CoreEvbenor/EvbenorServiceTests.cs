@@ -75,6 +75,8 @@ public class EvbenorServiceTests
             true, true, 4096, 9, "");
         Assert.StartsWith(EvbenorService.SnapinLoad, script);
         Assert.Contains("-DiskLocatorName 'O''Brien'", script);
+        // PowerShell also reads a typographic apostrophe as a quote.
+        Assert.Contains("-DiskLocatorName 'O’’Brien'", EvbenorImportBundle.BuildScript("", "", "O’Brien", "", "", false, false, 0, 0, ""));
         Assert.Contains(" -VHDX", script);
         Assert.Contains("-WriteCacheSize 4096 -WriteCacheType 9", script);
 

@@ -9,6 +9,17 @@ public static class EvbenorImportBundle
     /// <summary>Fallback, falls PowerShell gar keinen Import-Fehler mit Text liefert.</summary>
     public const string GenericImportError = "Import-EvbenorDisk fehlgeschlagen";
 
+    private static string EscapeSingleQuoted(string s)
+    {
+        var sb = new System.Text.StringBuilder(s.Length);
+        foreach (char c in s)
+        {
+            sb.Append(c);
+            if (c == '\'' || c == '\u2018' || c == '\u2019' || c == '\u201A' || c == '\u201B') sb.Append(c);
+        }
+        return sb.ToString();
+    }
+
     public static string BuildScript(string snapinLoad, string manifestScript,
         string diskName, string siteName, string storeName,
         bool useVhdxFlag, bool setWriteCache, int writeCacheSize, int writeCacheType,
@@ -16,10 +27,10 @@ public static class EvbenorImportBundle
     {
         // Each value goes into a single-quoted PowerShell literal, so embedded quotes are doubled;
         // otherwise a name like O'Brien would end the literal early and break the script.
-        string dn = diskName.Replace("'", "''");
-        string sn = storeName.Replace("'", "''");
-        string ss = siteName.Replace("'", "''");
-        string ls = locatorServerName.Replace("'", "''");
+        string dn = EscapeSingleQuoted(diskName);
+        string sn = EscapeSingleQuoted(storeName);
+        string ss = EscapeSingleQuoted(siteName);
+        string ls = EscapeSingleQuoted(locatorServerName);
 
         // A write-cache failure exits with 0, so the import still counts as successful, but the
         // load-balancing step never runs and leaves no LB marker. The size and type are formatted
