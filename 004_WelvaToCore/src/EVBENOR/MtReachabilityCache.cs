@@ -85,7 +85,7 @@ public static class MtReachabilityCache
                 Set(fqdn, r);
                 onItemDone?.Invoke(fqdn, r);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
             {
                 // The empty method string marks a result that came from an exception, not from a
                 // check.
