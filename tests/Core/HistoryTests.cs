@@ -67,8 +67,12 @@ public class HistoryTests
         Assert.Equal("legacy", Assert.Single(new HistoryRepository().Load()).VDiskName);
         Assert.True(File.Exists(Path.Combine(legacyDir, "imaging-runs.json")));
 
-        File.WriteAllText(Path.Combine(dirs.Root, "config", "GarsaRen", "MelnoNia", "imaging-runs.json"), "{ not json");
+        var runs = Path.Combine(dirs.Root, "config", "GarsaRen", "MelnoNia", "imaging-runs.json");
+        File.WriteAllText(runs, "{ not json");
         Assert.Empty(new HistoryRepository().Load());
+        // A run added while the file cannot be read does not save over it.
+        new HistoryRepository().Add(new ImagingHistoryEntry { VDiskName = "new" });
+        Assert.Equal("{ not json", File.ReadAllText(runs));
     }
 
     [Fact]

@@ -116,8 +116,13 @@ public class HistoryRepository
 
     public List<ImagingHistoryEntry> Load()
     {
-        // A read or parse failure returns an empty list, so a caller that saves afterwards writes
-        // that empty list over the file.
+        // A read or parse failure returns an empty list; Add and RemoveEntry detect that failure
+        // and leave the file as it is.
+        return LoadOrNull() ?? new();
+    }
+
+    private List<ImagingHistoryEntry>? LoadOrNull()
+    {
         lock (_syncLock)
         {
             if (!File.Exists(_runsPath)) return new();
@@ -126,7 +131,7 @@ public class HistoryRepository
                 var json = File.ReadAllText(_runsPath);
                 return JsonConvert.DeserializeObject<List<ImagingHistoryEntry>>(json) ?? new();
             }
-            catch { return new(); }
+            catch { return null; }
         }
     }
 
@@ -140,7 +145,9 @@ public class HistoryRepository
         // deadlock.
         lock (_syncLock)
         {
-            var entries = Load()
+            var loaded = LoadOrNull();
+            if (loaded == null) return new();
+            var entries = loaded
                 .Where(e => e.VDiskName != vdiskName || e.StartedAt != startedAt)
                 .ToList();
             Save(entries);
@@ -152,7 +159,8 @@ public class HistoryRepository
     {
         lock (_syncLock)
         {
-            var entries = Load();
+            var entries = LoadOrNull();
+            if (entries == null) { Log.Warning("Imaging runs could not be loaded"); return; }
             // Newest first; trimming keeps the first 500, so the oldest runs are dropped.
             entries.Insert(0, entry);
             if (entries.Count > 500) entries = entries.Take(500).ToList();
@@ -179,7 +187,8 @@ public class HistoryRepository
         await _lock.WaitAsync();
         try
         {
-            var entries = await LoadAllInternalAsync();
+            var entries = await TryLoadAllInternalAsync();
+            if (entries == null) return;
             // A known Id is replaced in place and keeps its position; only a new Id goes to the
             // top.
             var existing = entries.FindIndex(e => e.Id == entry.Id);
@@ -223,8 +232,13 @@ public class HistoryRepository
 
     private async Task<List<HistoryEntry>> LoadAllInternalAsync()
     {
-        // A missing or unreadable file yields an empty list, so the next save starts over from
-        // that empty list.
+        // A missing or unreadable file yields an empty list; AddOrUpdateAsync detects an
+        // unreadable file and does not save over it.
+        return await TryLoadAllInternalAsync() ?? new();
+    }
+
+    private async Task<List<HistoryEntry>?> TryLoadAllInternalAsync()
+    {
         if (!File.Exists(_historyPath)) return new();
 
         try
@@ -235,7 +249,7 @@ public class HistoryRepository
         catch (Exception ex)
         {
             Log.Warning(ex, "History could not be loaded");
-            return new();
+            return null;
         }
     }
 
