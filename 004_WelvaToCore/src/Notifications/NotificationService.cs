@@ -91,7 +91,7 @@ public class NotificationService : IDisposable
             if (string.IsNullOrWhiteSpace(_cfg.Smtp.From))
             { Log.Warning("Email: From address missing - not sent"); return; }
 
-            var recipients = _cfg.EmailRecipients.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            var recipients = _cfg.EmailRecipients.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Where(r => r.Contains('@')).ToList();
             // A list like " , nobody " drops to zero entries after the '@' filter, and the mail is
             // skipped with a warning.
