@@ -124,8 +124,8 @@ public static class StorageVolumeCollector
         {
             try
             {
-                // Only the top folder is counted, and a file that cannot be read is skipped
-                // without stopping the count.
+                // Only the top folder is counted. A file that cannot be read is left out of the
+                // count, but its name is kept so its companion files are not taken for orphans.
                 foreach (var f in Directory.EnumerateFiles(uncPath, "*", SearchOption.TopDirectoryOnly))
                 {
                     try
@@ -136,7 +136,7 @@ public static class StorageVolumeCollector
                         if (ext == ".vhdx" || ext == ".vhd" || ext == ".avhd" || ext == ".avhdx") disks++;
                         dirFilenames.Add(fi.Name);
                     }
-                    catch { /* einzelne Datei nicht lesbar */ }
+                    catch { /* einzelne Datei nicht lesbar */ dirFilenames.Add(Path.GetFileName(f)); }
                 }
                 // Only set once the whole listing succeeded, so a failed listing tells the orphan
                 // deletion step not to include orphans.
