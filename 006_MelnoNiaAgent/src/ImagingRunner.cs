@@ -8,7 +8,11 @@ public static class ImagingRunner
     /// Baut die Argument-Zeile fuer exakt `p2vhdx "<diskName>" "<storePath>" /QuitWhenDone`.
     /// </summary>
     internal static string BuildArguments(string diskName, string storePath)
-        => $"p2vhdx \"{diskName}\" \"{storePath}\" /QuitWhenDone";
+    {
+        // Abschliessende Backslashes verdoppeln, damit sie das schliessende Anfuehrungszeichen nicht escapen.
+        var trailing = new string('\\', storePath.Length - storePath.TrimEnd('\\').Length);
+        return $"p2vhdx \"{diskName}\" \"{storePath}{trailing}\" /QuitWhenDone";
+    }
 
     /// <summary>
     /// Returns the wizard exit code; cancellation kills the process and rethrows

@@ -7,6 +7,17 @@ namespace MelnoNia.Tests.Agent;
 public class AgentRunTests
 {
     [Fact]
+    public void WizardArguments_KeepATrailingBackslashOfTheStore()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        // The argument line is split by the same quoting rules the wizard uses; printf shows each part.
+        var psi = new System.Diagnostics.ProcessStartInfo("printf", "\"%s|\" " + ImagingRunner.BuildArguments("Win11-Gold", @"\\evbenor01\Stores\"))
+            { RedirectStandardOutput = true };
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        Assert.Equal(@"p2vhdx|Win11-Gold|\\evbenor01\Stores\|/QuitWhenDone|", p.StandardOutput.ReadToEnd());
+    }
+
+    [Fact]
     public void CommandLine_AsTheAppBuildsIt_IsParsedIntoTheRun()
     {
         var jobId = Guid.NewGuid();
