@@ -90,12 +90,12 @@ public static class ImagingWizardLogParser {
             // Only a separator after the header's first character counts, so a "____" that opens
             // the block is never read as an end.
             if (endSep > 0) {
-                // Skipping the four separator characters; the remaining text is kept only when it
-                // does not begin with another date header.
+                // Skipping the four separator characters; when the remaining text holds no
+                // date header, the block ends at the separator.
                 string candidate = fromLast[(endSep + 4)..];
                 // The candidate right after the separator may itself start with a date header
                 if (!BlockHeaderRx.IsMatch(candidate))
-                    return candidate.TrimStart();
+                    return fromLast[..endSep];
             }
             return fromLast;
         }

@@ -53,6 +53,8 @@ public class SealingAndWizardLogTests
         var log = Header + "12/13/26 10:40:01: Failed running ImagingWizard in command-line mode\n" +
                   "Sunday, December 13, 2026 11:00:00\n12/13/26 11:20:00: Success running ImagingWizard in command-line mode\n";
         Assert.Equal(IwParseStatus.Success, Parse(log).Status);
+        // A separator line after the last block ends that block.
+        Assert.Equal(IwParseStatus.Success, Parse(log + "________________\n").Status);
     }
 
     [Fact]
