@@ -9,7 +9,8 @@ public static class EvbenorImportBundle
     /// <summary>Fallback, falls PowerShell gar keinen Import-Fehler mit Text liefert.</summary>
     public const string GenericImportError = "Import-EvbenorDisk fehlgeschlagen";
 
-    private static string EscapeSingleQuoted(string s)
+    /// <summary>Doubles the straight and the typographic single quotes, which PowerShell all reads as quotes.</summary>
+    public static string EscapeSingleQuoted(string s)
     {
         var sb = new System.Text.StringBuilder(s.Length);
         foreach (char c in s)

@@ -309,7 +309,7 @@ public partial class EvbenorService
         => (stdout ?? "").Split('\n').Select(l => l.Trim())
             .Where(l => l.StartsWith(prefix, StringComparison.Ordinal)).Select(l => l[prefix.Length..]);
 
-    internal static string Q(string? s) => (s ?? "").Replace("'", "''");
+    internal static string Q(string? s) => EvbenorImportBundle.EscapeSingleQuoted(s ?? "");
 
     internal static bool SameHost(string a, string b) => string.Equals(SyncLegScheduler.ShortName(a), SyncLegScheduler.ShortName(b), StringComparison.Ordinal);
 

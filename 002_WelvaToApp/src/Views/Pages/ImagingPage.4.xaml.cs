@@ -849,8 +849,8 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                                       $"{(secureArgs.Length > 0 ? " " + secureArgs : "")}";
                 // Doubling single quotes keeps the argument intact inside the single-quoted
                 // -ArgumentList value.
-                var agentArgs  = agentArgsInner.Replace("'", "''");
-                var agentNameEsc = agentName.Replace("'", "''");
+                var agentArgs  = EscapePs(agentArgsInner);
+                var agentNameEsc = EscapePs(agentName);
                 var userEscaped  = EscapePs(_settings.ImagingUser);
                 var passEscaped  = EscapePs(_settings.ImagingPassword);
 

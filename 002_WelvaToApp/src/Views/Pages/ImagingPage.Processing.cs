@@ -286,7 +286,7 @@ namespace WelvaTo.App.Views.Pages
         /// Inside a PowerShell single-quoted string, a literal quote is written as two quotes, e.g.
         /// O'Neil becomes O''Neil; null becomes empty.
         /// </summary>
-        private static string EscapePs(string s) => (s ?? "").Replace("'", "''");
+        private static string EscapePs(string s) => EvbenorImportBundle.EscapeSingleQuoted(s ?? "");
 
         /// <summary>Used bytes of C: on the mt host right before imaging, used as routing weight; 0 when the query fails.</summary>
         private async Task<long> QueryMtUsedBytesAsync(ImagingJobRow job, CancellationToken ct)
