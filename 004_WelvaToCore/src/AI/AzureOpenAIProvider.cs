@@ -47,11 +47,12 @@ public class AzureOpenAIProvider : IAIProvider
             req.Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json");
 
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            // Only this token enforces TimeoutSec; the client's own default timeout is left
-            // unchanged.
+            // Only this token enforces TimeoutSec; the client's own timeout is disabled so the
+            // configured timeout applies.
             cts.CancelAfter(TimeSpan.FromSeconds(_cfg.TimeoutSec));
 
             using var client = HttpClientFactory.CreateForAI(_settings);
+            client.Timeout = Timeout.InfiniteTimeSpan;
             var resp = await client.SendAsync(req, cts.Token);
             var body = await resp.Content.ReadAsStringAsync(ct);
 
