@@ -1005,7 +1005,7 @@ public class SettingsPage : Page
         SetSelectedProvider(_settings.AI.ProviderType);
         _txtAPIKey.Text  = _settings.AI.ApiKey;
         // Only the key length and the control's hash code are logged, never the key itself.
-        Log.Debug("API key loaded: {Len} chars, TextBox hash code: {Hash}", _settings.AI.ApiKey.Length, _txtAPIKey.GetHashCode());
+        Log.Debug("API key loaded: {Len} chars, TextBox hash code: {Hash}", _settings.AI.ApiKey?.Length ?? 0, _txtAPIKey.GetHashCode());
         _txtBaseUrl.Text = _settings.AI.BaseUrl;
         _txtModel.Text   = _settings.AI.Model;
         _chkWebSearch.IsChecked = _settings.AI.EnableWebSearch;
