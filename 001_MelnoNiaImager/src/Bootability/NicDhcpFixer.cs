@@ -74,14 +74,14 @@ internal sealed class NicDhcpFixer
                 // FileShare.None keeps anything else from changing the image while the hive is
                 // taken out and written back.
                 using var fs = new FileStream(vhdxPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-                using var dd = new DiscUtils.Vhdx.Disk(fs, Ownership.None);
-                using var ss = new SubStream(dd.Content, winPart.StartingOffset, winPart.Length);
-                using var fse = new NtfsFileSystem(ss);
+                using var disk = new DiscUtils.Vhdx.Disk(fs, Ownership.None);
+                using var ss = new SubStream(disk.Content, winPart.StartingOffset, winPart.Length);
+                using var ntfs = new NtfsFileSystem(ss);
 
-                if (!fse.FileExists(SystemHivePath))
+                if (!ntfs.FileExists(SystemHivePath))
                     return Fail($"SYSTEM-Hive nicht gefunden: {SystemHivePath}");
 
-                using (var src = fse.OpenFile(SystemHivePath, FileMode.Open, FileAccess.Read))
+                using (var src = ntfs.OpenFile(SystemHivePath, FileMode.Open, FileAccess.Read))
                 using (var dst = File.Create(tmpHive))
                     src.CopyTo(dst);
 
@@ -114,15 +114,15 @@ internal sealed class NicDhcpFixer
 
                         foreach (var guid in ifKey.GetSubKeyNames())
                         {
-                            using var nk = ifKey.OpenSubKey(guid, writable: true);
-                            if (nk == null) continue;
+                            using var nicKey = ifKey.OpenSubKey(guid, writable: true);
+                            if (nicKey == null) continue;
 
-                            nk.SetValue("EnableDHCP", 1, RegistryValueKind.DWord);
-                            nk.SetValue("IPAddress", new[] { "0.0.0.0" }, RegistryValueKind.MultiString);
-                            nk.SetValue("SubnetMask", new[] { "0.0.0.0" }, RegistryValueKind.MultiString);
-                            nk.DeleteValue("DefaultGateway", throwOnMissingValue: false);
-                            nk.DeleteValue("NameServer", throwOnMissingValue: false);
-                            nk.DeleteValue("DefaultGatewayMetric", throwOnMissingValue: false);
+                            nicKey.SetValue("EnableDHCP", 1, RegistryValueKind.DWord);
+                            nicKey.SetValue("IPAddress", new[] { "0.0.0.0" }, RegistryValueKind.MultiString);
+                            nicKey.SetValue("SubnetMask", new[] { "0.0.0.0" }, RegistryValueKind.MultiString);
+                            nicKey.DeleteValue("DefaultGateway", throwOnMissingValue: false);
+                            nicKey.DeleteValue("NameServer", throwOnMissingValue: false);
+                            nicKey.DeleteValue("DefaultGatewayMetric", throwOnMissingValue: false);
                             patched++;
                             _log.Information("NIC [{Cs}] {G}: DHCP aktiviert", cs, guid);
                         }
@@ -165,7 +165,7 @@ internal sealed class NicDhcpFixer
 
                 // SetLength first, because the patched hive can be shorter than the old one and
                 // leftover bytes would corrupt it.
-                using (var ds = fse.OpenFile(SystemHivePath, FileMode.Open, FileAccess.ReadWrite))
+                using (var ds = ntfs.OpenFile(SystemHivePath, FileMode.Open, FileAccess.ReadWrite))
                 {
                     ds.SetLength(modified.Length);
                     ds.Position = 0;

@@ -7,7 +7,7 @@ namespace MelnoNia.Imager.Cli;
 
 /// <summary>
 /// Handler fuer den Sub-Command <c>fixboot</c> im <c>--phase migrate</c>-Modus
-/// (V2K-100 / Phase 4a des Skripts).
+/// (Phase 4a).
 ///
 /// Liest den Disk-Layout, sucht die jungste VHDX im Workspace, ruft
 /// <see cref="BootabilityFixer.Fix"/> und danach <see cref="NicDhcpFixer.Fix"/> auf.
@@ -15,7 +15,7 @@ namespace MelnoNia.Imager.Cli;
 /// Voraussetzungen (vom Operator vorher zu erfuellen):
 /// <list type="number">
 ///   <item>Lokaler Admin (Pre-Flight prueft).</item>
-///   <item>Direkt vorher Phase P2 (skeleton) und Phase P3 (blockcopy)
+///   <item>Direkt vorher <c>skeleton</c> und <c>blockcopy</c>
 ///         ausgefuehrt mit derselben VHDX im Workspace.</item>
 /// </list>
 /// </summary>
@@ -86,7 +86,7 @@ public sealed class FixBootCommandHandler
                 "fixboot 4a OK: BCD-Store repariert in {Secs:F1} s",
                 fixResult.Value!.Duration.TotalSeconds);
 
-            // V2K-101 (4b): NIC-Konfiguration im Offline-OS auf DHCP setzen.
+            // 4b: NIC-Konfiguration im Offline-OS auf DHCP setzen.
             var nicFixer = new NicDhcpFixer();
             // Runs only after the BCD fix succeeded. A failure there returns before any NIC
             // change.

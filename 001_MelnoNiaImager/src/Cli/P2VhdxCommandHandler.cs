@@ -12,8 +12,8 @@ namespace MelnoNia.Imager.Cli;
 /// <summary>
 /// Handler fuer den Sub-Command <c>p2vhdx</c> im <c>--phase migrate</c>-Modus.
 ///
-/// V2K-110: orchestrierte End-to-End-Migration — kombiniert transparent
-/// Skeleton (P2) + VSS + Block-Copy + BootabilityFixer (P3) + NicDhcpFixer
+/// Orchestrierte End-to-End-Migration — kombiniert transparent
+/// Skeleton + VSS + Block-Copy + BootabilityFixer + NicDhcpFixer
 /// in einem einzigen Commandline-Aufruf.
 ///
 /// Ablauf:
@@ -128,7 +128,7 @@ public sealed class P2VhdxCommandHandler
                 stats.TotalBytesSparse / (1024.0 * 1024 * 1024),
                 stats.Duration.TotalSeconds);
 
-            // 5. BOOTABILITY-FIXER (P3) — nur fuer GPT-Disks. MBR-Disks
+            // 5. BOOTABILITY-FIXER — nur fuer GPT-Disks. MBR-Disks
             //    ueberspringen 4a.
             if (layout.Style == PartitionLayoutReader.PartitionStyle.Gpt)
             {
@@ -146,7 +146,7 @@ public sealed class P2VhdxCommandHandler
                     fixResult.Value!.Duration.TotalSeconds);
             }
 
-            // 6. NicDhcpFixer (V2K-101) — NIC-Konfiguration im Ziel-OS auf
+            // 6. NicDhcpFixer — NIC-Konfiguration im Ziel-OS auf
             //    DHCP stellen. Wird immer ausgefuehrt.
             log.Information("Phase 4b: NIC-Konfiguration auf DHCP stellen ...");
             var nicFixer = new NicDhcpFixer();

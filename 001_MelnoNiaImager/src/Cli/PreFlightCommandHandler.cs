@@ -6,7 +6,7 @@ namespace MelnoNia.Imager.Cli;
 
 /// <summary>
 /// Handler für den `preflight`-Subcommand.
-/// v1: einfacher unabhängiger Run (inkl. Elevation).
+/// Einfacher unabhängiger Run (inkl. Elevation).
 /// </summary>
 public sealed class PreFlightCommandHandler
 {

@@ -159,8 +159,7 @@ public sealed class PartitionLayoutReader
 
             // Parsing runs only after a successful call, so the header and PartitionCount come
             // from a buffer the driver has filled.
-            DiskLayout layout = ParseLayoutBuffer(buffer, diskNumber, diskSize);
-            return ImagerResult<DiskLayout>.Success(layout);
+            return ImagerResult<DiskLayout>.Success(ParseLayoutBuffer(buffer, diskNumber, diskSize));
         }
         finally
         {

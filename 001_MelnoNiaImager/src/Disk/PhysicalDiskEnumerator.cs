@@ -83,22 +83,22 @@ public sealed class PhysicalDiskEnumerator
     /// </summary>
     internal static uint GetBootDiskNumber()
     {
-        using var ld = new ManagementObjectSearcher(
+        using var osSearcher = new ManagementObjectSearcher(
             "SELECT SystemDrive FROM Win32_OperatingSystem");
 
         // SystemDrive ist z. B. "C:" ("X:" bei PE).
-        var systemDrive = ld.Get().Cast<ManagementObject>().First()["SystemDrive"].ToString()!;
+        var systemDrive = osSearcher.Get().Cast<ManagementObject>().First()["SystemDrive"].ToString()!;
 
         // The drive letter is spliced straight into the WQL text, so it must be a plain "C:" style
         // DeviceID.
-        using var @part = new ManagementObjectSearcher(
+        using var partitionSearcher = new ManagementObjectSearcher(
             $@"ASSOCIATORS OF {{Win32_LogicalDisk.DeviceID='{systemDrive}'}} " +
             $"WHERE AssocClass = Win32_LogicalDiskToPartition");
 
         // Only the first associated partition counts; if the system drive spans several, its disk
         // index alone decides.
-        var part0 = @part.Get().Cast<ManagementObject>().First();
-        return Convert.ToUInt32(part0["DiskIndex"]);
+        var firstPartition = partitionSearcher.Get().Cast<ManagementObject>().First();
+        return Convert.ToUInt32(firstPartition["DiskIndex"]);
     }
 
     /// <summary>

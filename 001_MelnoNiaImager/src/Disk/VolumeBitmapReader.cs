@@ -72,7 +72,7 @@ public sealed class VolumeBitmapReader
             NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE,
             IntPtr.Zero,
             NativeMethods.OPEN_EXISTING,
-            0x80u,
+            NativeMethods.FILE_ATTRIBUTE_NORMAL,
             IntPtr.Zero);
 
         if (handle.IsInvalid)

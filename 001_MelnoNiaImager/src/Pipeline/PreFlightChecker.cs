@@ -13,7 +13,7 @@ using Serilog;
 namespace MelnoNia.Imager.Pipeline;
 
 /// <summary>
-/// Phase 1: Pre-Flight-Checks (master-buch/04-imager.md, Abschnitt 3.1).
+/// Phase 1: Pre-Flight-Checks.
 /// Prueft Voraussetzungen bevor Snapshot + Image-Erstellung starten.
 /// </summary>
 public sealed class PreFlightChecker
@@ -115,7 +115,7 @@ public sealed class PreFlightChecker
             }
         }
 
-        // === 4b. Komplettes Disk-Inventar aller Disks (Kasten B vollstaendig) ===
+        // === 4b. Komplettes Disk-Inventar aller Disks ===
         // Non-fatal: bei Fehler Warning + leeres Layout, Imaging geht weiter.
         var inventoryResult = new PhysicalDiskEnumerator().Enumerate(bootDiskNumber);
         if (inventoryResult.IsSuccess)
@@ -183,7 +183,7 @@ public sealed class PreFlightChecker
             if (sc.Status == ServiceControllerStatus.Running)
                 return true;
 
-            // VSS ist auto-start by design (Abschnitt B.2) - versuche zu starten
+            // VSS ist auto-start by design - versuche zu starten
             if (sc.StartType != ServiceStartMode.Disabled)
             {
                 _log.Debug("Service {Name} nicht laufend ({State}), starte...", serviceName, sc.Status);
@@ -248,7 +248,7 @@ public sealed class PreFlightChecker
     /// Enumeriert alle Partitionen der Boot-Disk, fuer die Disk-Management-Layer eine
     /// Drive-Letter meldet (System/Boot-Volumes). Partitionen ohne Drive-Letter
     /// (System Reserved, EFI, MSR, Recovery) werden NICHT hier enumeriert - sie landen
-    /// im Disk-Inventar (Kasten B).
+    /// im Disk-Inventar.
     /// </summary>
     private IReadOnlyList<SourceVolumeInfo> EnumerateBootDiskVolumes(uint bootDiskNumber)
     {
@@ -257,10 +257,10 @@ public sealed class PreFlightChecker
         // Win32 Disk-Management: Wql-Queries auf Win32_DiskPartition + Win32_LogicalDisk
         try
         {
-            using var diskSearcher = new System.Management.ManagementObjectSearcher(
+            using var partitionSearcher = new System.Management.ManagementObjectSearcher(
                 "SELECT * FROM Win32_DiskPartition WHERE DiskIndex = " + bootDiskNumber);
 
-            foreach (System.Management.ManagementObject partition in diskSearcher.Get())
+            foreach (System.Management.ManagementObject partition in partitionSearcher.Get())
             {
                 var partitionNumber = Convert.ToUInt32(partition["Index"]);
 
@@ -300,7 +300,7 @@ public sealed class PreFlightChecker
                 {
                     // Partition ohne Drive-Letter: System Reserved / EFI / MSR / Recovery
                     // Diese Partitionen sind NICHT als Operator-Volume sichtbar, aber physisch vorhanden.
-                    // Imaging via PartitionLayout (DiskLayout-Erweiterung Kasten B).
+                    // Imaging via PartitionLayout.
                     _log.Debug("Partition {Index} auf Disk {Disk} ohne Drive-Letter (System Reserved / EFI / MSR / Recovery) - via PartitionLayoutReader enumeriert",
                         partitionNumber, bootDiskNumber);
                 }
@@ -369,8 +369,7 @@ public sealed class PreFlightChecker
             if (workspacePath.StartsWith(@"\\"))
             {
                 // UNC-Share - P/Invoke GetDiskFreeSpaceEx
-                var result = NativeMethods.GetDiskFreeSpaceEx(workspacePath, out _, out _, out var freeBytesAvail);
-                if (!result)
+                if (!NativeMethods.GetDiskFreeSpaceEx(workspacePath, out _, out _, out var freeBytesAvail))
                 {
                     _log.Warning("Konnte freien Platz auf UNC-Share {Path} nicht ermitteln", workspacePath);
                     // long.MaxValue makes the free-space comparison below always pass, so an
@@ -437,7 +436,7 @@ public sealed class PreFlightChecker
         long WorkspaceFreeBytes,
         long EstimatedVhdxBytes,
         string WorkspacePath,
-        // Boot-Disk + alle physischen Disks mit vollem Partitions-/Volume-Inventar (Kasten B)
+        // Boot-Disk + alle physischen Disks mit vollem Partitions-/Volume-Inventar
         DiskLayout Inventory);
 
     public sealed record SourceVolumeInfo(

@@ -133,8 +133,7 @@ internal static class GptBinaryWriter
 
         // Guid.ToByteArray gives the mixed-endian layout that GPT stores on disk, so no byte
         // swapping is needed.
-        var guidBytes = diskGuid.ToByteArray();
-        Buffer.BlockCopy(guidBytes, 0, buf, 56, 16);
+        Buffer.BlockCopy(diskGuid.ToByteArray(), 0, buf, 56, 16);
 
         WriteI64(buf, 72, partEntryLba);
         WriteU32(buf, 80, MaxPartitionEntries); // num entries

@@ -145,7 +145,7 @@ public sealed class VhdxSkeletonBuilder
             NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE,
             IntPtr.Zero,
             NativeMethods.OPEN_EXISTING,
-            0x80u,
+            NativeMethods.FILE_ATTRIBUTE_NORMAL,
             IntPtr.Zero);
 
         if (handle.IsInvalid)
