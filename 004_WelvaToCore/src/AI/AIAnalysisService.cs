@@ -718,7 +718,7 @@ public class AIAnalysisService
                 // The cap is checked before each item, so at most six entries come back. Because
                 // patterns are walked in list order, earlier patterns (PDF readers, Office,
                 // browsers) take the slots first.
-                if (result.Count >= 6) return result; // max 6
+                if (result.Count >= MaxThirdPartyProducts) return result;
                 // Entries without name or version are skipped because the prompt asks for
                 // advisories against the installed version.
                 if (string.IsNullOrEmpty(item.Version) || string.IsNullOrEmpty(item.Name)) continue;
@@ -738,8 +738,7 @@ public class AIAnalysisService
                     // Coverage is per pattern, not per vendor. "Microsoft Office" and "Office 16"
                     // can each contribute a different entry, and only the first item in software
                     // order matching a pattern is kept.
-                    var key = pattern; // first match per vendor wins
-                    if (covered.Add(key))
+                    if (covered.Add(pattern))
                         result.Add(item);
                 }
             }
@@ -812,8 +811,7 @@ public class AIAnalysisService
         // Without a predecessor the fallback is only the date plus disk usage.
         if (previous != null)
         {
-            var engine = new CompareEngine();
-            var diff = engine.Compare(previous, current);
+            var diff = new CompareEngine().Compare(previous, current);
 
             if (diff.AddedUpdates.Any())
                 parts.Add(diff.AddedUpdates.Count + (isEn ? " Windows Update(s) applied." : " Windows Update(s) eingespielt."));

@@ -10,7 +10,7 @@ public partial class AIProviderConfig
     /// This default must stay equal to DefaultMaxTokens, or new configs would differ from migrated
     /// ones.
     /// </summary>
-    public int MaxTokens { get; set; } = 4000; // Erhoeht um ausfuehrliche Diagnose-Labels aus Web-Search zuzulassen
+    public int MaxTokens { get; set; } = DefaultMaxTokens; // Erhoeht um ausfuehrliche Diagnose-Labels aus Web-Search zuzulassen
     public int TimeoutSec { get; set; } = 30;
 
     // WebSearch
@@ -18,6 +18,6 @@ public partial class AIProviderConfig
     /// <summary>
     /// Must stay equal to DefaultWebSearchMaxUses for the same reason.
     /// </summary>
-    public int WebSearchMaxUses { get; set; } = 14;
+    public int WebSearchMaxUses { get; set; } = DefaultWebSearchMaxUses;
     public List<string>? WebSearchAllowedDomains { get; set; }
 }

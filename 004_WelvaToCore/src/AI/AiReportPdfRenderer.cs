@@ -86,7 +86,7 @@ public static class AiReportPdfRenderer
         var parts = (text ?? "").Split("**");
         // An odd number of parts means every "**" has a partner. An even count means the last
         // marker is unmatched.
-        var oddMarkers = parts.Length % 2 == 1;
+        var markersPaired = parts.Length % 2 == 1;
         for (var i = 0; i < parts.Length; i++)
         {
             // Empty parts, as from "****" or a leading "**", are dropped, but they still advance
@@ -95,7 +95,7 @@ public static class AiReportPdfRenderer
             // Even indexes are always outside markers. An odd index is bold unless it is the last
             // part and the marker count is odd, e.g. "a**b" gives ["a","b"] and "b" stays normal,
             // while "a**b**c" gives three parts and "b" is bold.
-            var bold = i % 2 == 1 && (oddMarkers || i < parts.Length - 1);
+            var bold = i % 2 == 1 && (markersPaired || i < parts.Length - 1);
             output.Add((parts[i], bold));
         }
         return output;

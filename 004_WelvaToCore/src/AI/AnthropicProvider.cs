@@ -37,12 +37,10 @@ public class AnthropicProvider : IAIProvider
             req.Headers.Add("x-api-key",           _cfg.ApiKey);
             req.Headers.Add("anthropic-version",   "2023-06-01");
 
-            var modelName = ModelName;
-
             var payload = new Dictionary<string, object>
             {
-                ["model"]       = modelName,
-                ["max_tokens"]  = _cfg.MaxTokens > 0 ? _cfg.MaxTokens : 4000,
+                ["model"]       = ModelName,
+                ["max_tokens"]  = _cfg.MaxTokens > 0 ? _cfg.MaxTokens : AIProviderConfig.DefaultMaxTokens,
                 ["temperature"] = 0,
                 ["messages"]    = new[] { new { role = "user", content = prompt } },
             };

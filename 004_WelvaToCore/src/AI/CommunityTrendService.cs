@@ -10,14 +10,14 @@ using Serilog;
 namespace WelvaTo.Core.AI;
 
 /// <summary>
-/// Phase 2.3 - community trend source. After the analysis, check the live Citrix support forums for
+/// Community trend source. After the analysis, check the live Citrix support forums for
 /// threads of the last 6 months that are related to the detected component versions / OS.
 ///
 /// It is a TREND indicator, not a reliable factor: an RSS feed per forum is fetched live, topics are
 /// matched deterministically against keywords (no LLM involvement for the search - the feed is public,
 /// no login), and only topics created after the disk capture time (min. 6 months) are kept.
 /// Takes the 25 most recently updated topics, so "created in the period" is the meaningful selection.
-/// Graceful fallback (M8 pattern): feed unreachable or format changed -> section says "not available",
+/// Graceful fallback: feed unreachable or format changed -> section says "not available",
 /// analysis stays complete - never a crash.
 /// </summary>
 public sealed class CommunityTrendService
@@ -112,8 +112,7 @@ public sealed class CommunityTrendService
     /// <summary>VDA "2402.0.100.5" -> "2402" (first part, release line).</summary>
     public static string ReleaseLine(string version)
     {
-        var parts = version.Split('.');
-        return parts[0];
+        return version.Split('.')[0];
     }
 
     /// <summary>EVBENOR release line "7.22". A EVBENOR 20xx version (e.g. 2603.4.x) keeps the year part; otherwise map it to the product name first ("7.22.x" -> "EVBENOR 7.22" -> "7.22"), never the internal build ("22.1.x").</summary>

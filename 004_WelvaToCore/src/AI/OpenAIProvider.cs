@@ -54,7 +54,7 @@ namespace WelvaTo.Core.AI
 
                 // With MaxTokens 0 or below the base is 4000; a reasoning model then gets 16000 in
                 // total, and a configured 2000 becomes 14000.
-                int maxOut = _cfg.MaxTokens > 0 ? _cfg.MaxTokens : 4000;
+                int maxOut = _cfg.MaxTokens > 0 ? _cfg.MaxTokens : AIProviderConfig.DefaultMaxTokens;
                 // Reasoning models (gpt-5 / o-series) get extra output budget so the
                 // visible answer is not cut off.
                 if (IsReasoningModel) maxOut += 12000;

@@ -96,8 +96,7 @@ public static class EvbenorDataCache
         // Blocks on the async load, so callers should not run this on a thread with a
         // synchronization context that the load needs. A null Value is still cached as a
         // disconnected info, so it stays until an invalidate.
-        EvbenorConnectionInfo info = s.LoadConnectionInfoBundledAsync().GetAwaiter().GetResult().Value
+        return s.LoadConnectionInfoBundledAsync().GetAwaiter().GetResult().Value
             ?? new EvbenorConnectionInfo { IsDevMode = s.IsDevMode, IsEvbenorUnavailable = s.IsEvbenorUnavailable, IsConnected = false };
-        return info;
     }
 }

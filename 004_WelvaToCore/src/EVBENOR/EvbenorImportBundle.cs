@@ -28,10 +28,10 @@ public static class EvbenorImportBundle
     {
         // Each value goes into a single-quoted PowerShell literal, so embedded quotes are doubled;
         // otherwise a name like O'Brien would end the literal early and break the script.
-        string dn = EscapeSingleQuoted(diskName);
-        string sn = EscapeSingleQuoted(storeName);
-        string ss = EscapeSingleQuoted(siteName);
-        string ls = EscapeSingleQuoted(locatorServerName);
+        string escapedDisk = EscapeSingleQuoted(diskName);
+        string escapedStore = EscapeSingleQuoted(storeName);
+        string escapedSite = EscapeSingleQuoted(siteName);
+        string escapedLocatorServer = EscapeSingleQuoted(locatorServerName);
 
         // A write-cache failure exits with 0, so the import still counts as successful, but the
         // load-balancing step never runs and leaves no LB marker. The size and type are formatted
@@ -50,25 +50,25 @@ public static class EvbenorImportBundle
             // Manifest-Import: best effort, vor Import-EvbenorDisk.
             "try {\n" + manifestScript + "\n} catch { Write-Output ('MANIFEST_ERR:' + $_.Exception.Message) }\n" +
             "try {\n" +
-            "$site = '" + ss + "'\nif ([string]::IsNullOrEmpty($site)) { $site = [string](@(Get-EvbenorSite -ErrorAction SilentlyContinue))[0].SiteName }\nWrite-Output ('SITE:' + $site)\n" +
-            "$st = @(Get-EvbenorStore -StoreName '" + sn + "' -ErrorAction SilentlyContinue)\n" +
+            "$site = '" + escapedSite + "'\nif ([string]::IsNullOrEmpty($site)) { $site = [string](@(Get-EvbenorSite -ErrorAction SilentlyContinue))[0].SiteName }\nWrite-Output ('SITE:' + $site)\n" +
+            "$st = @(Get-EvbenorStore -StoreName '" + escapedStore + "' -ErrorAction SilentlyContinue)\n" +
             "if ($st.Count -eq 0) { Write-Output 'STORE_NOT_FOUND'; exit 1 }\n" +
             "$storeId = $st[0].StoreId\n" +
             "try {\n" +
-            "  Import-EvbenorDisk -ServerName $env:COMPUTERNAME -DiskLocatorName '" + dn + "' " +
+            "  Import-EvbenorDisk -ServerName $env:COMPUTERNAME -DiskLocatorName '" + escapedDisk + "' " +
             "-SiteName $site -StoreId $storeId" + (useVhdxFlag ? " -VHDX" : "") +
             " -SubnetAffinity 0 -ErrorAction Stop | Out-Null\n" +
             "  Write-Output 'IMPORT_OK'\n" +
             "} catch { Write-Output ('IMPORT_ERR:' + $_.Exception.Message); exit 1 }\n" +
-            "$loc = @(Get-EvbenorDiskLocator -DiskLocatorName '" + dn + "' -SiteName $site " +
-            "-StoreName '" + sn + "' -ErrorAction SilentlyContinue)\n" +
+            "$loc = @(Get-EvbenorDiskLocator -DiskLocatorName '" + escapedDisk + "' -SiteName $site " +
+            "-StoreName '" + escapedStore + "' -ErrorAction SilentlyContinue)\n" +
             "if ($loc.Count -eq 0) { Write-Output 'LOCATOR_EMPTY'; exit 0 }\n" +
             "$locId = $loc[0].DiskLocatorId\n" +
             "Write-Output ('LOCATOR:' + $locId)\n" +
             wcBlock +
             "try {\n" +
             "  $o = Get-EvbenorDiskLocator -DiskLocatorId $locId -Fields ServerName\n" +
-            "  $o.ServerName = '" + ls + "'\n" +
+            "  $o.ServerName = '" + escapedLocatorServer + "'\n" +
             "  Set-EvbenorDiskLocator $o -ErrorAction Stop | Out-Null\n" +
             "  Write-Output 'LB_OK'\n" +
             "} catch { Write-Output ('LB_ERR:' + $_.Exception.Message) }\n" +

@@ -165,7 +165,7 @@ public sealed class SyncLegScheduler
         // it or hand it to the Releaser.
         try
         {
-            var routePolls = 0;
+            var gatePolls = 0;
             while (true)
             {
                 ct.ThrowIfCancellationRequested();
@@ -182,7 +182,7 @@ public sealed class SyncLegScheduler
                     ReserveStreamsUnconditionally(src, tgt);
                     break;
                 }
-                if ((routePolls++ % 4) == 0)
+                if ((gatePolls++ % 4) == 0)
                     heartbeat?.Invoke(imagingBlocks ? SyncWait.ImagingWrite : SyncWait.VolumeBusy);
                 await Task.Delay(PollInterval, ct);
             }

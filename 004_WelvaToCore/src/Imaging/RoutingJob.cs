@@ -1,7 +1,7 @@
 namespace WelvaTo.Core.Imaging;
 
 /// <summary>
-/// Minimale Ansicht auf einen Target-Job, wie ihn RoundRobinRouter sieht:
+/// Minimale Ansicht auf einen Target-Job, wie ihn ImagingRouter sieht:
 /// nur sortQueue-Index + Sync-Marker, ohne Target-Objekt-Referenzen — reine
 /// Routing-Mathematik soll isoliert testbar sein.
 /// WeightBytes: VHD-Groesse in Bytes; 0 = unbekannt.
@@ -9,7 +9,7 @@ namespace WelvaTo.Core.Imaging;
 public sealed record RoutingJob(int Index, bool IsSync, long WeightBytes = 0);
 
 /// <summary>
-/// Eine Routing-Entscheidung aus RoundRobinRouter.TryRoute: liefert KEINE
+/// Eine Routing-Entscheidung aus ImagingRouter.PickOne: liefert KEINE
 /// Target-Objekt-Referenz, sondern (TargetServer, IsHost, SlotOnTarget).
 /// </summary>
 public sealed record RoutingPick(string TargetServer, bool IsHost, int SlotOnTarget);

@@ -72,12 +72,12 @@ public sealed class VolumeBatchBudget
             {
                 _budgets[volumeKey] = current with { Poisoned = true };
                 // Example: start 100 GB, remaining 30 GB, gives 70 GB already consumed.
-                var errOverrun = (current.StartBudget - current.Remaining);
+                var consumedBytes = (current.StartBudget - current.Remaining);
                 return new ConsumeResult(
                     Success: false,
                     RemainingBudget: 0,
                     NeededBytes: neededBytes,
-                    ConsumedBytes: errOverrun,
+                    ConsumedBytes: consumedBytes,
                     FreeBudget: current.Remaining);
             }
             var next = current with { Remaining = current.Remaining - neededBytes };

@@ -19,7 +19,7 @@ public static class LogPdfRenderer
     private enum Sev { Info, Ok, Action, Warn, Error }
 
     // substring rules, most severe first; EN + DE, case-sensitive (ordinal). First match wins.
-    private static readonly (string N, Sev S)[] Rules = new[]
+    private static readonly (string Token, Sev Severity)[] Rules = new[]
     {
         ("FEHLER", Sev.Error), ("Fehler", Sev.Error), ("fehlgeschlagen", Sev.Error), ("nicht erreichbar", Sev.Error),
         ("blockiert", Sev.Error), ("Blocked", Sev.Error), ("blocked", Sev.Error), ("failed", Sev.Error),
@@ -45,8 +45,8 @@ public static class LogPdfRenderer
     {
         // Rule order decides the outcome: "Imaging failed, reboot required" matches "failed" first
         // and is Error. Plain "OK" also matches inside words such as "TOKEN".
-        foreach (var (n, s) in Rules)
-            if (msg.IndexOf(n, StringComparison.Ordinal) >= 0) return s;
+        foreach (var (token, severity) in Rules)
+            if (msg.IndexOf(token, StringComparison.Ordinal) >= 0) return severity;
         // Lines matching no rule get PageBg as bar colour, so the accent bar is invisible.
         return Sev.Info;
     }

@@ -57,7 +57,7 @@ public static class FeedbackTls
             ServerCertificateSelectionCallback = (_, host) => certSelector(host!)
                 ?? throw new AuthenticationException($"No per-job feedback certificate for SNI '{host}'"),
             ClientCertificateRequired = false,
-            EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
+            EnabledSslProtocols = Protocols,
         };
         // Cancellation through ct aborts the handshake, and the exception passes to the caller.
         await ssl.AuthenticateAsServerAsync(opts, ct);
@@ -78,7 +78,7 @@ public static class FeedbackTls
         var opts = new SslClientAuthenticationOptions
         {
             TargetHost = targetHost,
-            EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
+            EnabledSslProtocols = Protocols,
         };
         await ssl.AuthenticateAsClientAsync(opts, ct);
     }

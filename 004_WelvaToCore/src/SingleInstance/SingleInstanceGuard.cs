@@ -97,8 +97,7 @@ public sealed class SingleInstanceGuard : IDisposable
         try
         {
             if (!File.Exists(_lockFile)) return null;
-            var raw = File.ReadAllText(_lockFile);
-            return TryParseHolderInfo(raw);
+            return TryParseHolderInfo(File.ReadAllText(_lockFile));
         }
         catch { return null; }
     }

@@ -51,8 +51,8 @@ public class SnapshotRepository
         {
             // LoadAsync only uses this path to swap the extension back to .snapshot, so the
             // replaced name never has to exist on disk.
-            var vhdx = file.Replace(".snapshot", ".vhd");
-            var snap = await LoadAsync(vhdx);
+            var vDiskPath = file.Replace(".snapshot", ".vhd");
+            var snap = await LoadAsync(vDiskPath);
             if (snap != null) snapshots.Add(snap);
         }
         return snapshots.OrderByDescending(s => s.CreatedAt).ToList();

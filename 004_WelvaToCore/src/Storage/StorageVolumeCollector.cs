@@ -30,7 +30,7 @@ public static class StorageVolumeCollector
 
         // Servers that are unknown or marked unreachable are reported offline with no volumes, and
         // no WMI call is made.
-        if (!reachability.TryGetValue(fqdn, out var canWmi) || !canWmi)
+        if (!reachability.TryGetValue(fqdn, out var isReachable) || !isReachable)
             return new EvbenorServerCapacity(fqdn, shortName.ToUpperInvariant(), false, Array.Empty<EvbenorVolumeCapacity>());
 
         try
@@ -63,7 +63,7 @@ public static class StorageVolumeCollector
 
         // DeviceID is looked up case-insensitively to match store paths such as "f:\vdisks".
         var driveMap = new Dictionary<string, (long Total, long Free)>(StringComparer.OrdinalIgnoreCase);
-        foreach (ManagementObject obj in searcher.Get().Cast<ManagementObject>())
+        foreach (ManagementObject obj in searcher.Get())
         {
             var deviceId = obj["DeviceID"]?.ToString() ?? "";
             // A missing Size or FreeSpace is read as 0, which gives that drive a fill level of -1.
@@ -117,7 +117,7 @@ public static class StorageVolumeCollector
         var uncPath = ResolveUncPath(store, shortServerName);
         long used = 0;
         int disks = 0;
-        var includeOrphans = false;
+        var listingSucceeded = false;
         var dirFilenames = new List<string>();
 
         if (!string.IsNullOrEmpty(uncPath))
@@ -140,7 +140,7 @@ public static class StorageVolumeCollector
                 }
                 // Only set once the whole listing succeeded, so a failed listing tells the orphan
                 // deletion step not to include orphans.
-                includeOrphans = true;
+                listingSucceeded = true;
             }
             catch (Exception ex)
             {
@@ -148,7 +148,7 @@ public static class StorageVolumeCollector
             }
 
             var orphans = OrphanCleanup.FindOrphans(dirFilenames);
-            OrphanCleaner.DeleteOrphans(uncPath, orphans, includeOrphans, false);
+            OrphanCleaner.DeleteOrphans(uncPath, orphans, listingSucceeded, false);
         }
 
         return new EvbenorStoreCapacity(store.StoreName, store.Path, disks, used);
