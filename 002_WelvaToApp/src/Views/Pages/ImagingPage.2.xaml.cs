@@ -34,7 +34,7 @@ public sealed partial class ImagingPage : Page
     {
         // A zero or negative size gives no basis for scaling, so the lower bound is used directly.
         if (usedBytes <= 0)
-            return StoreImportWaitTimeoutMinutes;
+            return MinDoneTimeoutMinutes;
 
         // Link speeds other than 1 and 25 Gbps fall back to the middle throughput figure of 53
         // MB/s.
@@ -47,9 +47,9 @@ public sealed partial class ImagingPage : Page
 
         // Three times the raw transfer time plus a 30-minute base. Example: 100 GiB at 53 MB/s is
         // 102,400 / 53 / 60 ≈ 32.2 min, × 3 = 96.6, + 30 = 126.6, rounded up to 127, which the
-        // clamp keeps between StoreImportWaitTimeoutMinutes and 480.
+        // clamp keeps between MinDoneTimeoutMinutes and 480.
         double minutes = usedBytes / 1_048_576.0 / mbPerSecond / 60.0 * 3.0 + 30.0;
-        return Math.Clamp((int)Math.Ceiling(minutes), StoreImportWaitTimeoutMinutes, 480);
+        return Math.Clamp((int)Math.Ceiling(minutes), MinDoneTimeoutMinutes, 480);
     }
 
     /// <summary>
@@ -839,8 +839,8 @@ public sealed partial class ImagingPage : Page
         };
         row.Background = sev switch
         {
-            LogSev.Error => new SolidColorBrush(Color.FromArgb(20, 225, 87, 89)),
-            LogSev.Warn => new SolidColorBrush(Color.FromArgb(18, 240, 228, 66)),
+            LogSev.Error => WelvaTo.App.Views.Controls.LogPalette.ErrorRowBg,
+            LogSev.Warn => WelvaTo.App.Views.Controls.LogPalette.WarnRowBg,
             _ => Brushes.Transparent,
         };
         // The Tag is read by UpdateActivityPulse to find the icon to animate.

@@ -289,7 +289,7 @@ public sealed partial class ImagingPage : Page
         string shortName = ShortHostname(target);
         // The device name is passed through EscapePs because it is spliced into a single-quoted
         // PowerShell string.
-        string all = await RunPowerShellAndGetOutputAsync(
+        string probeOutput = await RunPowerShellAndGetOutputAsync(
             "Add-PSSnapin Citrix.EVBENOR.Snapin -ErrorAction SilentlyContinue;" +
             $"$d = Get-EvbenorDevice -DeviceName '{EscapePs(shortName)}' -ErrorAction SilentlyContinue;" +
             "if ($d -and (-not [string]::IsNullOrEmpty($d.ServerName))) {" +
@@ -299,11 +299,11 @@ public sealed partial class ImagingPage : Page
         // The probe prints either "STREAMING:<server>:<disk>" or "NOT_STREAMING"; anything else,
         // including empty output from a failed call, counts as not streaming and lets imaging
         // continue.
-        if (all.TrimStart().StartsWith("STREAMING:", StringComparison.OrdinalIgnoreCase))
+        if (probeOutput.TrimStart().StartsWith("STREAMING:", StringComparison.OrdinalIgnoreCase))
         {
             // Substring(10) drops the "STREAMING:" prefix. The split is on ':' so a disk file name
             // or server name that itself contains a colon is cut short at that colon.
-            var parts = all.Trim().Substring(10).Split(':');
+            var parts = probeOutput.Trim().Substring(10).Split(':');
             string serverFqdn = parts.Length > 0 ? parts[0] : "?";
             string diskFileName = parts.Length > 1 ? parts[1] : "?";
             return string.Format(L.Get("Log_MtIsStreaming"), shortName, diskFileName, serverFqdn);

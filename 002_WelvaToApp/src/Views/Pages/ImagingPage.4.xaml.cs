@@ -37,7 +37,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
     {
         // Start time of the whole job. It feeds the mail duration, the history entry and the
         // failure mail, so it is taken before any check can return.
-        var mailStart = DateTime.UtcNow;
+        var jobStart = DateTime.UtcNow;
 
         var target     = job.TargetFqdn;
         // All remote calls (WinRM, scheduled task, cleanup) use the resolved name. The raw FQDN is
@@ -412,13 +412,12 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         }
                         else
                         {
-                            var drive = new DriveInfo(driveLetter);
-                            var freeBytes = drive.AvailableFreeSpace;
+                            var freeBytes = new DriveInfo(driveLetter).AvailableFreeSpace;
                             var (capacityOk, avail, needed, _) = EvbenorService.EvaluateStoreCapacity(estimatedUsedBytes, freeBytes);
                             var availGb = avail.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
-                            // Display only. This figure is avail divided by 1.35, e.g. 135.0 GB
+                            // Display only. This figure is avail divided by VhdxOverheadFactor, e.g. 135.0 GB
                             // available shows as 100.0.
-                            var neededGb = (avail / 1.35).ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
+                            var neededGb = (avail / StoreReservationLedger.VhdxOverheadFactor).ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                             var usedGb = needed.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
                             if (!capacityOk)
                             {
@@ -433,10 +432,10 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             }
                         }
                     }
-                    catch (Exception esx)
+                    catch (Exception capacityEx)
                     {
-                        Log($"[{target}] " + string.Format(L.Get("Log_CapacityCheckFailed"), esx.Message));
-                        Serilog.Log.Warning(esx, "[{Target}] Store capacity check failed", target);
+                        Log($"[{target}] " + string.Format(L.Get("Log_CapacityCheckFailed"), capacityEx.Message));
+                        Serilog.Log.Warning(capacityEx, "[{Target}] Store capacity check failed", target);
                     }
                 }
 
@@ -620,17 +619,17 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
 
                 // The MT admin share can be a few seconds late right after the reboot even with WinRM
                 // already answering. Retry within the readiness window while the failure is transient.
-                var winRmError = "";
+                var mtConnectError = "";
                 var connectAttempt = 0;
                 while (true)
                 {
                     connectAttempt++;
                     // Without a reboot there is no deadline, and the first failed attempt ends the loop.
-                    mtConnection = SmbConnection.TryConnect(uncRoot, _settings.ImagingUser, _settings.ImagingPassword, out winRmError, localDomain);
+                    mtConnection = SmbConnection.TryConnect(uncRoot, _settings.ImagingUser, _settings.ImagingPassword, out mtConnectError, localDomain);
                     // Success, or a null connection without an error, ends the loop. Only a
                     // transient error with time left in the window is retried.
-                    if (mtConnection != null || string.IsNullOrEmpty(winRmError)) break;
-                    if (!SmbConnection.IsTransientConnectError(winRmError) || rebootDeadline == null || ct.IsCancellationRequested) break;
+                    if (mtConnection != null || string.IsNullOrEmpty(mtConnectError)) break;
+                    if (!SmbConnection.IsTransientConnectError(mtConnectError) || rebootDeadline == null || ct.IsCancellationRequested) break;
                     // Remaining budget is clamped at 0. Each wait is at most 15 s, e.g. 40 s left
                     // gives waits of 15, 15 and 10.
                     var retryMs = (int)Math.Max(0d, (rebootDeadline.Value - DateTime.UtcNow).TotalMilliseconds);
@@ -638,9 +637,9 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
 
                     if (connectAttempt == 1)
                         Serilog.Log.Warning("[{Target}] MT SMB connect failed after reboot, retrying within readiness budget: {Error}",
-                            target, winRmError);
+                            target, mtConnectError);
                     else
-                        Serilog.Log.Debug("[{Target}] MT SMB connect attempt {N} failed: {Error}", target, connectAttempt, winRmError);
+                        Serilog.Log.Debug("[{Target}] MT SMB connect attempt {N} failed: {Error}", target, connectAttempt, mtConnectError);
 
                     // The user log gets a line on attempts 1, 5, 9 and so on. Every attempt is
                     // logged at debug level.
@@ -653,28 +652,28 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     if (connectAttempt % 4 != 0)
                         continue;
 
-                    var (procOk, _, verifOut) = await ProbeWinRmAndBootTimeAsync(resolvedTarget, ct);
-                    if (procOk && verifOut.Length > 0)
+                    var (probeOk, _, probedBootTime) = await ProbeWinRmAndBootTimeAsync(resolvedTarget, ct);
+                    if (probeOk && probedBootTime.Length > 0)
                     {
                         if (verifiedBootTime.Length == 0)
                         {
-                            verifiedBootTime = verifOut;
+                            verifiedBootTime = probedBootTime;
                         }
-                        else if (RebootHelper.IsRebootVerified(verifiedBootTime, verifOut))
+                        else if (RebootHelper.IsRebootVerified(verifiedBootTime, probedBootTime))
                         {
-                            verifiedBootTime = verifOut;
+                            verifiedBootTime = probedBootTime;
                             Log($"[{target}] " + string.Format(L.Get("Log_SecondRebootDetected"), resolvedName));
                             Serilog.Log.Information("[{Target}] Second reboot detected during MT connect (boot time changed again)", target);
                         }
                     }
                 }
 
-                if (mtConnection == null && !string.IsNullOrEmpty(winRmError))
+                if (mtConnection == null && !string.IsNullOrEmpty(mtConnectError))
                 {
                     // A cancel during retries ends quietly, without an error status.
                     if (ct.IsCancellationRequested) return;
                     Log($"[{target}] " + string.Format(L.Get("Log_ConnectionFailed"), resolvedName));
-                    Serilog.Log.Warning("[{Target}] MT SMB error after {N} attempt(s): {Error}", target, connectAttempt, winRmError);
+                    Serilog.Log.Warning("[{Target}] MT SMB error after {N} attempt(s): {Error}", target, connectAttempt, mtConnectError);
                     job.SetStatus(L.Get("Imaging_Status_MtConnError"), PageStyles.Error);
                     return;
                 }
@@ -752,11 +751,11 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
 
                 // The agent is given the store user when one is configured, and the imaging user
                 // otherwise.
-                var writeEvbenorAcc = !string.IsNullOrWhiteSpace(_settings.EvbenorStoreUser);
-                var scriptUserQual = writeEvbenorAcc
+                var useStoreUser = !string.IsNullOrWhiteSpace(_settings.EvbenorStoreUser);
+                var scriptUserQual = useStoreUser
                     ? SmbConnection.BuildWNetUser(localDomain, storeUser)
                     : SmbConnection.BuildWNetUser(localDomain, _settings.ImagingUser);
-                var scriptUserPass = writeEvbenorAcc ? storePass : _settings.ImagingPassword;
+                var scriptUserPass = useStoreUser ? storePass : _settings.ImagingPassword;
 
                 var userB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(scriptUserQual));
                 // These are sent to the agent only through the listener registration below, never
@@ -764,7 +763,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 var passB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(scriptUserPass));
                 // The script credentials travel to the agent over the TLS feedback channel.
                 Serilog.Log.Debug("[{Target}] Credential via TLS channel ({Kind})", target,
-                    writeEvbenorAcc ? "T1-EvbenorStoreUser" : "T2-ImagingUser");
+                    useStoreUser ? "T1-EvbenorStoreUser" : "T2-ImagingUser");
 
                 job.SetStatus(L.Get("Imaging_Status_Starting"), PageStyles.Primary);
 
@@ -981,8 +980,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 // min, counts as an agent that will not call back.
                 while (agentWait.Elapsed < agentWaitMax && !ct.IsCancellationRequested)
                 {
-                    var progress = Task.WhenAny(connectedTcs.Task, Task.Delay(TimeSpan.FromSeconds(30), ct));
-                    if (await progress == connectedTcs.Task) { secureContactReceived = true; break; }
+                    if (await Task.WhenAny(connectedTcs.Task, Task.Delay(TimeSpan.FromSeconds(30), ct)) == connectedTcs.Task) { secureContactReceived = true; break; }
                     if (ct.IsCancellationRequested) break;
 
                     var remoteState = await QueryScheduledTaskStateAsync(resolvedTarget, agentName, ct);
@@ -1098,7 +1096,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     {
                         job.SetStatus(L.Get("Imaging_Status_Syncing"), PageStyles.Primary);
                         Log($"[{target}] " + L.Get("Log_SyncAccount"));
-                        var (syncUser, syncPin) = _settings.GetStoreCredentials();
+                        var (syncUser, syncPwd) = _settings.GetStoreCredentials();
 
                         // Rate for ETA estimation
                         int speedRate = _settings.NetworkSpeedGbps switch { 1 => 40, 25 => 90, _ => 70 };
@@ -1113,7 +1111,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         {
                             var pullRes = await _evbenor.PullVDiskToHostAsync(diskName, storeName, imagingEvbenor, srcDir,
                                 nodeEstimateSeconds, MakeSyncProgress(job, target), SyncFileSet.Vhdx,
-                                syncUser, syncPin, _settings.ReplicaVerify,
+                                syncUser, syncPwd, _settings.ReplicaVerify,
                                 msg => job.SetStatus($"[{target}] {msg}"),
                                 () => job.RecordProgress(),
                                 farmCache, ct: ct);
@@ -1130,13 +1128,13 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         // fan-out.
                         var syncRes = await _evbenor.SyncDiskToAllServersAsync(
                             diskName, storeName, siteName, Environment.MachineName,
-                            syncUser, syncPin, _settings.SmbFirewallRule,
+                            syncUser, syncPwd, _settings.SmbFirewallRule,
                             MakeSyncProgress(job, target), _settings.NetworkSpeedGbps, SyncFileSet.Vhdx,
                             excludeServers: remoteImagingEvbenor ? new[] { imagingEvbenor } : null, farmCache, ct: ct);
                         syncReport = syncRes.Value;
                         // Drops the sync credential references right after the call.
                         syncUser = null!;        // share password survives only as short-lived locals
-                        syncPin  = null!;
+                        syncPwd  = null!;
                     }
 
                     var srcDisk = Path.Combine(storePath, $"{diskName}.vhdx");
@@ -1187,12 +1185,12 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
 
                         if (job.SyncToAllServers && !job.StoreIsSharedUnc)
                         {
-                            var (reSyncUser, reSyncPin) = _settings.GetStoreCredentials();
+                            var (reSyncUser, reSyncPwd) = _settings.GetStoreCredentials();
                             // A second pass with the Post file set runs after the import. Its
                             // report is merged with the pre-import report for the mail.
                             var reSyncRes = await _evbenor.SyncDiskToAllServersAsync(
                                 diskName, storeName, siteName, Environment.MachineName,
-                                reSyncUser, reSyncPin, _settings.SmbFirewallRule,
+                                reSyncUser, reSyncPwd, _settings.SmbFirewallRule,
                                 MakeSyncProgress(job, target), _settings.NetworkSpeedGbps, SyncFileSet.Pvp,
                                 excludeServers: null, farmCache, ct: ct);
                             var mergedReport = MergeSyncReports(syncReport, reSyncRes.Value);
@@ -1260,17 +1258,16 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                             if (gateOk && _settings.ReplicaVerify && !ct.IsCancellationRequested)
                             {
                                 job.SetStatus(L.Get("Imaging_Status_VerifyingReplicas"), PageStyles.Primary);
-                                var (verifyUser, verifyPin) = _settings.GetStoreCredentials();
+                                var (verifyUser, verifyPwd) = _settings.GetStoreCredentials();
                                 var verifyReport = await _evbenor.VerifyReplicasAsync(
-                                    diskName, storeName, verifyUser, verifyPin, job.ImagingTargetEvbenor,
+                                    diskName, storeName, verifyUser, verifyPwd, job.ImagingTargetEvbenor,
                                     msg => job.SetStatus($"[{target}] {msg}"), farmCache, ct);
                                 if (verifyReport.HasFailures)
                                 {
                                     mailSyncFailed = true;
-                                    var verifyNote = string.IsNullOrEmpty(mailSyncInfo)
+                                    mailSyncInfo = string.IsNullOrEmpty(mailSyncInfo)
                                         ? verifyReport.Summary
                                         : $"{mailSyncInfo} | {verifyReport.Summary}";
-                                    mailSyncInfo = verifyNote;
                                 }
                             }
                         }
@@ -1301,8 +1298,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     imagingOk = true;
                     UpsertSavedTarget(target, job.HostName, storeName);
 
-                    var duration = DateTime.UtcNow - mailStart;
-                    var durationStr = FormatMailDuration(duration.TotalMinutes);
+                    var durationStr = FormatMailDuration((DateTime.UtcNow - jobStart).TotalMinutes);
                     var settings = SettingsManager.Load();
 
                     Serilog.Log.Debug("[{Target}] Email check: Enabled={Enabled} Host='{Host}' Port={Port} From='{From}' To='{To}'",
@@ -1385,7 +1381,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                         imagingOk = true;
                         job.SetStatus(failStatusText ?? L.Get("Imaging_Status_Error"), PageStyles.Error);
                         Log($"[{target}] " + L.Get("Log_ImagingFailed"));
-                        await SendImagingFailureMailAsync(target, diskName, mailStart);
+                        await SendImagingFailureMailAsync(target, diskName, jobStart);
                     }
                 }
             }
@@ -1401,7 +1397,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                 imagingOk = true;
                 job.SetStatus(L.Get("Imaging_Status_Error"), PageStyles.Error);
                 Log($"[{target}] " + string.Format(L.Get("Log_UnhandledError"), ex.Message));
-                await SendImagingFailureMailAsync(target, diskName, mailStart);
+                await SendImagingFailureMailAsync(target, diskName, jobStart);
             }
         }
         finally
@@ -1409,7 +1405,7 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
             // This catches only paths where no outcome was reported. Cancels never send a failure
             // mail.
             if (!imagingOk && !ct.IsCancellationRequested)
-                await SendImagingFailureMailAsync(target, diskName, mailStart);
+                await SendImagingFailureMailAsync(target, diskName, jobStart);
 
             Serilog.Log.Debug("[{Target}] Farm run cache: {Stats}", target, farmCache.Stats);
 
@@ -1429,11 +1425,11 @@ public sealed partial class ImagingPage : System.Windows.Controls.Page
                     TargetFqdn     = target,
                     StoreName      = storeName,
                     SiteName       = siteName,
-                    StartedAt      = mailStart,
+                    StartedAt      = jobStart,
                     FinishedAt     = DateTime.UtcNow,
                     Success        = tcpSuccess,
                     ErrorMessage   = tcpSuccess ? "" : "Siehe Log",
-                    DurationMinutes = (DateTime.UtcNow - mailStart).TotalMinutes,
+                    DurationMinutes = (DateTime.UtcNow - jobStart).TotalMinutes,
                     LogText        = GetCurrentLog(diskName, target),
                 };
                 store.Add(entry);

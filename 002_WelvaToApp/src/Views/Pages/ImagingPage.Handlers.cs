@@ -363,12 +363,12 @@ namespace WelvaTo.App.Views.Pages
                     listenerOk = await EnsureFeedbackListenerAsync();
 
                     // Volume batch budget: begin tracking free space of the store's volume
-                    var singleBudgetErr = TryBeginVolumeBudget(job.Store);
+                    var budgetVolumeKey = TryBeginVolumeBudget(job.Store);
                     // A non-null return is the volume key whose budget was begun; it is kept so
                     // the finally block ends exactly that batch budget.
-                    if (singleBudgetErr != null)
+                    if (budgetVolumeKey != null)
                     {
-                        singleVolumeKey = singleBudgetErr;
+                        singleVolumeKey = budgetVolumeKey;
                         singleBudgetSet = true;
                     }
                 });
@@ -667,8 +667,6 @@ namespace WelvaTo.App.Views.Pages
             }
 
             List<string> remotes;
-            string user;
-            string pwd;
             try
             {
                     var fi = await Task.Run(() => EvbenorDataCache.Get(false));
@@ -688,9 +686,7 @@ namespace WelvaTo.App.Views.Pages
                 return true;
             }
 
-            var (u, p) = _settings.GetStoreCredentials();
-            user = u;
-            pwd = p;
+            var (user, pwd) = _settings.GetStoreCredentials();
             var targetStoreName = job.Store?.StoreName ?? "";
 
             var placeFarmCache = _evbenor.CreateFarmCache();

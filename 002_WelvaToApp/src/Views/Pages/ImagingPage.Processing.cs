@@ -647,11 +647,11 @@ namespace WelvaTo.App.Views.Pages
             Serilog.Log.Information("[{Target}] Reboot triggered (forced={Forced}, shutdownRc={Rc})", target, forced, shutdownRc.Length > 0 ? shutdownRc : "?");
 
             // Give the machine time to actually start going down before we start polling.
-            int rebootWaitMs = _settings.RebootTimeSec > 0 ? _settings.RebootTimeSec : 120;
-            Log($"[{target}] {string.Format(L.Get("Log_WaitingForReboot"), rebootWaitMs)}");
+            int rebootWaitSec = _settings.RebootTimeSec > 0 ? _settings.RebootTimeSec : 120;
+            Log($"[{target}] {string.Format(L.Get("Log_WaitingForReboot"), rebootWaitSec)}");
             // Cancel during this delay throws OperationCanceledException to the caller instead of
             // returning false; the same holds for the 10 s poll delay below.
-            await Task.Delay(rebootWaitMs * 1000, ct);
+            await Task.Delay(rebootWaitSec * 1000, ct);
 
             DateTime pollStart = DateTime.UtcNow;
             DateTime deadline = RebootHelper.ComputeRebootDeadline(pollStart, _settings.RebootReadinessTimeoutSec);

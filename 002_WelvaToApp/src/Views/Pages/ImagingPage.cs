@@ -33,7 +33,7 @@ public sealed partial class ImagingPage : Page
     // Lead before a predecessor's estimated end at which the next slot on the same EVBENOR may start.
     private const int StaggerLeadMinutes = 10;
     // Lower bound of the wait for the agent's result.
-    private const int StoreImportWaitTimeoutMinutes = 120;
+    private const int MinDoneTimeoutMinutes = 120;
     private const int MaxVisibleLogRows = LogRenderer.MaxRows;
 
     private AppSettings _settings;
@@ -297,7 +297,7 @@ public sealed partial class ImagingPage : Page
     {
         // The server list and device counts are fetched in parallel; the null cache means no
         // shared farm cache is used.
-        var serversTask = _evbenor.GetServerNamesAsync((EvbenorFarmCache?)null);
+        var serversTask = _evbenor.GetServerNamesAsync(farmCache: null);
         var devicesTask = _evbenor.GetActiveDeviceCountsAsync();
         await Task.WhenAll(serversTask, devicesTask);
         var servers = serversTask.Result;

@@ -621,9 +621,8 @@ public sealed partial class ImagingPage : Page
             Serilog.Log.Warning("SMB-Regel-IPs: EVBENOR-Server-Liste nicht ermittelbar, Regel deckt nur den lokalen Host ab: {Msg}", ex.Message);
         }
 
-        var remoteFiltered = RemoteAddressFilter.Filter(ipSet);
         // Reserved/internal addresses never reach the firewall script.
-        return (ipSet, remoteFiltered);
+        return (ipSet, RemoteAddressFilter.Filter(ipSet));
     }
 
     /// <summary>SMB readiness of a EVBENOR-reachable target per the firewall-rule mode.
@@ -633,16 +632,16 @@ public sealed partial class ImagingPage : Page
         string fqdn, string ipv4, CancellationToken ct = default)
     {
         var r = new ReachabilityChecker();
-        (bool Tftp, bool SmbWinRm, bool Smb445) creds = await r.CheckReadinessAsync(fqdn, ipv4, ct);
+        var readiness = await r.CheckReadinessAsync(fqdn, ipv4, ct);
 
-        // Tuple fields are checked in order: the SmbWinRm flag means ready, a false Smb445 flag
+        // Tuple fields are checked in order: the Ready flag means ready, a false Responding flag
         // means offline, and everything else goes to the rule-mode handling below.
-        if (creds.SmbWinRm)
+        if (readiness.Ready)
         {
             return (true, false, null, HelpTopic.None);
         }
 
-        if (!creds.Smb445)
+        if (!readiness.Responding)
         {
             return (false, false, null, HelpTopic.WinRmNotConfigured); // offline / join missing
         }

@@ -1308,8 +1308,7 @@ public class SettingsPage : Page
                 }
             };
             _txtSaveResult.Text = L.Get("Settings_Smtp_SendingTest");
-            var proxy = SettingsManager.Load().Proxy;
-            var svc = new NotificationService(testCfg, proxy);
+            var svc = new NotificationService(testCfg, SettingsManager.Load().Proxy);
             var msg = new NotificationMessage(
                 NotificationEvent.ImagingSuccess,
                 L.Get("Settings_Notify_SmtpTestSubject"),
