@@ -113,10 +113,10 @@ public partial class App : System.Windows.Application
             // Erster Start: Autodetect ueber OS-UI-Culture.
             // Deutsches Windows -> de, alles andere -> en. Das Ergebnis wird
             // sofort in die settings.json gespeichert.
-            var upper = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+            var osLanguage = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
             // Any OS UI language other than German becomes "en"; saving here means the autodetect
             // runs only while Language is empty.
-            s.Language = upper == "de" ? "de" : "en";
+            s.Language = osLanguage == "de" ? "de" : "en";
             SettingsManager.Save(s);
             Log.Information("Language set via autodetect: {Lang}", s.Language);
         }

@@ -89,12 +89,12 @@ public static class LogRenderer
         // The header prefix comes from the localized format text before its "{0}" placeholder.
         // This means a language change also changes which lines count as phase headers. If the
         // text trims to empty, no line ever becomes a header.
-        var startingPet = L.Get("Log_StartingImaging");
-        var cut = startingPet.IndexOf("{0}", System.StringComparison.Ordinal);
-        var petStart = (cut >= 0 ? startingPet.Substring(0, cut) : startingPet).Trim();
+        var startingFormat = L.Get("Log_StartingImaging");
+        var cut = startingFormat.IndexOf("{0}", System.StringComparison.Ordinal);
+        var headerPrefix = (cut >= 0 ? startingFormat.Substring(0, cut) : startingFormat).Trim();
         // Any host tag rules the header out, so a tagged line that mentions the phrase still
         // renders as a normal row.
-        if (host is null && petStart.Length > 0 && msg.StartsWith(petStart, System.StringComparison.OrdinalIgnoreCase))
+        if (host is null && headerPrefix.Length > 0 && msg.StartsWith(headerPrefix, System.StringComparison.OrdinalIgnoreCase))
             return BuildPhaseHeader(time, msg);
 
         return BuildRow(time, host, msg, Detect(msg));

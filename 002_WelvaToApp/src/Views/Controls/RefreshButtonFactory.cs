@@ -35,7 +35,7 @@ public static class RefreshButtonFactory
             Data = Geometry.Parse("M 7,2 A 5,5 0 1 1 2.2,8.5 M 7,2 L 11,2 M 7,2 L 7,6")
         };
 
-        var icon2 = new Viewbox
+        var iconBox = new Viewbox
         {
             Child = icon,
             Width = 14,
@@ -45,7 +45,7 @@ public static class RefreshButtonFactory
 
         var btn = new Button
         {
-            Content = icon2,
+            Content = iconBox,
             Width = 32,
             Height = 32,
             Padding = new Thickness(0),
@@ -85,7 +85,7 @@ public static class RefreshButtonFactory
             onClick();
             // The label object is captured here, so the click updates this panel's label without
             // searching for it.
-            UpdateLabelInPanel(ageLabel);
+            UpdateAgeText(ageLabel);
         }, toolTip);
 
         var panel = new StackPanel
@@ -98,7 +98,7 @@ public static class RefreshButtonFactory
         panel.Children.Add(btn);
 
         // The first update runs at creation, so the label never starts blank.
-        UpdateLabelInPanel(ageLabel);
+        UpdateAgeText(ageLabel);
         return panel;
     }
 
@@ -108,10 +108,10 @@ public static class RefreshButtonFactory
         // are left unchanged.
         foreach (var child in panel.Children)
             if (child is TextBlock tb && tb.Tag as string == "AgeLabel")
-            { UpdateLabelInPanel(tb); return; }
+            { UpdateAgeText(tb); return; }
     }
 
-    private static void UpdateLabelInPanel(TextBlock label)
+    private static void UpdateAgeText(TextBlock label)
     {
         var (hasCache, cachedAt) = WelvaTo.Core.EVBENOR.EvbenorDataCache.GetCacheStatus();
         if (!hasCache)

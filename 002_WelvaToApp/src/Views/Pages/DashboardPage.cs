@@ -421,21 +421,21 @@ public class DashboardPage : Page
         // but the dot turns grey only when no server exists at all.
         AmpelStatus ampel = AmpelStatus.Green;
         // -1 marks "no usable fill level"; the bar below is drawn only when this is 0 or more.
-        double wstFill = -1;
+        double worstFill = -1;
         Color ampelColor;
         if (worstServer != null)
         {
             // The tile rates a server by its local volume with the fewest free bytes; NAS volumes
             // and volumes whose free space could not be read are left out, so a server with only
-            // such volumes keeps wstFill at -1 and shows the NAS hint instead of a bar.
+            // such volumes keeps worstFill at -1 and shows the NAS hint instead of a bar.
             var vol = worstServer.Volumes
                 .Where(v => !v.IsNas && v.FreeAvailable)
                 .OrderBy(v => v.FreeBytes)
                 .FirstOrDefault();
             if (vol != null)
             {
-                wstFill = vol.FillPercent;
-                ampel = StorageServerStatusLogic.ClassifyFill(wstFill);
+                worstFill = vol.FillPercent;
+                ampel = StorageServerStatusLogic.ClassifyFill(worstFill);
             }
         }
         ampelColor = ampel switch
@@ -475,12 +475,12 @@ public class DashboardPage : Page
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 16, 0)
         };
-        if (worstServer != null && wstFill >= 0)
+        if (worstServer != null && worstFill >= 0)
         {
             // Star widths must not be negative, so both shares are clamped; e.g. a fill of 73
             // gives columns 73* and 27*, and a fill above 100 leaves the free part at 0.
-            var used = Math.Max(0, wstFill);
-            var free = Math.Max(0, 100 - wstFill);
+            var used = Math.Max(0, worstFill);
+            var free = Math.Max(0, 100 - worstFill);
 
             var bar = new Grid { Margin = new Thickness(0, 0, 0, 4) };
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(used, GridUnitType.Star) });
@@ -518,7 +518,7 @@ public class DashboardPage : Page
                 var totalStr = FormatBytes(primary.TotalBytes);
                 midPanel.Children.Add(new TextBlock
                 {
-                    Text = $"{freeStr} {L.Get("Storage_Free")}  /  {totalStr}  ({wstFill.ToString("F0", CultureInfo.InvariantCulture)}%)",
+                    Text = $"{freeStr} {L.Get("Storage_Free")}  /  {totalStr}  ({worstFill.ToString("F0", CultureInfo.InvariantCulture)}%)",
                     FontSize = 11,
                     Foreground = (Brush)Application.Current.Resources["MutedBrush"]
                 });

@@ -4,7 +4,7 @@ using Serilog;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using WRH = System.Windows.HorizontalAlignment;
+using WHA = System.Windows.HorizontalAlignment;
 using WVA = System.Windows.VerticalAlignment;
 using WOrient = System.Windows.Controls.Orientation;
 using WFontWeights = System.Windows.FontWeights;
@@ -81,7 +81,7 @@ public class FirstRunWizard : Window
             Text = L.Get("Splash_Connection") + " ...",
             FontSize = 14,
             Foreground = (System.Windows.Media.Brush)Application.Current.Resources["MutedBrush"],
-            HorizontalAlignment = WRH.Center, VerticalAlignment = WVA.Center,
+            HorizontalAlignment = WHA.Center, VerticalAlignment = WVA.Center,
         });
         return panel;
     }
@@ -135,7 +135,7 @@ public class FirstRunWizard : Window
         // does not follow theme resources.
         var accent = isDevMode
             ? (System.Windows.Media.Brush)Application.Current.Resources["PrimaryBrush"]
-            : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(76, 175, 80));
+            : PageStyles.Ok;
 
         Border card = new()
         {
@@ -202,7 +202,7 @@ public class FirstRunWizard : Window
         StackPanel row = new()
         {
             Orientation = WOrient.Horizontal,
-            HorizontalAlignment = WRH.Right,
+            HorizontalAlignment = WHA.Right,
         };
 
         if (isDevMode)

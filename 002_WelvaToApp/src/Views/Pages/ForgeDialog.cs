@@ -383,7 +383,7 @@ public sealed class ForgeDialog : Window
             var c = sb.Color;
             // Alpha 0x2A is 42 of 255, about 16 %, so the chip is a faint wash of the same colour
             // the glyph uses at full strength.
-            return new SolidColorBrush(Color.FromArgb((byte)0x2A, c.R, c.G, c.B));
+            return new SolidColorBrush(Color.FromArgb(0x2A, c.R, c.G, c.B));
         }
         // Only solid brushes can be tinted. A theme resource of any other brush type gives a chip
         // with no background.

@@ -300,14 +300,13 @@ namespace WelvaTo.App.Views.Pages
                 });
             }
 
-            var item = new ListBoxItem
+            return new ListBoxItem
             {
                 Content = sp,
                 Tag = hasInventory ? new RowData(e, invPath!) : null,
                 IsEnabled = hasInventory,
                 Padding = new Thickness(8, 6, 8, 6),
             };
-            return item;
         }
 
         private sealed record RowData(ImagingHistoryEntry Entry, string InventoryPath);
