@@ -74,13 +74,12 @@ namespace MelnoNia.Bundle.BA
 
             // With WindowStyle.None there is no system frame, so this 1-DIP border draws the
             // window edge.
-            Border glow = new Border
+            return new Border
             {
                 BorderBrush = new SolidColorBrush(Color.FromRgb(0x2C, 0x36, 0x56)),
                 BorderThickness = new Thickness(1),
                 Child = outer
             };
-            return glow;
         }
 
         private UIElement BuildTitleBar()
@@ -217,7 +216,7 @@ namespace MelnoNia.Bundle.BA
             _stepLabel = new TextBlock
             {
                 FontFamily = InstallerTheme.Font,
-                FontSize = 10.5,
+                FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.MutedBrush,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(16, 0, 0, 0)
@@ -271,10 +270,10 @@ namespace MelnoNia.Bundle.BA
             // center content: sidebar+body or top header + body
             _centerHost.Content = _current.UseSidebar ? BuildSidebarLayout() : BuildHeaderLayout();
 
-            // A Step of 0 or less hides the counter. The total is fixed at 7, so Step 3 is
-            // formatted against 7.
+            // A Step of 0 or less hides the counter. The total is fixed at TotalSteps (7), so Step 3
+            // is formatted against 7.
             _stepLabel.Text = _current.Step > 0
-                ? string.Format(L.Get("Footer_Step"), _current.Step, 7)
+                ? string.Format(L.Get("Footer_Step"), _current.Step, WizardPage.TotalSteps)
                 : "";
 
             // Buttons are requested again on each Render, so the old set is cleared first and
@@ -332,7 +331,7 @@ namespace MelnoNia.Bundle.BA
                 {
                     Text = _current.HeaderSubtitle,
                     FontFamily = InstallerTheme.Font,
-                    FontSize = 10.5,
+                    FontSize = InstallerTheme.FontSm,
                     Foreground = InstallerTheme.SubtitleBrush,
                     Margin = new Thickness(0, 3, 0, 0),
                     TextWrapping = TextWrapping.Wrap
@@ -381,7 +380,7 @@ namespace MelnoNia.Bundle.BA
             {
                 Text = L.Get("Sidebar_Subtitle"),
                 FontFamily = InstallerTheme.Font,
-                FontSize = 10.5,
+                FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.SubtitleBrush,
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 4, 0, 0)
@@ -393,7 +392,7 @@ namespace MelnoNia.Bundle.BA
             {
                 Text = string.Format(L.Get("Sidebar_Version"), _ba.BundleVersionShort),
                 FontFamily = InstallerTheme.Font,
-                FontSize = 10.5,
+                FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.OrangeBrush,
                 Margin = new Thickness(20, 0, 0, 18)
             };

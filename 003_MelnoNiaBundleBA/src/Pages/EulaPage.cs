@@ -69,7 +69,7 @@ namespace MelnoNia.Bundle.BA.Pages
                 {
                     Text = text,
                     FontFamily = InstallerTheme.Font,
-                    FontSize = 10.5,
+                    FontSize = InstallerTheme.FontSm,
                     Foreground = InstallerTheme.TextBrush,
                     TextWrapping = TextWrapping.Wrap
                 }
@@ -95,8 +95,8 @@ namespace MelnoNia.Bundle.BA.Pages
 
         private static void LoadRtf(RichTextBox rtb)
         {
-            // Language value 0 selects the German licence text; any other value uses English.
-            var resName = (int)L.Current == 0 ? "LICENSE.de.rtf" : "LICENSE.en.rtf";
+            // German selects the German licence text; any other language uses English.
+            var resName = L.Current == CultureKind.De ? "LICENSE.de.rtf" : "LICENSE.en.rtf";
             try
             {
                 using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName);

@@ -53,7 +53,7 @@ namespace MelnoNia.Bundle.BA.Pages
             {
                 Text = TitleText(),
                 FontFamily = InstallerTheme.Font,
-                FontSize = 18,
+                FontSize = InstallerTheme.FontLg,
                 FontWeight = FontWeights.SemiBold,
                 Foreground = InstallerTheme.NavyBrush,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -67,7 +67,7 @@ namespace MelnoNia.Bundle.BA.Pages
             {
                 Text = MessageText(),
                 FontFamily = InstallerTheme.Font,
-                FontSize = 12,
+                FontSize = InstallerTheme.FontNm,
                 Foreground = _success ? InstallerTheme.TextBrush : InstallerTheme.ErrorBrush,
                 TextWrapping = TextWrapping.Wrap,
                 LineHeight = 19
@@ -82,7 +82,7 @@ namespace MelnoNia.Bundle.BA.Pages
                 {
                     Text = L.Get("Finish_TrialNote"),
                     FontFamily = InstallerTheme.Font,
-                    FontSize = 10.5,
+                    FontSize = InstallerTheme.FontSm,
                     Foreground = InstallerTheme.MutedBrush,
                     TextWrapping = TextWrapping.Wrap,
                     LineHeight = 17
@@ -101,7 +101,7 @@ namespace MelnoNia.Bundle.BA.Pages
                 {
                     Text = "Details: " + Ba.ErrorMessage,
                     FontFamily = new FontFamily("Consolas"),
-                    FontSize = 10.5,
+                    FontSize = InstallerTheme.FontSm,
                     Foreground = InstallerTheme.MutedBrush,
                     TextWrapping = TextWrapping.Wrap
                 });
@@ -119,7 +119,7 @@ namespace MelnoNia.Bundle.BA.Pages
             {
                 Text = text,
                 FontFamily = InstallerTheme.Font,
-                FontSize = 10.5,
+                FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.TextBrush
             }
         };
@@ -171,7 +171,7 @@ namespace MelnoNia.Bundle.BA.Pages
                 Width = 30,
                 Height = 30,
                 Fill = new SolidColorBrush(success
-                    ? System.Windows.Media.Color.FromRgb(47, 143, 79)
+                    ? InstallerTheme.GreenColor
                     : System.Windows.Media.Color.FromRgb(204, 48, 48))
             };
             c.Children.Add(circle);

@@ -37,7 +37,7 @@ namespace MelnoNia.Bundle.BA.Pages
 
             panel.Children.Add(new TextBlock
             {
-                Text = L.Get("Folder_Prompt"), FontFamily = InstallerTheme.Font, FontSize = 12,
+                Text = L.Get("Folder_Prompt"), FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontNm,
                 Foreground = InstallerTheme.TextBrush, Margin = new Thickness(0, 0, 0, 8)
             });
 
@@ -63,7 +63,7 @@ namespace MelnoNia.Bundle.BA.Pages
 
             Button browse = new Button
             {
-                Content = L.Get("Btn_Browse"), FontFamily = InstallerTheme.Font, FontSize = 10.5,
+                Content = L.Get("Btn_Browse"), FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontSm,
                 Padding = new Thickness(12, 6, 12, 6), Margin = new Thickness(8, 0, 0, 0),
                 BorderBrush = InstallerTheme.CardBorderBrush, BorderThickness = new Thickness(1),
                 Background = InstallerTheme.LightBrush
@@ -84,7 +84,7 @@ namespace MelnoNia.Bundle.BA.Pages
                 Content = new TextBlock
                 {
                     Text = L.Get("Folder_Shortcut"), FontFamily = InstallerTheme.Font,
-                    FontSize = 10.5, Foreground = InstallerTheme.TextBrush
+                    FontSize = InstallerTheme.FontSm, Foreground = InstallerTheme.TextBrush
                 }
             };
             panel.Children.Add(_chkShortcut);
@@ -131,7 +131,7 @@ namespace MelnoNia.Bundle.BA.Pages
         {
             TextBlock tb = new TextBlock
             {
-                Text = text, FontFamily = InstallerTheme.Font, FontSize = 10.5,
+                Text = text, FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontSm,
                 FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
                 Foreground = brush, Margin = new Thickness(0, 3, 0, 3),
                 HorizontalAlignment = colIdx == 1 ? HorizontalAlignment.Right : HorizontalAlignment.Left

@@ -67,7 +67,7 @@ namespace MelnoNia.Bundle.BA.Pages
             StackPanel panel = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             _status = new TextBlock
             {
-                Text = StatusText, FontFamily = InstallerTheme.Font, FontSize = 12,
+                Text = StatusText, FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontNm,
                 Foreground = InstallerTheme.TextBrush, Margin = new Thickness(0, 0, 0, 10)
             };
             panel.Children.Add(_status);
@@ -83,7 +83,7 @@ namespace MelnoNia.Bundle.BA.Pages
 
             _percent = new TextBlock
             {
-                Text = "0 %", FontFamily = InstallerTheme.Font, FontSize = 10.5,
+                Text = "0 %", FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.MutedBrush,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 Margin = new Thickness(0, 8, 0, 0)

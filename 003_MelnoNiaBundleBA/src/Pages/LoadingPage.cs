@@ -25,9 +25,9 @@ namespace MelnoNia.Bundle.BA.Pages
                 {
                     new TextBlock
                     {
-                        // Text is set here rather than through L.Get; language value 0 shows
-                        // German and every other value shows English.
-                        Text = (int)L.Current == 0 ? "Bitte warten..." : "Please wait...",
+                        // Text is set here rather than through L.Get; German shows German and
+                        // every other language shows English.
+                        Text = L.Current == CultureKind.De ? "Bitte warten..." : "Please wait...",
                         FontFamily = InstallerTheme.Font, FontSize = 13,
                         Foreground = InstallerTheme.MutedBrush
                     }

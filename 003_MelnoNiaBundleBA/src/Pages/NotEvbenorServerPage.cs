@@ -33,14 +33,14 @@ namespace MelnoNia.Bundle.BA.Pages
             panel.Children.Add(new Border { Height = 12 });
             panel.Children.Add(new TextBlock
             {
-                Text = L.Get("NoEvbenor_Body"), FontFamily = InstallerTheme.Font, FontSize = 12,
+                Text = L.Get("NoEvbenor_Body"), FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontNm,
                 Foreground = InstallerTheme.TextBrush, TextWrapping = TextWrapping.Wrap, LineHeight = 19
             });
 
             panel.Children.Add(new Border { Height = 14 });
             panel.Children.Add(new TextBlock
             {
-                Text = L.Get("NoEvbenor_Hint"), FontFamily = InstallerTheme.Font, FontSize = 10.5,
+                Text = L.Get("NoEvbenor_Hint"), FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.MutedBrush, TextWrapping = TextWrapping.Wrap
             });
 

@@ -26,7 +26,7 @@ namespace MelnoNia.Bundle.BA.Pages
 
             panel.Children.Add(new TextBlock
             {
-                Text = L.Get("Ready_Hint"), FontFamily = InstallerTheme.Font, FontSize = 12,
+                Text = L.Get("Ready_Hint"), FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontNm,
                 Foreground = InstallerTheme.TextBrush, TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 0, 0, 12)
             });
@@ -76,7 +76,7 @@ namespace MelnoNia.Bundle.BA.Pages
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             TextBlock l = new TextBlock
             {
-                Text = label, FontFamily = InstallerTheme.Font, FontSize = 10.5,
+                Text = label, FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.MutedBrush, Margin = new Thickness(0, 3, 8, 3)
             };
             Grid.SetRow(l, row);
@@ -85,7 +85,7 @@ namespace MelnoNia.Bundle.BA.Pages
 
             TextBlock v = new TextBlock
             {
-                Text = value, FontFamily = InstallerTheme.Font, FontSize = 10.5,
+                Text = value, FontFamily = InstallerTheme.Font, FontSize = InstallerTheme.FontSm,
                 Foreground = InstallerTheme.TextBrush, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 3, 0, 3)
             };
             Grid.SetRow(v, row);
@@ -100,7 +100,7 @@ namespace MelnoNia.Bundle.BA.Pages
             panel.Children.Add(new TextBlock
             {
                 Text = L.Get("Ready_FirewallInfo"), FontFamily = InstallerTheme.Font,
-                FontSize = 10.5, Foreground = InstallerTheme.MutedBrush, TextWrapping = TextWrapping.Wrap
+                FontSize = InstallerTheme.FontSm, Foreground = InstallerTheme.MutedBrush, TextWrapping = TextWrapping.Wrap
             });
 
             _chkFirewall = new CheckBox
@@ -111,7 +111,7 @@ namespace MelnoNia.Bundle.BA.Pages
                 Content = new TextBlock
                 {
                     Text = L.Get("Ready_OpenFirewall"), FontFamily = InstallerTheme.Font,
-                    FontSize = 10.5, Foreground = InstallerTheme.TextBrush, TextWrapping = TextWrapping.Wrap
+                    FontSize = InstallerTheme.FontSm, Foreground = InstallerTheme.TextBrush, TextWrapping = TextWrapping.Wrap
                 }
             };
             panel.Children.Add(_chkFirewall);

@@ -45,7 +45,7 @@ namespace MelnoNia.Bundle.BA.Pages
 			// contain a {0} placeholder but no higher index.
 			host.Children.Add(new TextBlock
 			{
-				Text = string.Format(TitleKey(), Ba.BundleVersionShort),
+				Text = string.Format(TitleText(), Ba.BundleVersionShort),
 				FontFamily = InstallerTheme.Font,
 				FontSize = 19,
 				FontWeight = FontWeights.SemiBold,
@@ -55,15 +55,15 @@ namespace MelnoNia.Bundle.BA.Pages
 			host.Children.Add(new Border { Height = 12 });
 
 			// Upgrade is the only body with two placeholders: the old version, then the new one.
-			// BodyKey has no Upgrade case, so it must not be used for this mode.
+			// BodyText has no Upgrade case, so it must not be used for this mode.
 			string body = _mode == WelcomeMode.Upgrade
 				? string.Format(L.Get("Upgrade_Body"), Ba.OldVersion, Ba.BundleVersionShort)
-				: string.Format(BodyKey(), Ba.BundleVersionShort);
+				: string.Format(BodyText(), Ba.BundleVersionShort);
 			host.Children.Add(new TextBlock
 			{
 				Text = body,
 				FontFamily = InstallerTheme.Font,
-				FontSize = 12,
+				FontSize = InstallerTheme.FontNm,
 				Foreground = InstallerTheme.TextBrush,
 				TextWrapping = TextWrapping.Wrap,
 				LineHeight = 19
@@ -79,7 +79,7 @@ namespace MelnoNia.Bundle.BA.Pages
 				{
 					Text = L.Get("Welcome_Hint"),
 					FontFamily = InstallerTheme.Font,
-					FontSize = 10.5,
+					FontSize = InstallerTheme.FontSm,
 					Foreground = InstallerTheme.MutedBrush,
 					TextWrapping = TextWrapping.Wrap
 				});
@@ -109,7 +109,7 @@ namespace MelnoNia.Bundle.BA.Pages
 				{
 					Text = text,
 					FontFamily = InstallerTheme.Font,
-					FontSize = 10.5,
+					FontSize = InstallerTheme.FontSm,
 					Foreground = InstallerTheme.TextBrush,
 					TextWrapping = TextWrapping.Wrap
 				},
@@ -118,10 +118,10 @@ namespace MelnoNia.Bundle.BA.Pages
 		}
 
 		/// <summary>
-		/// Despite the name, this returns the localized text, not a key. Install, and any mode
+		/// Returns the localized text. Install, and any mode
 		/// without its own case, falls back to the welcome title.
 		/// </summary>
-		private string TitleKey()
+		private string TitleText()
 		{
 			switch (_mode)
 			{
@@ -137,7 +137,7 @@ namespace MelnoNia.Bundle.BA.Pages
 		/// Also returns localized text. Upgrade is deliberately absent because BuildBody formats
 		/// its body separately.
 		/// </summary>
-		private string BodyKey()
+		private string BodyText()
 		{
 			switch (_mode)
 			{
@@ -178,7 +178,7 @@ namespace MelnoNia.Bundle.BA.Pages
 			{
 				Text = text,
 				FontFamily = InstallerTheme.Font,
-				FontSize = 10.5,
+				FontSize = InstallerTheme.FontSm,
 				Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0x57, 0x7E)),
 				TextWrapping = TextWrapping.Wrap,
 				Margin = new Thickness(0, 3, 0, 3)
