@@ -44,7 +44,7 @@ public class InventoryCollector
     }
 
     /// <summary>
-    /// Roadmap B1: Maschinentyp-relevante False-Positive-Quellen serverseitig einsammeln (EIN PowerShell-Rundruf),
+    /// Maschinentyp-relevante False-Positive-Quellen serverseitig einsammeln (EIN PowerShell-Rundruf),
     /// Deploy-Folder (C:\Install etc.) auf Größe und Klartext-Credentials scannen. Jede Teilerhebung ist isoliert.
     /// </summary>
     private MtConfigInfo CollectMtConfig()
@@ -667,9 +667,9 @@ public class InventoryCollector
         var seenNameVer = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // Name\nVer
         var seenNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase); // versionslos, Namen-Variantenprüfung
         var registryNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Despite its name, this list only ever holds registry rows, so the variant check compares
-        // MSIX candidates against registry names only.
-        var msixFinal = new List<SoftwareInfo>();
+        // Registry rows accepted so far; the variant check compares MSIX candidates against these
+        // only.
+        var acceptedRegistryRows = new List<SoftwareInfo>();
 
         foreach (var sw in registry)
         {
@@ -678,23 +678,23 @@ public class InventoryCollector
             // (case-insensitive, trimmed). The same product with two publishers stays twice.
             if (!seen.Add(key)) continue;
             registryNames.Add(Trim(sw.Name));
-            msixFinal.Add(sw);
+            acceptedRegistryRows.Add(sw);
             Take(sw);
         }
         foreach (var sw in msix)
         {
-            string nameVer = Trim(sw.Name);
+            string msixName = Trim(sw.Name);
             // Also catches two MSIX rows with the same name and version, because Take registers
             // every accepted row.
-            if (seenNameVer.Contains(nameVer + "\n" + Trim(sw.Version))) continue; // gleicher Name + Version
+            if (seenNameVer.Contains(msixName + "\n" + Trim(sw.Version))) continue; // gleicher Name + Version
             // An MSIX name that equals a registry name exactly skips the variant test, and with a
             // different version it is kept as its own row.
-            if (!registryNames.Contains(nameVer))
+            if (!registryNames.Contains(msixName))
             {
                 bool variantOfRegistry = false;
-                foreach (var landed in msixFinal)
+                foreach (var landed in acceptedRegistryRows)
                 {
-                    if (IsNameVariantOf(nameVer, landed.Name, sw.Publisher, landed.Publisher))
+                    if (IsNameVariantOf(msixName, landed.Name, sw.Publisher, landed.Publisher))
                     { variantOfRegistry = true; break; }
                 }
                 if (variantOfRegistry) continue;
