@@ -21,7 +21,7 @@ public class AgentRunTests
     public void CommandLine_AsTheAppBuildsIt_IsParsedIntoTheRun()
     {
         var jobId = Guid.NewGuid();
-        // The switch order and quoting of ImagingPage.4.xaml.cs, with an empty post-sealing script
+        // The switch order and quoting of ImagingPage.RunJob.cs, with an empty post-sealing script
         // and both bare flags right before a switch that takes a value.
         string[] args =
         [
