@@ -26,7 +26,7 @@ public class ResourceKeysTests
     [Fact]
     public void Every_looked_up_key_is_in_both_languages_with_its_placeholders()
     {
-        var appSrc = Path.Combine(RepoRoot(), "002_WelvaToApp", "src");
+        var appSrc = Path.Combine(RepoRoot(), "WelvaTo.App", "src");
         var en = ReadResx(Path.Combine(appSrc, "Resources", "Strings.resx"));
         var de = ReadResx(Path.Combine(appSrc, "Resources", "Strings.de.resx"));
         var (keys, formatArgs) = ScanSources(Directory.GetFiles(appSrc, "*.cs", SearchOption.AllDirectories));
