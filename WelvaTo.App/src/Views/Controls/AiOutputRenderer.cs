@@ -243,8 +243,8 @@ public static class AiOutputRenderer
         // spaces indent by 8.
         var indent = line.Length - line.TrimStart().Length;
         var t = line.TrimStart();
-        // Both branches strip two characters because "- " and "* " are the same length.
-        var content = t.StartsWith("- ") ? t[2..] : t[2..];
+        // "- " and "* " are the same length, so two characters are stripped for either.
+        var content = t[2..];
 
         var grid = new Grid { Margin = new Thickness(indent * 4, 1, 0, 1) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });

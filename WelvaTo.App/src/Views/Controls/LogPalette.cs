@@ -4,7 +4,7 @@ using System.Windows.Media;
 namespace WelvaTo.App.Views.Controls;
 
 /// <summary>
-/// Centralised frozen brushes/fonts used by every PhaseLog instance.
+/// Centralised frozen brushes/fonts used by the log views (LogRenderer and the Imaging page's live log).
 /// Keeps colour decisions out of the per-line rendering loop.
 /// </summary>
 internal static class LogPalette

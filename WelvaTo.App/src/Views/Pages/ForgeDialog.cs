@@ -491,7 +491,7 @@ public sealed class ForgeDialog : Window
 
         // Collect command strings that recur inside the body (any ShowCommand
         // action's CommandKey value is what the body references). Highlight runs of
-        // those substrings in the EVBENOR Blue accent (PrimaryBrush) in monospace so the
+        // those substrings in the PrimaryBrush accent in monospace so the
         // command each topic surfaces reads at a glance.
         var commandStrings = new System.Collections.Generic.List<string>();
         // Each command is resolved through L.Get, just as the clipboard copy is, so the
@@ -581,7 +581,7 @@ public sealed class ForgeDialog : Window
 
     /// <summary>
     /// Fills a body TextBlock with the dialog text, rendering every occurrence of a
-    /// known command string in the EVBENOR Blue accent in monospace (case-sensitive,
+    /// known command string in the PrimaryBrush accent in monospace (case-sensitive,
     /// longest-first so a longer command wins over any shorter overlap).
     /// </summary>
     private static void FillHighlightedBody(TextBlock tb, string body, System.Collections.Generic.IReadOnlyList<string> commands)
