@@ -35,7 +35,7 @@ public partial class EvbenorService
     public async Task<SyncTargetStatus> CheckSingleSyncTargetAsync(string store, string remote, string user, string pwd, EvbenorFarmCache farmCache, CancellationToken ct = default)
     {
         var storePath = await farmCache.GetStorePathAsync(store);
-        var smbTask = new ReachabilityChecker().CheckPortAsync(remote, 445, ct);
+        var smbTask = new ReachabilityChecker().CheckPortAsync(remote, ReachabilityChecker.SmbPort, ct);
         var (_, stdout, stderr) = await RunOnHostAsync(remote, BuildFreeSpaceScript(storePath), user, pwd, ct);
         bool winRm = Markers(stdout, "WINRM:").Contains("OK");
         return new SyncTargetStatus
@@ -294,7 +294,7 @@ public partial class EvbenorService
             bool ruleSet = false;
             try
             {
-                bool smbOpen = await new ReachabilityChecker().CheckPortAsync(target, 445, ct);
+                bool smbOpen = await new ReachabilityChecker().CheckPortAsync(target, ReachabilityChecker.SmbPort, ct);
                 ct.ThrowIfCancellationRequested();   // the probe reports a cancel as a closed port
                 if (!smbOpen)
                 {

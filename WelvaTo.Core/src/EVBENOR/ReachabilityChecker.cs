@@ -14,7 +14,7 @@ public record ReachabilityResult(bool IsReachable, string Method, string Detail)
 public class ReachabilityChecker
 {
     private const int TimeoutMs = 5000;
-    private const int SmbPort = 445;
+    internal const int SmbPort = 445;
     private const int WinRmPort = 5985;
 
     private readonly Lazy<bool> _useIcmp = new(() => SettingsManager.Load().UseIcmp);
