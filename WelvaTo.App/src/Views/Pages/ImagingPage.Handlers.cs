@@ -513,16 +513,12 @@ namespace WelvaTo.App.Views.Pages
                     // reserved and needs to be released.
                     routingDone = true;
 
-                    // Jobs on a shared UNC store are released from the EVBENOR-node load tracking
+                    // Jobs on a shared UNC store stay out of the EVBENOR-node load tracking
                     foreach (var job in validJobs)
                     {
+                        // A shared UNC store is read by every EVBENOR, so routing reserved no load
+                        // for it on the chosen node and there is nothing to release.
                         job.StoreIsSharedUnc = IsSharedUncStore(job.Store);
-                        if (job.StoreIsSharedUnc)
-                        {
-                            // A shared UNC store is read by every EVBENOR, so its load is not counted
-                            // against the chosen node.
-                            _loadTracker.Release(job.ImagingTargetEvbenor, job.EstimatedUsedBytes);
-                        }
                     }
 
                     // Initialize progress board from routing decisions
@@ -567,8 +563,8 @@ namespace WelvaTo.App.Views.Pages
                     VolumeBatchBudget.Instance.EndBatch(key);
 
                 // Routing has already reserved load on the tracker, but no job has run yet, so
-                // nothing else will release it; shared UNC jobs were already released during prep
-                // and are skipped here so they are never released twice.
+                // nothing else will release it; shared UNC jobs reserved no load and are skipped
+                // here.
                 if (routingDone && !jobLoopStarted)
                 {
                     foreach (var job in validJobs)
