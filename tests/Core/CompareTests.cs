@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Reflection;
 using WelvaTo.Core.Compare;
 using WelvaTo.Core.Snapshot;
 using Xunit;
@@ -42,6 +44,20 @@ public class CompareTests
         Assert.Equal("Build 20348 → 20349", r.BuildNumberDelta);
         Assert.Equal(-2, r.DiskUsageDeltaBytes);
         Assert.Equal(7, r.TotalChanges);
+    }
+
+    [Fact]
+    public void SnapshotHotfixDateReadsUsAndGermanFormsWhateverTheRegionalSettings()
+    {
+        var parse = typeof(SnapshotCollector).GetMethod("ParseWmiDate", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(new DateTime(2024, 11, 5), parse.Invoke(null, new object[] { "11/5/2024" }));
+            Assert.Equal(new DateTime(2024, 11, 5), parse.Invoke(null, new object[] { "05.11.2024" }));
+        }
+        finally { CultureInfo.CurrentCulture = before; }
     }
 
     private static DiskInventory Inv(string vda, params (string Name, string Version)[] software) => new()

@@ -239,9 +239,10 @@ public class SnapshotCollector
     private static DateTime? ParseWmiDate(string? raw)
     {
         if (string.IsNullOrEmpty(raw)) return null;
-        // TryParse uses the current culture, so the same day-month string may read differently on
-        // machines with different regional settings.
-        if (DateTime.TryParse(raw, out var parsed)) return parsed;
+        // The separator tells the form: "/" is read as en-US month/day, "." as German day.month,
+        // whatever the regional settings of the machine that reads it.
+        var culture = raw.Contains('/') ? CultureInfo.InvariantCulture : CultureInfo.GetCultureInfo("de-DE");
+        if (DateTime.TryParse(raw, culture, DateTimeStyles.None, out var parsed)) return parsed;
         // Fallback for the raw WMI form that begins with yyyyMMdd, e.g. "20241105" becomes 5
         // November 2024.
         if (raw.Length >= 8 && DateTime.TryParseExact(raw[..8], "yyyyMMdd", null, DateTimeStyles.None, out var wmi))
