@@ -513,14 +513,6 @@ namespace WelvaTo.App.Views.Pages
                     // reserved and needs to be released.
                     routingDone = true;
 
-                    // Jobs on a shared UNC store stay out of the EVBENOR-node load tracking
-                    foreach (var job in validJobs)
-                    {
-                        // A shared UNC store is read by every EVBENOR, so routing reserved no load
-                        // for it on the chosen node and there is nothing to release.
-                        job.StoreIsSharedUnc = IsSharedUncStore(job.Store);
-                    }
-
                     // Initialize progress board from routing decisions
                     foreach (var job in validJobs)
                     {
